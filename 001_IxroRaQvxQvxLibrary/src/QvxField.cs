@@ -16,7 +16,7 @@ namespace IxroRa.Qvx.QvxLibrary
         public QvxFieldType Type
         {
 			get { return _type; }
-			// Setting Type also sets Extent: numeric types are fixed, text is counted, dual uses
+			// Setting Type also sets Extent: numeric types are fixed, text is counted, the duals use
 			// the special form. Any other type throws, so a new type needs a case here.
 			set
 			{
@@ -28,12 +28,16 @@ namespace IxroRa.Qvx.QvxLibrary
 					case QvxFieldType.QVX_SIGNED_LONG:
 					case QvxFieldType.QVX_SIGNED_SHORT:
 					case QvxFieldType.QVX_SIGNED_BYTE:
+					case QvxFieldType.QVX_INTEGER:
+					case QvxFieldType.QVX_UNSIGNED_INTEGER:
+					case QvxFieldType.QVX_UNKNOWN:
 						Extent = QvxFieldExtent.QVX_FIX;
 						break;
 					case QvxFieldType.QVX_TEXT:
 						Extent = QvxFieldExtent.QVX_COUNTED;
 						break;
 					case QvxFieldType.QVX_QV_DUAL:
+					case QvxFieldType.QVX_DATE_DUAL:
 						Extent = QvxFieldExtent.QVX_QV_SPECIAL;
 						break;
 					default:
@@ -52,6 +56,11 @@ namespace IxroRa.Qvx.QvxLibrary
         internal QvxFieldFormat FieldFormat { get; set; }
 
         internal string FormatString { get; set; }
+
+        /// <summary>
+        /// Byte width of a QVX_UNKNOWN column: the length its target type is configured with.
+        /// </summary>
+        public int ByteWidth { get; set; } = 4;
 
 		internal QvxField()
 		{
@@ -100,22 +109,26 @@ namespace IxroRa.Qvx.QvxLibrary
             writer.WriteElementString("Type", this.Type.ToString());
             writer.WriteElementString("Extent", this.Extent.ToString());
             writer.WriteElementString("NullRepresentation", this.NullRepresentation.ToString());
-            // ByteWidth follows the type: 8 for real, long and dual, 4 for integer, 2 for short, 1
-            // for byte; text falls to the default of 4.
+            // ByteWidth follows the type as the data writer writes it: 8 for real, long, dual and
+            // integer, 2 for signed integer and short, 1 for byte and unsigned integer, the
+            // configured length for unknown; text falls to the default of 4.
             switch (Type)
             {
                 case QvxFieldType.QVX_IEEE_REAL:
                 case QvxFieldType.QVX_SIGNED_LONG:
                 case QvxFieldType.QVX_QV_DUAL:
+                case QvxFieldType.QVX_INTEGER:
                     writer.WriteElementString("ByteWidth", "8");
                     break;
                 case QvxFieldType.QVX_SIGNED_INTEGER:
-                    writer.WriteElementString("ByteWidth", "4");
-                    break;
                 case QvxFieldType.QVX_SIGNED_SHORT:
                     writer.WriteElementString("ByteWidth", "2");
                     break;
+                case QvxFieldType.QVX_UNKNOWN:
+                    writer.WriteElementString("ByteWidth", ByteWidth.ToString());
+                    break;
                 case QvxFieldType.QVX_SIGNED_BYTE:
+                case QvxFieldType.QVX_UNSIGNED_INTEGER:
                     writer.WriteElementString("ByteWidth", "1");
                     break;
                 default:

@@ -53,7 +53,7 @@ namespace IxroRa.Qvx.QvxLibrary
 		/// </summary>
 		internal void Transmit(Stream stream)
 		{
-			using (var writer = XmlWriter.Create(stream, new XmlWriterSettings {CloseOutput = false, Indent = false}))
+			using (var writer = XmlWriter.Create(stream, new XmlWriterSettings {CloseOutput = false, Indent = false, Encoding = new System.Text.UTF8Encoding(false)}))
 			{
 				writer.WriteStartElement("QvxTableHeader");
                 writer.WriteElementString("MajorVersion", this.MajorVersion.ToString());

@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+using IxroRa.Qvx.QvxLibrary.Logging;
+
+namespace IxroRa.Qvx.QvxLibrary
+{
+    /// <summary>
+    /// One connection of the engine: Connect parses the connection string and calls Init, ExtractQuery
+    /// gives a query's table, and the table's header and rows are written as a QVX stream.
+    /// </summary>
+    public abstract class QvxConnection : IDisposable
+    {
+        public static readonly Encoding StdEncoding = new UTF8Encoding(false);
+
+        /// <summary>Ends the header XML of a QVX stream.</summary>
+        private const byte HeaderTerminator = 0x00;
+
+        protected internal bool recycled;
+        private bool disposed;
+
+        protected QvxConnection()
+        {
+            MParameters = new Dictionary<string, string>();
+            MTables = new List<QvxTable>();
+        }
+
+        public List<QvxTable> MTables { get; set; }
+
+        public Dictionary<string, string> MParameters { get; private set; }
+
+        public QvxConnectOptions Options { get; private set; }
+
+        public Exception Exception { get; set; }
+
+        public ExecuteInfo ExecuteInfo { get; set; }
+
+        public abstract void Init();
+
+        /// <summary>
+        /// Splits "key=value;..." into MParameters through AddParameterDelegate, keeps the options and calls Init.
+        /// </summary>
+        public void Connect(string connectionString, QvxConnectOptions options, EngineCallContext engineCallContext)
+        {
+            Options = options;
+            MParameters.Clear();
+            foreach (var parameter in ParseConnectionString(connectionString))
+                AddParameterDelegate(MParameters, parameter.Key, parameter.Value);
+            QvxLogger.Debug("Connect() - " + MParameters.Count + " parameters", engineCallContext ?? EngineCallContext.UnavailableEngineCallContext);
+            Init();
+        }
+
+        /// <summary>
+        /// The raw (not decoded) values of "key=value;..."; a value may hold further '='.
+        /// </summary>
+        public static IDictionary<string, string> ParseConnectionString(string connectionString)
+        {
+            var map = new Dictionary<string, string>();
+            if (string.IsNullOrWhiteSpace(connectionString))
+                return map;
+            foreach (var item in connectionString.Trim().Trim('"').Split(ConnectionStringParser.SeparatorChar))
+            {
+                if (string.IsNullOrWhiteSpace(item))
+                    continue;
+                int separation = item.IndexOf('=');
+                if (separation < 0)
+                    throw new FormatException(string.Format("Parameter \"{0}\" has no value, or a misplaced semicolon.", item.Trim()));
+                map[item.Substring(0, separation).Trim()] = item.Substring(separation + 1).Trim();
+            }
+            return map;
+        }
+
+        protected virtual void AddParameterDelegate(Dictionary<string, string> parameterDictionary, string parameterName, string parameterValue)
+        {
+            parameterDictionary.Add(parameterName, parameterValue);
+        }
+
+        public virtual QvxDataTable ExtractQuery(string query, List<QvxTable> tables, EngineCallContext engineCallContext)
+        {
+            throw new NotSupportedException("ExtractQuery is not implemented by this connection.");
+        }
+
+        /// <summary>
+        /// Answers QVX_EXECUTE: extracts the query, connects the engine's data pipe, writes the table header and
+        /// returns, while a worker writes the rows. The result is the byte size of a streamed file, or -1 where
+        /// no size is known before the rows are written. A failure of the worker is stored in Exception and
+        /// handed to onError.
+        /// </summary>
+        public long Execute(string statement, string dataPipeName, string resourcePath, Action<Exception> onError,
+            Action onClearExecuteError, EngineCallContext engineCallContext)
+        {
+            onClearExecuteError?.Invoke();
+            Exception = null;
+            var table = ExtractQuery(statement, MTables, engineCallContext);
+            var dataPipe = DataPipe.Connect(this, dataPipeName);
+            long size = -1;
+            Stream stream;
+            try
+            {
+                stream = dataPipe.GetStream(engineCallContext);
+                if (table is QvxStreamingDataTable streamingTable)
+                    size = GetDataStreamSize(streamingTable, engineCallContext);
+                else if (table != null)
+                    TransmitTableHeader(table, stream);
+                stream.Flush();
+            }
+            catch
+            {
+                dataPipe.Dispose();
+                throw;
+            }
+
+            var worker = new Thread(() =>
+            {
+                try
+                {
+                    WriteTableItemsToStream(table, stream, engineCallContext);
+                }
+                catch (Exception ex)
+                {
+                    QvxLogger.Error("Execute() - writing rows failed", engineCallContext, ex);
+                    Exception = ex;
+                    onError?.Invoke(ex);
+                }
+                finally
+                {
+                    try { dataPipe.Dispose(); }
+                    catch (IOException ex) { QvxLogger.Warn("Execute() - closing the data pipe: " + ex.Message, engineCallContext); }
+                }
+            }) { IsBackground = true, Name = "QvxExecute" };
+            worker.Start();
+            return size;
+        }
+
+        /// <summary>
+        /// Writes the table's XML header and the 0x00 that ends it; a streamed file carries its own header.
+        /// </summary>
+        public void TransmitTableHeader(QvxDataTable table, Stream stream)
+        {
+            if (table == null || table is QvxStreamingDataTable)
+                return;
+            table.Table.Transmit(stream);
+            stream.WriteByte(HeaderTerminator);
+        }
+
+        public void WriteTableItemsToStream(QvxDataTable table, Stream stream, EngineCallContext engineCallContext)
+        {
+            if (table is QvxStreamingDataTable streamingTable)
+                WriteStreamDatatoStream(streamingTable, stream, engineCallContext);
+            else
+                WriteTableItemsToStreamImpl(table, stream, engineCallContext);
+        }
+
+        protected virtual void WriteTableItemsToStreamImpl(QvxDataTable table, Stream stream, EngineCallContext engineCallContext)
+        {
+            throw new NotSupportedException("Writing rows is not implemented by this connection.");
+        }
+
+        protected virtual long GetDataStreamSize(QvxStreamingDataTable table, EngineCallContext engineCallContext)
+        {
+            return new FileInfo(table.FilePath).Length;
+        }
+
+        protected virtual void WriteStreamDatatoStream(QvxStreamingDataTable table, Stream stream, EngineCallContext engineCallContext)
+        {
+            using (var file = File.OpenRead(table.FilePath))
+                file.CopyTo(stream);
+            stream.Flush();
+        }
+
+        protected virtual QvxField[] GetFields(QvxTable table)
+        {
+            return table.Fields;
+        }
+
+        internal virtual void Reset()
+        {
+            Exception = null;
+        }
+
+        internal virtual void Recycle()
+        {
+            recycled = true;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            disposed = true;
+        }
+    }
+}
