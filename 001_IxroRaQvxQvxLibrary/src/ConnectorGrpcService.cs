@@ -169,7 +169,7 @@ namespace IxroRa.Qvx.QvxLibrary
                         executeInfo = executeInfo ?? new ExecuteInfo { State = ExecuteState.NotStarted };
 
                         // All done - log execute info
-                        QvxLogger.Info("reload-end", engineCallContext, AdditionalInfoHelper.GetReloadSummaryInfo(executeInfo));
+                        QvxLogger.Info("reload-end", engineCallContext, AdditionalInfoHelper.GetReloadSummaryInfo(this.requestManagementService.ActiveReloadCount, executeInfo));
 
                         // Untrack reload requests
                         this.requestManagementService.UnregisterRequest(LongLivedRequestType.GetData, executeInfo);

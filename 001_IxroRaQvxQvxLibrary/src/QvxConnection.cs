@@ -38,6 +38,15 @@ namespace IxroRa.Qvx.QvxLibrary
 
         public ExecuteInfo ExecuteInfo { get; set; }
 
+        /// <summary>The engine's ids of the gRPC request the connection serves now.</summary>
+        public EngineCallContext CallContext { get; set; }
+
+        /// <summary>
+        /// Set by a connection whose table header comes with the data, once it is known; null where the header
+        /// is known from the statement.
+        /// </summary>
+        public ManualResetEventSlim TableHeadersReadyEvent { get; protected set; }
+
         public abstract void Init();
 
         /// <summary>

@@ -277,7 +277,7 @@ namespace IxroRa.Qvx.QvxLibrary
                 QvxLogger.Debug("Creating new reload session without reloadid", engineCallContext);
                 // A session with an empty key is never stored in the dictionary, so it is not
                 // found by later lookups or cleared by the timer.
-                return new GetDataSession("", dataRequest, engineCallContext);
+                return new GetDataSession("", dataRequest, engineCallContext, false);
             }
             string sessionKey = GetSessionKey(dataRequest, engineCallContext);
             bool newCreated = false;
