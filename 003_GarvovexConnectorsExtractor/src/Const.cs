@@ -13,7 +13,13 @@ namespace Garvovex.Connectors.Extractor
         /// members must match the service.
         /// </summary>
         public enum CmdType { TypeError = 0, TypeTrfcRequest, TypeIdocRequest, TypeTestConnection, TypeTextMessage, TypeTableData,
-            TypeGeneric, TypeRFCInvokeReq, TypeSAPData, TypeInitReconnect, TypeUpdStatusTbl, TypeMax = 100 };
+            TypeGeneric, TypeRFCInvokeReq, TypeSAPData, TypeInitReconnect, TypeUpdStatusTbl, TypeDisconnect, TypeMax = 100,
+            TypeSapRfc = TypeTrfcRequest, TypeSapRfcIdoc = TypeIdocRequest, TypeRdiParameter = TypeRFCInvokeReq };
+
+        /// <summary>
+        /// Read timeout of a command's reply, in seconds (10 minutes).
+        /// </summary>
+        public const int CmdTimeout = 600;
 
         
         /// <summary>
