@@ -371,12 +371,12 @@ namespace Garvovex.Connectors.SDK.Common
                 }
                 else
                 {
-                    SdkLogger.Error(string.Format(LocalizableResourcesUI.QvxFileCreationError, result.ErrorMessage));
+                    SdkLogger.Error(string.Format(LocalizableResourcesUI.QvxFileCreationError, filePath, result.ErrorMessage));
                 }
             }
             catch (Exception ex)
             {
-                SdkLogger.Error(string.Format(LocalizableResourcesUI.QvxFileCreationException, ex.GetBaseException().Message), ex);
+                SdkLogger.Error(string.Format(LocalizableResourcesUI.QvxFileCreationException, filePath, ex.GetBaseException().Message), ex);
                 return 1;
             }
 

@@ -6,7 +6,6 @@ using Garvovex.Connectors.SDK.Common.Factories;
 using Garvovex.Connectors.SDK.Common.Logging;
 using Garvovex.Connectors.SDK.Common.Metadata;
 using Garvovex.Connectors.SDK.Common.Services;
-using Garvovex.Connectors.SDK.Common.Windows;
 
 namespace Garvovex.Connectors.SDK.Common.Commands
 {

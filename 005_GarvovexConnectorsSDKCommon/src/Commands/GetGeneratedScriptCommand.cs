@@ -4,9 +4,7 @@ using Garvovex.Connectors.SDK.Common.DataContracts;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
 using Garvovex.Connectors.SDK.Common.Utilities;
-using Garvovex.Connectors.SDK.Common.Infrastructure;
 using Garvovex.Connectors.SDK.Common.Factories;
-using Garvovex.Connectors.SDK.Common.Extensions;
 using System.Linq;
 using Garvovex.Connectors.SDK.Common.Metadata;
 

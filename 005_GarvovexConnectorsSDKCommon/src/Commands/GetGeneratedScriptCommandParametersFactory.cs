@@ -5,7 +5,6 @@ using Garvovex.Connectors.SDK.Common.DataContracts;
 using Garvovex.Connectors.SDK.Common.Services;
 using Garvovex.Connectors.SDK.Common.Utilities;
 using Garvovex.Connectors.SDK.Common.Factories;
-using Garvovex.Connectors.SDK.Common.Extensions;
 using System.Linq;
 
 namespace Garvovex.Connectors.SDK.Common.Commands

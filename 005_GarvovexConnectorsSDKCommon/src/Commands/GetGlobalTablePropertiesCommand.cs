@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using Garvovex.Connectors.SDK.Common.DataContracts;
 using Garvovex.Connectors.SDK.Common.Factories;
 using Garvovex.Connectors.SDK.Common.Logging;
+using Garvovex.Connectors.SDK.Common.Metadata;
 using Garvovex.Connectors.SDK.Common.Services;
 
 namespace Garvovex.Connectors.SDK.Common.Commands

@@ -122,7 +122,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                     SelectPrerequisiteType selectPrerequisiteType;
                     IList<Property> tableProperties = _connectorMetadataService.GetRequiredSelectProperties(properties.SetKey, out selectPrerequisiteType);
                     // ToDictionary throws if two select properties share a name.
-                    Dictionary<string, object> cacheKeyProperties = parameters.SelectProperties.ToDictionary(pair => pair.Name, pair => pair.Value);
+                    Dictionary<string, object> cacheKeyProperties = parameters.SelectProperties.ToDictionary(pair => pair.Name, pair => (object)pair.Value);
                     // Values the caller supplied for tableKey or tableQualifiers take priority
                     // over the ones from this table's builder info.
                     if (!cacheKeyProperties.ContainsKey("tableKey"))

@@ -66,7 +66,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                 if (CacheService.CachingEnabled)
                 {
                     // Get the ones that should have been submitted by InvokeGetTableInfo
-                    var customParameters = parameters.SelectProperties.ToDictionary(pair => pair.Name, pair => pair.Value);
+                    var customParameters = parameters.SelectProperties.ToDictionary(pair => pair.Name, pair => (object)pair.Value);
 
                     // Values from SelectProperties take precedence. The query's table key and
                     // qualifiers are added only when no select property of that name exists, so
@@ -125,7 +125,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                 //hierarchical table keys can contain special info
                 SelectionMetadataUtils.UpdateTableInfoTableKeys(tableInfo as HierarchicalTableInfo, selectedFieldsInfo);
 
-                var result = this.queryBuilderService.Build(sourceInfo, tableInfo, selectedFieldsInfo, query.TableQualifiers, addFieldKeyComments: false, addFieldTypeComments: true, connectionProperties: connProps, connectionName: parameters.ConnectionName);
+                var result = this.queryBuilderService.Build(sourceInfo, tableInfo, selectedFieldsInfo, query.TableQualifiers, forQDL: false, includeTableLabel: true, connectionProperties: connProps, connectionName: parameters.ConnectionName);
 
                 var containsPrecedingLoadStatement = false; // assume false and change when we apply the precedingLoad
                 if (query.IncludePrecedingLoad)

@@ -20,13 +20,13 @@ namespace Garvovex.Connectors.SDK.Common.Commands
             // Two command parameters are expected in userParameters. The key is read from index 3
             // and the parent key from index 4, so fewer than five entries throws
             // IndexOutOfRangeException.
-            var properties = CommandUtils.GetConnectionPropertiesFromUserParameters(userParameters, numberOfCommandParameters: 2);
+            var properties = CommandUtils.GetConnectionPropertiesFromUserParameters(userParameters, parametersIndex: 2);
 
             // Grab the key and parent key to get the child list.
             parameters.Add("key", userParameters[3]);
             parameters.Add("parentKey", userParameters[4]);
 
-            return new GetTablesCommandParameters(connectionString, userId, credentialsConnectionString, parameters: parameters, selectProperties: properties);
+            return new GetTablesCommandParameters(connectionString, userId, credentialsConnectionString, parametersDictionary: parameters, selectProperties: properties);
         }
     }
 

@@ -662,7 +662,7 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
         /// sequence does not affect this object, and a null sequence throws. nestedTables is stored
         /// as passed, not copied.
         /// </summary>
-        public SelectedFieldsInfo(string tableKey, IEnumerable<SelectedFieldInfo> selectedFieldFullNames, IList<SelectedFieldsInfo> nestedTables)
+        public SelectedFieldsInfo(string tableKey, IEnumerable<SelectedFieldInfo> selectedFieldFullNames, IList<SelectedFieldsInfo> nestedTables = null)
         {
             this.TableKey = tableKey;
             this.NestedTables = nestedTables;
@@ -675,7 +675,7 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
         public string FieldName { get; set; }
         public string UserAlias { get; set; }    //optional
 
-        public SelectedFieldInfo(string fieldName, string userAlias)
+        public SelectedFieldInfo(string fieldName, string userAlias = null)
         {
             this.FieldName = fieldName;
             this.UserAlias = userAlias;

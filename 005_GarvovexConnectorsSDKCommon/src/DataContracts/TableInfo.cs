@@ -50,6 +50,14 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
         }
 
         /// <summary>
+        /// Creates a TableInfo object whose fields are not loaded yet.
+        /// </summary>
+        public TableInfo(string tableName)
+            : this(tableName, null, null)
+        {
+        }
+
+        /// <summary>
         /// Creates a TableInfo object that uses * syntax for dynamic field binding. This will
         /// typically be used in a structured file or REST API (hence less need to define field metadata).
         /// Select options must include support for dynamic field binding/non_indexed/etc.

@@ -16,7 +16,7 @@ namespace Garvovex.Connectors.SDK.Common.Factories
         /// <param name="userId">userId if passed in the Connect Statement or through the API</param>
         /// <param name="credentialsConnectionString">Configuration string Representing credentials (password, node information, etc) passed from the client</param>
         /// <returns>ConnectionProperties object.</returns>
-        ConnectionProperties CreateFromJson(string json, string userId, string credentialsConnectionString);
+        ConnectionProperties CreateFromJson(string json, string userId = null, string credentialsConnectionString = null);
 
         /// <summary>
         /// Create connection properties given a connection string.
@@ -35,7 +35,7 @@ namespace Garvovex.Connectors.SDK.Common.Factories
         /// <param name="credentialsConnectionString">Configuration string Representing credentials (password, node information, etc) passed from the client</param>
         /// <param name="nvpCredentialsString">Connection string Representing credentials (password, node information, etc)</param>
         /// <returns>ConnectionProperties object.</returns>
-        ConnectionProperties CreateFromPropertyMap(IDictionary<string, string> map, string userId, string credentialsConnectionString, string nvpCredentialsString);
+        ConnectionProperties CreateFromPropertyMap(IDictionary<string, string> map, string userId = null, string credentialsConnectionString = null, string nvpCredentialsString = null);
 
         /// <summary>
         /// Load any dynamic properties

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 namespace Garvovex.Connectors.SDK.Common.JSON
 {
     public static class JsonUtils
-    {   public static T ParseJson<T>(string json)
+    {   public static T ParseJson<T>(this string json)
         {
             try
             {
@@ -22,7 +22,7 @@ namespace Garvovex.Connectors.SDK.Common.JSON
             }
         }
 
-        public static string ToJson(object data)
+        public static string ToJson(this object data)
         {
             var serializer = new DataContractJsonSerializer(data.GetType(), new DataContractJsonSerializerSettings() { DateTimeFormat = new System.Runtime.Serialization.DateTimeFormat("yyyy-MM-dd'T'HH:mm:ssZ") });
             var stream = new MemoryStream();

@@ -101,12 +101,12 @@ namespace Garvovex.Connectors.SDK.Common.Metadata
         public QvxTargetTypeMetadata(QvxFieldType type,
                                      FieldAttrType attrType,
                                      QvxNullRepresentation nullRepresentation,
-                                     int length = 0)
+                                     int maxSizeBytes = 0)
         {
             Type = type;
             AttrType = attrType;
             NullRepresentation = nullRepresentation;
-            Length = length;
+            Length = maxSizeBytes;
         }
 
         /// <summary>

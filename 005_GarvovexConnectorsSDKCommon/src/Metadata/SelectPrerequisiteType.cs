@@ -11,6 +11,16 @@ namespace Garvovex.Connectors.SDK.Common.Metadata
         None,
 
         /// <summary>
+        /// The table alone is passed, as with <see cref="None"/>.
+        /// </summary>
+        Table = None,
+
+        /// <summary>
+        /// The schema and table type come with the table, as with <see cref="None"/>.
+        /// </summary>
+        SchemaAndTableType = None,
+
+        /// <summary>
         /// Provides that the database name should be passed for a table selection.
         /// </summary>
         Database,

@@ -13,7 +13,7 @@ using Garvovex.Connectors.SDK.Common.Exceptions;
 using Garvovex.Connectors.SDK.Common.JSON;
 using Garvovex.Connectors.SDK.Common.Logging;
 using IxroRa.Qvx.QvxLibrary;
-using IxroRa.Qvx.QvxLibrary.Services;
+using Garvovex.Connectors.SDK.Common.Services;
 
 namespace Garvovex.Connectors.SDK.Common.OAuth
 {

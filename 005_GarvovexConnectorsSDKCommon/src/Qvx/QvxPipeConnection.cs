@@ -328,7 +328,8 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                         typeMapping.QvxTargetType.AttrType
                     )
                     {
-                        SourceType = typeMapping.SourceType
+                        SourceType = typeMapping.SourceType,
+                        ByteWidth = typeMapping.QvxTargetType.Length > 0 ? typeMapping.QvxTargetType.Length : typeMapping.SourceType.Length
                     };
 
                     // Source types marked "DoNotFormat" keep the default format of the target

@@ -1,4 +1,5 @@
 using IxroRa.Qvx.QvxLibrary;
+using Garvovex.Connectors.SDK.Common.Metadata;
 using Garvovex.Connectors.SDK.Common.Source;
 
 namespace Garvovex.Connectors.SDK.Common.Services

@@ -17,9 +17,13 @@ namespace Garvovex.Connectors.SDK.Common.Services
         public string Build(
             IEnumerable<FieldInfo> selectedFields,
             IList<string> aliasNames,
-            string aliasPrefix,
-            bool formatWithOneFieldPerLine = true)
+            string aliasPrefix = null,
+            bool formatWithOneFieldPerLine = true,
+            bool addFields = true)
         {
+            // Without fields the statement loads every field.
+            if (!addFields) return "LOAD *;";
+
             // With no fields the result is "LOAD ;".
             string loadStatement = string.Empty;
 
