@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Garvovex.Connectors.SDK.Common.CommandPayload;
 using Garvovex.Connectors.SDK.Common.DataContracts;
 using Garvovex.Connectors.SDK.Common.Windows;
 
@@ -28,7 +27,7 @@ namespace Garvovex.Connectors.Extractor
                 // Mode 1 asks for languages; Name and Value are swapped so the list shows the
                 // pair's Value as the name and stores its Name as the value.
                 var langOptions = connection.GetLanguagesAndExtractors(parameters.Properties, 1).Select(pair => new NameValuePair(pair.Value, pair.Name));
-                propertyUpdatesList.Add(PropertyUpdateInfoFactory.CreateSelectListUpdate("LANG", langOptions.ToList()));
+                propertyUpdatesList.Add(PropertyUpdateInfoFactory.CreateSelectListUpdate("logonlanguage", langOptions.ToList()));
             }
             return propertyUpdatesList;
         }

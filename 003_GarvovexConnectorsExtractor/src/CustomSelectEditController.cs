@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Garvovex.Connectors.SDK.Common.CommandPayload;
 using Garvovex.Connectors.SDK.Common.DataContracts;
 using Garvovex.Connectors.SDK.Common.Windows;
 

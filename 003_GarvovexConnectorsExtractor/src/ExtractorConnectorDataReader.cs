@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using IxroRa.Qvx.QvxLibrary;
 using Garvovex.Connectors.SDK.Common.Source;
 using Garvovex.Connectors.SDK.Common.DataContracts;
-using Garvovex.Connectors.SDK.Common.Cancellations;
 using Garvovex.Connectors.SDK.Common.Commands;
 using Garvovex.Connectors.SDK.Common.Services;
 
@@ -53,7 +52,7 @@ namespace Garvovex.Connectors.Extractor
         /// <param name="sourceDataRows">Blocking collection that needs to be populated with the data read from 
         /// the source.</param>
         /// <param name="engineCallContext">Engine Call context structure passed in from IxroRa</param>
-        public void Read(BlockingCollection<object[]> sourceDataRows, EngineCallContext engineCallContext)
+        public void Read(BlockingCollection<object[]> sourceDataRows, EngineCallContext engineCallContext, GetDataOptions getDataOptions = null)
         {
             try
             {
@@ -128,7 +127,7 @@ namespace Garvovex.Connectors.Extractor
         /// <param name="rowCount">Number of rows to return in the PreviewDataRow enumeration</param>
         /// <param name="engineCallContext">Engine Call context structure passed in from IxroRa</param>
         /// <returns>An enumeration of PreviewDataRow</returns>
-        public System.Collections.Generic.IEnumerable<Garvovex.Connectors.SDK.Common.DataContracts.PreviewDataRow> PreviewData(int rowCount, EngineCallContext engineCallContext)
+        public PreviewDataResult PreviewData(int rowCount, EngineCallContext engineCallContext)
         {
             System.Collections.Generic.List<Garvovex.Connectors.SDK.Common.DataContracts.PreviewDataRow> rowsToReturn = new System.Collections.Generic.List<Garvovex.Connectors.SDK.Common.DataContracts.PreviewDataRow>();
 
@@ -157,7 +156,7 @@ namespace Garvovex.Connectors.Extractor
             finally
             {
             }
-            return rowsToReturn;
+            return new PreviewDataResult(rowsToReturn, rowsToReturn.Count);
         }
 
         /// <summary>
@@ -171,5 +170,7 @@ namespace Garvovex.Connectors.Extractor
         /// added to the sourceDataRow collection and throw a user notification for the Error.
         /// </summary>
         public Exception ReadException { get; private set; }
+
+        public bool IsConnectAndSelectValid => ReadException == null;
     }
 }

@@ -9,7 +9,6 @@ using Garvovex.Connectors.SDK.Common.Source;
 using Garvovex.Connectors.SDK.Common.Commands;
 using Garvovex.Connectors.SDK.Common.Services;
 using Garvovex.Connectors.SDK.Common.Factories;
-using Garvovex.Connectors.SDK.Common.Cancellations;
 using Garvovex.Connectors.SDK.Common.Metadata;
 
 using log4net;
@@ -70,8 +69,9 @@ namespace Garvovex.Connectors.Extractor
         /// The licence is checked first. Properties for the server type not chosen are removed, so
         /// the test sees only the active set. The connection is always closed afterwards.
         /// </summary>
-        public void TestConnect(EngineCallContext ecc)
+        public bool TestConnect(EngineCallContext ecc, out string message, out string detailMessage, string connectionName = null, string connectionId = null)
         {
+            message = detailMessage = string.Empty;
             try
             {
                 DoValidateLicense();
@@ -84,25 +84,26 @@ namespace Garvovex.Connectors.Extractor
                     if (property.Value == "0")
                     {
                         // server is SAP , remove all related to Sap Webs Service
-                        var removed = ConnectionProperties.PropertiesList.Where(p => p.AttributeConditionList != null && p.AttributeConditionList.Any(acm => acm.Type == AttributeConditionType.Equals && acm.PropertyName == "servertype" && acm.PropertyValue == "1")).ToList();
+                        var removed = ConnectionProperties.PropertiesList.Where(p => p.AttributeConditionList != null && p.AttributeConditionList.Any(acm => acm.Type == AttributeConditionType.TrueWhenEquals && acm.PropertyName == "servertype" && acm.PropertyValue == "1")).ToList();
                         foreach (var item in removed) ConnectionProperties.PropertiesList.Remove(item);
                     }
                     else if (property.Value == "1")
                     {
                         var val = ConnectionProperties.PropertiesList.FirstOrDefault(p => p.Name == "ASHOST");
 
-                        var removed = ConnectionProperties.PropertiesList.Where(p => p.AttributeConditionList != null && p.AttributeConditionList.Any(acm => acm.Type == AttributeConditionType.Equals && acm.PropertyName == "servertype" && acm.PropertyValue == "0")).ToList();
+                        var removed = ConnectionProperties.PropertiesList.Where(p => p.AttributeConditionList != null && p.AttributeConditionList.Any(acm => acm.Type == AttributeConditionType.TrueWhenEquals && acm.PropertyName == "servertype" && acm.PropertyValue == "0")).ToList();
                         foreach (var item in removed) ConnectionProperties.PropertiesList.Remove(item);
                     }
                 }
                 bool bRes = _connection.SapTestConnection(ConnectionProperties);
+                return true;
             }
             catch (Exception exp)
             {
                 _log.ErrorFormat("Error during TestConnect(): {0}", exp.Message);
-                // The inner message is preferred, so the user sees the root cause while the full
-                // exception stays attached.
-                throw new Exception(exp.InnerException != null ? exp.InnerException.Message : exp.Message, exp);
+                // The inner message is preferred, so the user sees the root cause.
+                message = exp.InnerException != null ? exp.InnerException.Message : exp.Message;
+                return false;
             }
             finally
             {
@@ -156,7 +157,7 @@ namespace Garvovex.Connectors.Extractor
 
         /// <summary>
         /// A SapLicenseInfo status takes priority over the general status. On failure it throws
-        /// with the first NotValidYet message, or an empty message if there is none.
+        /// with the first Error message, or an empty message if there is none.
         /// </summary>
         private void DoValidateLicense()
         {
@@ -165,9 +166,9 @@ namespace Garvovex.Connectors.Extractor
 
             var liceninfo = _licenseValidator.ValidateLicense();
             var lic = liceninfo as SapLicenseInfo;
-            if (( lic != null? lic.SapLicenseStatus: liceninfo.LicenseStatus) != LicenseStatus.Ok)
+            if (( lic != null? lic.SapLicenseStatus: liceninfo.LicenseStatus) != LicenseStatus.Valid)
             {
-                var m = liceninfo.Messages.FirstOrDefault(x => x.Status == LicenseMessageStatus.NotValidYet);
+                var m = liceninfo.Messages.FirstOrDefault(x => x.Status == LicenseMessageStatus.Error);
                 if (m != null) sMsg = m.Message;
 
                 _log.ErrorFormat("License not valid: {0}", sMsg);

@@ -85,17 +85,17 @@ namespace Garvovex.Connectors.Extractor.DataContracts
 
             // Routing through the map path means JSON and key-value input share one
             // initialisation.
-            return this.CreateFromPropertyMap(map, userId, credentialsConnectionString);
+            return this.CreateFromPropertyMap(map.Values, userId, credentialsConnectionString, map.GetEncryptedNameValuePairsString());
         }
 
-        public override ConnectionProperties CreateFromPropertyMap(IDictionary<string, string> map, string userId, string credentialsConnectionString)
+        public override ConnectionProperties CreateFromPropertyMap(IDictionary<string, string> map, string userId, string credentialsConnectionString, string nvpCredentialsString)
         {
             // A new instance always carries the full language list from the constructor, whatever
             // the map holds.
             var properties = new ExtractorConnectionProperties();
 
             // Initialize fills the base connection settings from the map, user and credentials.
-            this.Initialize(properties, map, userId, credentialsConnectionString);
+            this.Initialize(properties, map, userId, credentialsConnectionString, nvpCredentialsString);
 
             return properties;
         }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using Garvovex.Connectors.SDK.Common.Commands;
 using Garvovex.Connectors.SDK.Common.DataContracts;
 using Garvovex.Connectors.SDK.Common.Factories;
 using Garvovex.Connectors.SDK.Common.Metadata;
@@ -13,12 +15,12 @@ namespace Garvovex.Connectors.Extractor.Factories
     public class ExtractorConnectionDataReaderFactory : IConnectorSourceDataReaderFactory
     {
         public IConnectorSourceDataReader Create(ISourceConnection sourceConnection,
-            SourceQueryDescriptor sourceQueryDescriptor)
+            SourceQueryDescriptor sourceQueryDescriptor, IEnumerable<Property> selectProperties = null)
         {
             return new ExtractorConnectorDataReader(sourceConnection, sourceQueryDescriptor);
         }
 
-        public SourceQueryDescriptor GetDefaultQueryDescriptor(TableInfo tableInfo, SourceInfoMetadata sourceInfoMetadata,
+        public SourceQueryDescriptor GetDefaultQueryDescriptor(ICommandContext commandContext, TableInfo tableInfo, SourceInfoMetadata sourceInfoMetadata,
             GetFieldMetadataParameters parameters)
         {
             // Builds a select over every field in order, for example fields A, B, C of table T

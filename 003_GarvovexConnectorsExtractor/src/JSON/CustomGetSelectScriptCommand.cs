@@ -36,8 +36,8 @@ namespace Garvovex.Connectors.Extractor.JSON
             var parameters = requestParameters as GetSelectScriptCommandParameters;
             var generatedScriptList = new List<GeneratedScriptInfo>();
             var props = connectionPropertiesFactory.CreateFromConnectionString(parameters.ConnectionStringJson, parameters.UserId, parameters.CredentialsConnectionString);
-            var sourceInfo = sourceMetadataService.GetSourceInfoMetadata(props);
-            var tableInfoCache = _tableInfoCacheService.GetCache(commandContext.ClientCreatedSessionId);
+            var sourceInfo = sourceMetadataService.GetSourceInfoMetadata(props, commandContext.EngineCallContext);
+            var tableInfoCache = _tableInfoCacheService.GetCache(commandContext.SessionId);
             foreach (var queryBuilderInfo in parameters.QueryBuilderInfoList)
             {
                 var selectedFields = queryBuilderInfo.BuildSelectedFields().ToArray();
@@ -45,7 +45,7 @@ namespace Garvovex.Connectors.Extractor.JSON
                 string ownerName;
                 GetTableCustomParameters(_connectorMetadataService, queryBuilderInfo.TableQualifiers, props.SetKey, out dbName, out ownerName);
 
-                var tableInfo = string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ? tableInfoCache.GetTableInfo(dbName, ownerName, queryBuilderInfo.TableName) : tableInfoCache.GetTableInfo(queryBuilderInfo.TableKey);
+                var tableInfo = string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ? tableInfoCache.GetTableInfo(queryBuilderInfo.TableQualifiers, queryBuilderInfo.TableName) : tableInfoCache.GetTableInfo(queryBuilderInfo.TableKey);
                 var tableInfoAlreadyExists = true;
                 if (tableInfo == null)
                 {
@@ -109,7 +109,7 @@ namespace Garvovex.Connectors.Extractor.JSON
                     });
 
                     var preceddingLoad = new LoadStatementBuilderService().Build(selectedFields,
-                        aliases.ToList(), true);
+                        aliases.ToList(), null, true);
 
                     script = string.Format(@"{0}{1}{1}{2}", preceddingLoad, Environment.NewLine, script);
                     includesPrecedingLoad = true;
@@ -136,8 +136,8 @@ namespace Garvovex.Connectors.Extractor.JSON
             if (tableQualifiers.Count() >= 1)
                 switch (type)
                 {
-                    case SelectPrerequisiteType.Db:
-                    case SelectPrerequisiteType.DbAndUser:
+                    case SelectPrerequisiteType.Database:
+                    case SelectPrerequisiteType.DatabaseAndOwner:
                         dbName = tableQualifiers[0];
                         break;
                     default:
@@ -150,8 +150,8 @@ namespace Garvovex.Connectors.Extractor.JSON
             if (tableQualifiers.Count() >= 2)
                 switch (type)
                 {
-                    case SelectPrerequisiteType.User:
-                    case SelectPrerequisiteType.DbAndUser:
+                    case SelectPrerequisiteType.Owner:
+                    case SelectPrerequisiteType.DatabaseAndOwner:
                         ownerName = tableQualifiers[1];
                         break;
                     default:

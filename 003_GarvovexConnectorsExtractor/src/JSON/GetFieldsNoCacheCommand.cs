@@ -7,7 +7,7 @@ using Garvovex.Connectors.SDK.Common.Metadata;
 using Garvovex.Connectors.SDK.Common.Properties;
 using Garvovex.Connectors.SDK.Common.Services;
 using Garvovex.Connectors.SDK.Common.Source;
-using Microsoft.Practices.ObjectBuilder2;
+using Garvovex.Connectors.SDK.Common.Utilities;
 
 namespace Garvovex.Connectors.Extractor.JSON
 {
@@ -49,12 +49,12 @@ namespace Garvovex.Connectors.Extractor.JSON
             // Clearing "database" and "owner" before GetFieldMetadataParameters.Create keeps the
             // lookup parameters matching the ones "getTables" produced for the same connection
             // set.
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.DatabaseOnly)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
             {
                 parameters.ParametersDictionary["database"] = null; //This will set to current database
             }
 
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.OwnerOnly)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
             {
                 parameters.ParametersDictionary["owner"] = null; //This will set to connection user
             }
@@ -63,7 +63,7 @@ namespace Garvovex.Connectors.Extractor.JSON
 
             // The cache is keyed by the client-created session id, so each dialog session sees
             // only the tables it listed itself.
-            TableInfoCache cache = this._tableInfoCacheService.GetCache(commandContext.ClientCreatedSessionId);
+            TableInfoCache cache = this._tableInfoCacheService.GetCache(commandContext.SessionId);
 
             var cachedTableInfo = cache.GetTableInfo(fieldParameters.TableName);
 
@@ -90,11 +90,11 @@ namespace Garvovex.Connectors.Extractor.JSON
             // "getTables" refreshes the cache.
             if (!cachedTableInfo.HasFieldsPopulated)
             {
-                var fields = metadataService.GetFields(connectionProperties, fieldParameters);
+                var fields = metadataService.GetFields(connectionProperties, fieldParameters, commandContext.EngineCallContext);
                 cachedTableInfo.SetFields(fields);
 
                 // Saved right after SetFields so the fetched fields are kept in the session state.
-                this._tableInfoCacheService.SaveCurrentState(commandContext.ClientCreatedSessionId);
+                this._tableInfoCacheService.SaveCurrentState(commandContext.SessionId);
             }
 
             return new Response(cachedTableInfo.Fields);

@@ -45,19 +45,19 @@ namespace Garvovex.Connectors.Extractor.JSON
             IConnectionProperties connectionProperties = this.connectionPropertiesFactory.CreateFromConnectionString(parameters.ConnectionStringJson, parameters.UserId, parameters.CredentialsConnectionString);
 
             ISourceConnection sourceConnection = this.sourceConnectionFactory.Create(connectionProperties);
-            SourceInfoMetadata sourceInfoMetadata = this.sourceMetadataService.GetSourceInfoMetadata(connectionProperties);
+            SourceInfoMetadata sourceInfoMetadata = this.sourceMetadataService.GetSourceInfoMetadata(connectionProperties, commandContext.EngineCallContext);
 
             SelectPrerequisiteType prerequisiteType;
             this.connectorMetadataService.GetRequiredSelectProperties(connectionProperties.SetKey, out prerequisiteType);
 
             // Same database and owner clearing as in the table and field commands, so the field
             // parameters have the same shape.
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.DatabaseOnly)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
             {
                 parameters.ParametersDictionary["database"] = null; //This will set to current database
             }
 
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.OwnerOnly)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
             {
                 parameters.ParametersDictionary["owner"] = null; //This will set to connection user
             }
@@ -66,7 +66,7 @@ namespace Garvovex.Connectors.Extractor.JSON
             // The table info argument is null, and the descriptor is built from the source
             // metadata and field parameters alone.
             SourceQueryDescriptor sourceQueryDescriptor = 
-                this.connectorSourceDataReaderFactory.GetDefaultQueryDescriptor(null, sourceInfoMetadata, fieldParameters);
+                this.connectorSourceDataReaderFactory.GetDefaultQueryDescriptor(commandContext, null, sourceInfoMetadata, fieldParameters);
             IConnectorSourceDataReader connectorSourceDataReader = this.connectorSourceDataReaderFactory.Create(sourceConnection, sourceQueryDescriptor);
 
             // The reader is created but not read, so the rows returned are those already in

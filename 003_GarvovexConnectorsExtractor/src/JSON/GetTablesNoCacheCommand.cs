@@ -10,7 +10,7 @@ using Garvovex.Connectors.SDK.Common.Metadata;
 using Garvovex.Connectors.SDK.Common.Properties;
 using Garvovex.Connectors.SDK.Common.Services;
 using Newtonsoft.Json.Linq;
-using Microsoft.Practices.ObjectBuilder2;
+using Garvovex.Connectors.SDK.Common.Utilities;
 
 namespace Garvovex.Connectors.Extractor.JSON
 {
@@ -45,9 +45,9 @@ namespace Garvovex.Connectors.Extractor.JSON
                 // that is already present, including "database" or "owner".
                 extraProperties.ForEach(p => parametersDictionary.Add(p.Name, p.Value));
 
-                // The same JSON string is also deserialized in full into Property objects for the
-                // table metadata parameters.
-                selectProperties = jsonString.ParseJson<List<Property>>();
+                // The same list is also read in full into Property objects for the table metadata
+                // parameters.
+                selectProperties = CommandUtils.GetConnectionPropertiesFromUserParameters(userParameters, 2);
             }
 
             return new GetTablesCommandParameters(connectionString, userId, credentialsConnectionString, parametersDictionary, selectProperties);
@@ -99,12 +99,12 @@ namespace Garvovex.Connectors.Extractor.JSON
 
             // When the connection set needs no database, "database" is cleared so the source falls
             // back to its current database; the owner is cleared in the same way.
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.DatabaseOnly)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
             {
                 parameters.ParametersDictionary["database"] = null; //This will set to current database
             }
 
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.OwnerOnly)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
             {
                 parameters.ParametersDictionary["owner"] = null; //This will set to connection user
             }
@@ -113,15 +113,15 @@ namespace Garvovex.Connectors.Extractor.JSON
 
             // The result is enumerated by the cache update and again by ToArray in the response,
             // so a lazy sequence from GetTables would be evaluated twice.
-            IEnumerable<TableInfo> tables = metadataService.GetTables(connectionProperties, tableParameters);
+            IEnumerable<TableInfo> tables = metadataService.GetTables(connectionProperties, tableParameters, commandContext.EngineCallContext);
 
-            TableInfoCache cache = this.CacheService.GetCache(commandContext.ClientCreatedSessionId);
+            TableInfoCache cache = this.CacheService.GetCache(commandContext.SessionId);
 
             // Updating and saving before the response is built means a following "getFields" in
             // the same session can find these tables.
             cache.UpdateCache(tables);
 
-            this.CacheService.SaveCurrentState(commandContext.ClientCreatedSessionId);
+            this.CacheService.SaveCurrentState(commandContext.SessionId);
 
             return new Response(tables);
         }

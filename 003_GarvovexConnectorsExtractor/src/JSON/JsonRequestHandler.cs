@@ -1,5 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using Microsoft.Practices.Unity;
+using Autofac;
 using Garvovex.Connectors.Extractor.DataContracts;
 using Garvovex.Connectors.SDK.Common.Commands;
 using Garvovex.Connectors.SDK.Common.Factories;
@@ -10,14 +10,14 @@ namespace Garvovex.Connectors.Extractor.JSON
 {
     /// <summary>
     /// Maps each request name from the dialog to its command and parameter factory, both resolved
-    /// from the Unity container.
+    /// from the container.
     /// </summary>
     public class JsonRequestHandler : JsonRequestHandlerBase
     {
-        public JsonRequestHandler(IUnityContainer container) : base(container)
+        public JsonRequestHandler(IContainer container) : base(container)
         {}
 
-        protected override void RegisterCommands(IUnityContainer container)
+        protected override void RegisterCommands(IContainer container)
         {
             // All commands are resolved once, at registration, so a command type must be
             // resolvable when the handler is built, and each instance serves every request sent to
@@ -103,6 +103,12 @@ namespace Garvovex.Connectors.Extractor.JSON
                 "ExecuteSql",
                 container.Resolve<ExecuteSqlCommand>(),
                 container.Resolve<ExecuteSqlCommandParametersFactory>());
+
+            // The preview command reads the connector's capabilities through this name.
+            RegisterCommand(
+                "getConnectorCapabilities",
+                container.Resolve<GetConnectorCapabilitiesCommand>(),
+                container.Resolve<GetConnectorCapabilitiesCommandParametersFactory>());
 
         }
     }

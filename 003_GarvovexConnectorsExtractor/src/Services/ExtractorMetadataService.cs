@@ -4,8 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using log4net;
 using log4net.Config;
-using Microsoft.Practices.Unity;
-using Garvovex.Connectors.SAP;
+using IxroRa.Qvx.QvxLibrary;
 using Garvovex.Connectors.SDK.Common.DataContracts;
 using Garvovex.Connectors.SDK.Common.Metadata;
 using Garvovex.Connectors.SDK.Common.Services;
@@ -18,22 +17,12 @@ namespace Garvovex.Connectors.Extractor.Services
     public class ExtractorMetadataService: ISourceMetadataService
     {
         private readonly ILog _log = LogManager.GetLogger("Log");
-        private readonly IConnectorMetadataService _connectorMetadataService = null;
-
-        /// <summary>
-        /// The metadata service is resolved from the container at construction, so it must be
-        /// registered before this class is built.
-        /// </summary>
-        public ExtractorMetadataService(IUnityContainer container)
-        {
-            _connectorMetadataService = container.Resolve<IConnectorMetadataService>();
-        }
         /// <summary>
         /// Gets the container names (used for the first-level nesting). Fixed placeholder names are returned.
         /// </summary>
         /// <param name="connectionProperties">The connection properties.</param>
         /// <returns></returns>
-        public IEnumerable<string> GetContainerNames(IConnectionProperties connectionProperties)
+        public IEnumerable<string> GetContainerNames(IConnectionProperties connectionProperties, EngineCallContext engineCallContext = null)
         {
             // The three container names are fixed and do not depend on the connection.
             return new List<string>() {"Container1", "Container2","Container3"};
@@ -45,7 +34,7 @@ namespace Garvovex.Connectors.Extractor.Services
         /// <param name="connectionProperties">The connection properties.</param>
         /// <param name="parameters">Additional parameters, including container name.</param>
         /// <returns></returns>
-        public IEnumerable<string> GetOwnerNames(IConnectionProperties connectionProperties, GetOwnerMetadataParameters parameters)
+        public IEnumerable<string> GetOwnerNames(IConnectionProperties connectionProperties, GetOwnerMetadataParameters parameters, EngineCallContext engineCallContext = null)
         {
             // Both branches return null, so callers must treat a null owner list as no owners.
             if (parameters.ContainerName == null)
@@ -62,13 +51,12 @@ namespace Garvovex.Connectors.Extractor.Services
         /// <param name="connectionProperties">The connection properties.</param>
         /// <param name="parameters">Additional parameters, including logical system and whether hierarchy extractors are displayed.</param>
         /// <returns></returns>
-        public IEnumerable<TableInfo> GetTables(IConnectionProperties connectionProperties, GetTableMetadataParameters parameters)
+        public IEnumerable<TableInfo> GetTables(IConnectionProperties connectionProperties, GetTableMetadataParameters parameters, EngineCallContext engineCallContext = null)
         {
             var extractorConnection = new SapExtractorConnection();
             extractorConnection.SapTestConnection(connectionProperties);
-            // The logon language defaults to "E" when the connection has no logonlanguage
-            // property.
-            string language = connectionProperties.PropertiesList.FirstOrDefault(p => p.Name == "logonlanguage")?.Value ?? "E";
+            // The select dialog's language, else the connection's logon language, else "E".
+            string language = parameters.CustomParameters.GetStringValue("language") ?? connectionProperties.PropertiesList.FirstOrDefault(p => p.Name == "logonlanguage")?.Value ?? "E";
             string logicalsystem=parameters.CustomParameters.GetStringValue("logicalsystem");
             // Hierarchy extractors are listed only when the parameter equals exactly 1; any other
             // value, or a missing one that reads as another number, lists normal extractors.
@@ -81,7 +69,7 @@ namespace Garvovex.Connectors.Extractor.Services
             throw new System.NotImplementedException("GetTableHierarchy() not implemented!");
         }
 
-        public IEnumerable<FieldInfo> GetFields(IConnectionProperties connectionProperties, GetFieldMetadataParameters parameters)
+        public IEnumerable<FieldInfo> GetFields(IConnectionProperties connectionProperties, GetFieldMetadataParameters parameters, EngineCallContext engineCallContext = null)
         {
             _log.Debug("Trying to do GetFields");
             var extractorConnection = new SapExtractorConnection();
@@ -89,6 +77,11 @@ namespace Garvovex.Connectors.Extractor.Services
             return extractorConnection.GetExtractorFields(connectionProperties,parameters);
 
         }
+        public IEnumerable<Property> GetGlobalTableProperties(IConnectionProperties connectionProperties, CustomParametersDictionary parameters)
+        {
+            return new List<Property>();
+        }
+
         public Dictionary<string, bool> GetSAPFeatures(IConnectionProperties connectionProperties)
         {
             return null;
@@ -97,7 +90,7 @@ namespace Garvovex.Connectors.Extractor.Services
         /// Answers drop-down lookups by property name; unknown names give an empty list rather than
         /// an error.
         /// </summary>
-        public IEnumerable<NameValuePair> GetItemsByProperty(SDK.Common.Commands.ICommandContext context,
+        public ItemsData GetItemsByProperty(SDK.Common.Commands.ICommandContext context,
             IConnectionProperties connectionProperties, CustomParametersDictionary parameters, string propertyName,
             string tableKey = null)
         {
@@ -137,7 +130,8 @@ namespace Garvovex.Connectors.Extractor.Services
                         _log.Info("Retrieving available languages");
                         var extractorConnection = new SapExtractorConnection();
                         extractorConnection.SapTestConnection(connectionProperties);
-                        items = extractorConnection.GetLanguagesAndExtractors(connectionProperties, 1);
+                        items = extractorConnection.GetLanguagesAndExtractors(connectionProperties, 1)
+                            .Select(p => new NameValuePair(p.Value, p.Name));
 
                         break;
                     }
@@ -157,10 +151,10 @@ namespace Garvovex.Connectors.Extractor.Services
             }
             
             
-            return items;
+            return new ItemsData(items);
         }
 
-        public SourceInfoMetadata GetSourceInfoMetadata(IConnectionProperties connectionProperties)
+        public SourceInfoMetadata GetSourceInfoMetadata(IConnectionProperties connectionProperties, EngineCallContext engineCallContext = null)
         {
             var sourceInfoMetadata = new SourceInfoMetadata()
             {

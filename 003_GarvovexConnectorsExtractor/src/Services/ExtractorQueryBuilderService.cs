@@ -14,7 +14,7 @@ namespace Garvovex.Connectors.Extractor.Services
     /// <summary>
     /// Builds load scripts for SAP extractors.
     /// </summary>
-    public class ExtractorQueryBuilderService: IQueryBuilderService
+    public class ExtractorQueryBuilderService: DefaultQueryBuilderService
     {
         private ILog _log = LogManager.GetLogger("Log");
 
@@ -27,8 +27,8 @@ namespace Garvovex.Connectors.Extractor.Services
         /// Produces either a hierarchy script or a full or delta extractor script, chosen by the
         /// isExtractorHierarchy custom property.
         /// </summary>
-        public string Build(SourceInfoMetadata sourceInfoMetadata, TableInfo tableInfo, SelectedFieldsInfo selectedFieldsInfo, IEnumerable<string> objectQualifiers = null,
-            bool forQDL = false, bool includeTableLabel = true)
+        public override string Build(SourceInfoMetadata sourceInfoMetadata, TableInfo tableInfo, SelectedFieldsInfo selectedFieldsInfo, IEnumerable<string> objectQualifiers = null,
+            bool forQDL = false, bool includeTableLabel = true, IConnectionProperties connectionProperties = null, string connectionName = null)
         {
             _log.Info("ExtractorQueryBuilderService.Build()");
             bool isHierarchy = tableInfo.CustomProperties.GetBooleanValue("isExtractorHierarchy", false);
@@ -41,6 +41,8 @@ namespace Garvovex.Connectors.Extractor.Services
             // the select list.
             string languageName=cnnProperties.LanguageSelectlistInputOptions.FirstOrDefault(p => p.Value == language)?.Name ?? "n/a";
             string logicalsystem = tableInfo.CustomProperties.GetStringValue("logicalsystem");
+            // An empty value would shift the statement's KEY VALUE pairs: it is written quoted.
+            if (string.IsNullOrEmpty(logicalsystem)) logicalsystem = "''";
             StringBuilder sb = new StringBuilder();
             if (isHierarchy)
             {
@@ -237,7 +239,7 @@ namespace Garvovex.Connectors.Extractor.Services
         /// <param name="selectedFieldsInfo"></param>
         /// <param name="objectQualifiers"></param>
         /// <returns></returns>
-        public string BuildForPreview(SourceInfoMetadata sourceInfoMetadata, TableInfo tableInfo, SelectedFieldsInfo selectedFieldsInfo, IEnumerable<string> objectQualifiers = null)
+        public override string BuildForPreview(SourceInfoMetadata sourceInfoMetadata, TableInfo tableInfo, SelectedFieldsInfo selectedFieldsInfo, IEnumerable<string> objectQualifiers = null, int rowsToLoad = -1)
         {
            
             StringBuilder selectCoreSql = new StringBuilder();
@@ -246,24 +248,24 @@ namespace Garvovex.Connectors.Extractor.Services
             return selectCoreSql.ToString();
         }
 
-        public string BuildLoadScriptSelect(SourceInfoMetadata sourceInfoMetadata, TableInfo tableInfo, SelectedFieldsInfo selectedFieldsInfo, IEnumerable<string> objectQualifiers = null)
+        public new string BuildLoadScriptSelect(SourceInfoMetadata sourceInfoMetadata, TableInfo tableInfo, SelectedFieldsInfo selectedFieldsInfo, IEnumerable<string> objectQualifiers = null)
         {
             return null;
         }
 
-        public string BuildWithGeneratedLoad(IConnectionProperties connectionProperties, SourceInfoMetadata sourceInfoMetadata, IEnumerable<GenerateScriptSelectionInfo> generateScriptSelectionInfoList, string queryString, IList<QueryBuilderInfo> queryBuilderInfoList = null, bool forQDL=false)
+        public override string BuildWithGeneratedLoad(IConnectionProperties connectionProperties, SourceInfoMetadata sourceInfoMetadata, IEnumerable<GenerateScriptSelectionInfo> generateScriptSelectionInfoList, string queryString, IList<QueryBuilderInfo> queryBuilderInfoList = null, bool forQDL=false)
         {
             _log.Info("ExtractorQueryBuilderService.BuildWithGeneratedLoad()");
             // The query string is returned unchanged.
             return queryString;
         }
 
-        public bool ShowIncludeLoadStatement(IConnectionProperties connectionProperties)
+        public override bool ShowIncludeLoadStatement(IConnectionProperties connectionProperties)
         {
             return true;
         }
 
-        public bool GeneratesCustomLoadStatement(IConnectionProperties connectionProperties)
+        public override bool GeneratesCustomLoadStatement(IConnectionProperties connectionProperties)
         {
             return false;
         }

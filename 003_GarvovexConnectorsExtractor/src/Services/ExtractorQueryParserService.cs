@@ -25,7 +25,7 @@ namespace Garvovex.Connectors.Extractor.Services
         /// <param name="query"></param>
         /// <param name="engineCallContext"></param>
         /// <returns></returns>
-        public SourceQueryDescriptor Parse(ISourceConnection sourceConnection, string query, EngineCallContext engineCallContext)
+        public SourceQueryDescriptor Parse(ISourceConnection sourceConnection, string query, EngineCallContext engineCallContext, GetTableMetadataParameters tableMetadataParameters = null)
         {
             // Validates the native connection, connects, then asks the extractor connection for
             // the field metadata of the query.

@@ -20,6 +20,17 @@ namespace Garvovex.Connectors.SDK.Common.Utilities
         }
 
         /// <summary>
+        /// Runs the action on each item at once (unlike the lazy Do).
+        /// </summary>
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (T item in source)
+            {
+                action(item);
+            }
+        }
+
+        /// <summary>
         /// The ICollection interface does not respect the order of items in a List object when the Add, Insert, Remove oor RemoveAt methods are called.
         /// </summary>
         public static void Swap<T>(this ICollection<T> collection, T oldValue, T newValue)
