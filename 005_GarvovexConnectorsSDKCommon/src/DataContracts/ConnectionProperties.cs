@@ -306,7 +306,11 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
             {
                 if (property is NameValuePairCollectionProperty collectionProperty)
                 {
-                    builder.Append(ConnectionStringParser.ComposeProperty(property.Name, collectionProperty.ComposePairs(false), true));
+                    var pairs = collectionProperty.ComposePairs(false);
+                    if (pairs.Length > 0)
+                    {
+                        builder.Append(ConnectionStringParser.ComposeProperty(property.Name, pairs, true));
+                    }
                 }
                 else if (property.Value != null && !(excludeCredentials && InputTypeNames.IsSecurableProperty(property)))
                 {

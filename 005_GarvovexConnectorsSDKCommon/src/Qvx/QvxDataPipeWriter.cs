@@ -323,6 +323,8 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             BinaryWriter qvxWriter;
 
             dataSizeBytes = 0;
+            // Bytes a failed write left in the shared buffer belong to no row of this write.
+            fieldBufferIndex = 0;
 
             try
             {
