@@ -222,7 +222,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                     var getCapabilitiesParams = getConnectorCapabilities.ParametersFactory.Create(parameters.ConnectionStringJson, parameters.UserId,
                                                                      parameters.CredentialsConnectionString, new string[0]);
                     var result = getConnectorCapabilities.Command.Execute(commandContext, getCapabilitiesParams) as GetConnectorCapabilitiesCommand.Response;
-                    if (rowCount < -1 && result.Capabilities.HasCapability("RowCountCapability"))
+                    if (rowCount < 0 && result.Capabilities.HasCapability("RowCountCapability"))
                     {
                         rowCount = GetRowCount(sourceConnection, tableInfo, sourceInfoMetadata, commandContext, fieldMetadataParameters);
                     }

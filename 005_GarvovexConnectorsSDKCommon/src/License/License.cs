@@ -8,7 +8,7 @@ namespace Garvovex.Connectors.SDK.Common.License
         public readonly LicenseMessageStatus Status;
         public readonly string Message;
 
-        public LicenseMessage(string message, LicenseMessageStatus status)
+        public LicenseMessage(string message, LicenseMessageStatus status = LicenseMessageStatus.Error)
         {
             Message = message;
             Status = status;

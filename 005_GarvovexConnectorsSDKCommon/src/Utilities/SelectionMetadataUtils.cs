@@ -51,7 +51,7 @@ namespace Garvovex.Connectors.SDK.Common.Utilities
         /// Fields of the table passed in here carry bare identifier names. Nested tables built by
         /// BuildTables carry table-qualified names instead.
         /// </summary>
-        public static SelectedFieldsInfo BuildSelectedFieldsInfoHierarchy(QueryBuilderInfo queryBuilderInfo)
+        public static SelectedFieldsInfo BuildSelectedFieldsInfoHierarchy(this QueryBuilderInfo queryBuilderInfo)
         {
 
             return new SelectedFieldsInfo(queryBuilderInfo.TableKey
@@ -81,7 +81,7 @@ namespace Garvovex.Connectors.SDK.Common.Utilities
         /// Lazy projection: the qualified name is table name, dot, identifier, so "Orders" and "Id"
         /// give "Orders.Id". The alias is carried across unchanged.
         /// </summary>
-        public static IEnumerable<FieldInfo> BuildSelectedFields(QueryBuilderInfo queryBuilderInfo)
+        public static IEnumerable<FieldInfo> BuildSelectedFields(this QueryBuilderInfo queryBuilderInfo)
         {
             return queryBuilderInfo.Fields.Select(fieldRef => new FieldInfo(fieldRef.DisplayName, $"{queryBuilderInfo.TableName}.{fieldRef.IdentifierName}", null, fieldRef.IdentifierName) { Alias = fieldRef.AliasName });
         }
