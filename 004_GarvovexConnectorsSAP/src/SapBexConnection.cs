@@ -19,7 +19,7 @@ namespace Garvovex.Connectors.SAP {
         #region Fields
 
         // General connection to R3
-        internal static SapDestination Destination = new SapDestination();
+        internal static SapDestination Destination = SapBaseConnection.Destination;
         private int timeoutMillis;
         private bool hasLoggedConnStr;
         private System.Threading.Thread mJobThread;
@@ -60,6 +60,7 @@ namespace Garvovex.Connectors.SAP {
             ConnectionLog.Info("Setup Connection");
 
             try {
+                if (!RfcDestinationManager.IsDestinationConfigurationRegistered())
                 RfcDestinationManager.RegisterDestinationConfiguration(Destination);
             } catch (RfcBaseException rfcx) {
                 var codes = SapUtils.ExtractAbapExceptionDetails(rfcx);

@@ -50,7 +50,7 @@ namespace Garvovex.Connectors.SAP
         /// Static and shared by every SapConnection, so AddOrEditServer on one instance changes the
         /// destination that all instances and SapDataService calls use.
         /// </summary>
-        internal static SapDestination Destination = new SapDestination();
+        internal static SapDestination Destination = SapBaseConnection.Destination;
 
         internal SapLog Log { get; set; }
         /// <summary>
@@ -236,6 +236,9 @@ namespace Garvovex.Connectors.SAP
         {
             try
             {
+                _jobThread = System.Threading.Thread.CurrentThread;
+                StartTimer(_timeoutMillis);
+                _isRunning = true;
                 var dest = Destination.GetDestination();
                 dest.Ping();
                 Log.Write(
@@ -250,6 +253,11 @@ namespace Garvovex.Connectors.SAP
                 string error = SapUtils.ExtractAbapExceptionDetails(ex);
                 Log.Log.ErrorFormat("Error in SapConnection.TestConnection(): {0}", error);
                 throw new Exception(error, ex);
+            }
+            finally
+            {
+                StopTimer();
+                _isRunning = false;
             }
         }
 
@@ -376,8 +384,7 @@ namespace Garvovex.Connectors.SAP
         /// </summary>
         public void KillJob()
         {
-            // _isRunning and _jobThread are only reset in this file, so without an outside caller
-            // setting them this returns at once and the timer keeps running.
+            // Returns at once unless TestConnection is running.
             if (!_isRunning) return;
             StopTimer();
             if (_jobThread != null)

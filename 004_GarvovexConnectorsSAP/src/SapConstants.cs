@@ -402,9 +402,9 @@ namespace Garvovex.Connectors.SAP
 
         /// <summary>
         /// Holds the upper-case values, not the member-name keys of SapAdvancedProperties.
-        /// List.Contains compares with case.
+        /// Contains ignores case, as the NameValueCollection whose keys it filters does.
         /// </summary>
-        public static List<string> SapAdvancedPropertiesLocalOnly = new List<string>{
+        public static HashSet<string> SapAdvancedPropertiesLocalOnly = new HashSet<string>(StringComparer.OrdinalIgnoreCase){
             SapAdvancedPropertyNames.TimeOutStartBatch,
             SapAdvancedPropertyNames.TimeOutFetch,
             SapAdvancedPropertyNames.Nulldate,

@@ -51,7 +51,7 @@ namespace Garvovex.Connectors.SAP
                 IRfcTable rfcTable = GetTable(functionName, tableName, paramCollection);
                 // Returns the table's default view over the RFC table; the view stays bound to
                 // that table and is not a detached copy.
-                return rfcTable.DefaultView;
+                return ((ISupportTableView)rfcTable).DefaultView;
             }
             catch (Exception ex)
             {

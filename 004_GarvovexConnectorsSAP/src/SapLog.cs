@@ -15,9 +15,8 @@ namespace Garvovex.Connectors.SAP
 
         private SapLog(object log = null)
         {
-            // Exact type match: an object whose runtime type is a class implementing ILog fails
-            // this test and falls back to the named logger.
-            if (log != null && typeof(ILog) == log.GetType())
+            // Any ILog is used; anything else falls back to the named logger.
+            if (log is ILog)
             {
                 Log = log as ILog;
             }

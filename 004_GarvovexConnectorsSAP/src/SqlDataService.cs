@@ -143,6 +143,8 @@ namespace Garvovex.Connectors.SAP
                 // back from paramCollection.
                 tableName = function.GetString("TABLENAME");
                     jobNumber = function.GetString("JOBNUMBER");
+                paramCollection?.Set("JOBNUMBER", jobNumber);
+                paramCollection?.Set("TABLENAME", tableName);
 
                 var c = function.GetString("BATCHJOBNAME");
                 Log.InfoFormat("OpenStream invoked, returned TABLENAME:{0} JOBNUMBER:{1} BATCHJOBNAME:{2}", tableName, jobNumber, c);
