@@ -25,10 +25,10 @@ namespace SAP.Middleware.Connector
 
     internal class InMemorySystem
     {
-        private static readonly InMemorySystem Instance = new InMemorySystem();
         private static readonly int[] DataWidths = { 512, 1024, 2048, 4096, 8192 };
         private const string Delimiter = "||";
         private const int WideChunk = 64;
+        private static readonly InMemorySystem Instance = new InMemorySystem();
 
         private readonly Dictionary<string, RfcTable> _tables = new Dictionary<string, RfcTable>();
         private readonly Dictionary<string, FunctionModule> _modules = new Dictionary<string, FunctionModule>();
@@ -48,7 +48,7 @@ namespace SAP.Middleware.Connector
 
         internal RfcTable Table(string name) => _tables.TryGetValue(name ?? string.Empty, out var table) ? table : null;
 
-        private static RfcParameterMetadata C(string name, int length, bool key = false) => new RfcParameterMetadata(name, RfcDataType.CHAR, length, key: key);
+        private static RfcParameterMetadata C(string name, int length) => new RfcParameterMetadata(name, RfcDataType.CHAR, length);
         private static RfcParameterMetadata N(string name, int length) => new RfcParameterMetadata(name, RfcDataType.NUM, length);
         private static RfcParameterMetadata D(string name) => new RfcParameterMetadata(name, RfcDataType.DATE, 8);
         private static RfcParameterMetadata P(string name, int length, int decimals) => new RfcParameterMetadata(name, RfcDataType.BCD, length, decimals);
@@ -77,22 +77,22 @@ namespace SAP.Middleware.Connector
 
         private InMemorySystem()
         {
-            AddTable("CVERS", new[] { C("COMPONENT", 30, true), C("RELEASE", 10) },
+            AddTable("CVERS", new[] { C("COMPONENT", 30), C("RELEASE", 10) },
                 new object[] { "SAP_BASIS", "750" }, new object[] { "SAP_BW", "750" });
-            AddTable("/QTQVC/RELEASE", new[] { C("COMPONENT", 10, true), C("TRANSPORT", 20), D("TRDATE"), N("TRTIME", 6), I("RELEASE") },
+            AddTable("/QTQVC/RELEASE", new[] { C("COMPONENT", 10), C("TRANSPORT", 20), D("TRDATE"), N("TRTIME", 6), I("RELEASE") },
                 new object[] { "ERP", "E66K900111", "20200101", "120000", 60600 },
                 new object[] { "BW", "H7TK900130", "20200101", "120000", 60600 });
-            AddTable("MARA", new[] { C("MATNR", 18, true), C("MTART", 4), C("MATKL", 9), P("BRGEW", 13, 3), C("MEINS", 3), D("ERSDA") },
+            AddTable("MARA", new[] { C("MATNR", 18), C("MTART", 4), C("MATKL", 9), P("BRGEW", 13, 3), C("MEINS", 3), D("ERSDA") },
                 new object[] { "A-100", "FERT", "001", 10.5m, "KG", "20230115" },
                 new object[] { "A-200", "FERT", "001", 12.25m, "KG", "20230120" },
                 new object[] { "B-300", "ROH", "002", 3m, "KG", "20230201" },
                 new object[] { "A-400", "HALB", "001", 7.75m, "KG", "20230210" },
                 new object[] { "A-500", "FERT", "003", 20m, "KG", "20230301" },
                 new object[] { "C-600", "FERT", "", 1.5m, "ST", "20230305" });
-            AddTable("MAKT", new[] { C("MATNR", 18, true), C("SPRAS", 1, true), C("MAKTX", 40) },
+            AddTable("MAKT", new[] { C("MATNR", 18), C("SPRAS", 1), C("MAKTX", 40) },
                 new object[] { "A-100", "E", "Pump housing" }, new object[] { "A-100", "D", "Pumpengehäuse" },
                 new object[] { "A-200", "E", "Pump shaft" }, new object[] { "B-300", "E", "Steel sheet" });
-            AddTable("STXL", new[] { C("TDOBJECT", 10, true), C("TDNAME", 70, true), C("TDID", 4, true), S("CLUSTD") },
+            AddTable("STXL", new[] { C("TDOBJECT", 10), C("TDNAME", 70), C("TDID", 4), S("CLUSTD") },
                 new object[] { "TEXT", "NOTE1", "ST", "Short note" },
                 new object[] { "TEXT", "NOTE2", "ST", string.Join(" ", Enumerable.Repeat("A long text that spans several chunks.", 4)) },
                 new object[] { "MATERIAL", "A-100", "GRUN", "Basic text of a pump housing" });
@@ -102,7 +102,7 @@ namespace SAP.Middleware.Connector
                 new object[] { "202301", "A-200", "EUR", "ST", 250m, 2m },
                 new object[] { "202302", "A-100", "EUR", "ST", 300m, 3m },
                 new object[] { "202302", "A-200", "USD", "ST", 400m, 4m });
-            AddTable("/QTQVC/QUERIES", new[] { C("QUERY_NAME", 30, true), C("INFOPROVIDER", 30), C("KIND", 1, true), C("IOBJNM", 30, true), C("VNAM", 30), C("DESCRIPTION", 60) },
+            AddTable("/QTQVC/QUERIES", new[] { C("QUERY_NAME", 30), C("INFOPROVIDER", 30), C("KIND", 1), C("IOBJNM", 30), C("VNAM", 30), C("DESCRIPTION", 60) },
                 new object[] { "ZSD_C03_Q001", "0SD_C03", "D", "0CALMONTH", "", "Calendar month" },
                 new object[] { "ZSD_C03_Q001", "0SD_C03", "D", "0MATERIAL", "", "Material" },
                 new object[] { "ZSD_C03_Q001", "0SD_C03", "M", "0NETVAL", "", "Net value" },
@@ -162,11 +162,12 @@ namespace SAP.Middleware.Connector
             }
         }
 
-        /// <summary>Empties the DATA tables and names the narrowest that holds lines of this width.</summary>
-        private static string DataTable(IRfcFunction f, int width)
+        /// <summary>Names the narrowest DATA table that holds lines of this width.</summary>
+        private static string DataTable(int width) => "DATA" + DataWidths.Where(w => w >= width).DefaultIfEmpty(DataWidths.Last()).First();
+
+        private static void ClearDataTables(IRfcFunction f)
         {
             foreach (var w in DataWidths) ((RfcTable)f.GetTable("DATA" + w)).Clear();
-            return "DATA" + DataWidths.Where(w => w >= width).DefaultIfEmpty(DataWidths.Last()).First();
         }
 
         private static void AppendLines(IRfcTable table, string field, IEnumerable<string> lines)
@@ -184,7 +185,7 @@ namespace SAP.Middleware.Connector
             var lines = query.Rows.Take(Number(f, "MAXROWS", int.MaxValue))
                 .Select(row => string.Concat(row.Select((v, i) => query.Columns[i].Format(v) + Delimiter))).ToList();
             FillFieldList(f.GetTable("FIELDS"), query.Columns);
-            var job = new StreamJob(DataTable(f, query.Columns.Sum(c => c.OutputLength + Delimiter.Length)), lines, Number(f, "PACKETSIZE", 20000));
+            var job = new StreamJob(DataTable(query.Columns.Sum(c => c.OutputLength + Delimiter.Length)), lines, Number(f, "PACKETSIZE", 20000));
             var number = Interlocked.Increment(ref _lastJob).ToString("D10");
             _jobs[number] = job;
             job.Start();
@@ -198,7 +199,7 @@ namespace SAP.Middleware.Connector
             var number = f.GetString("JOBNUMBER");
             if (!_jobs.TryGetValue(number, out var job)) throw new RfcAbapClassicException("JOB_NOT_FOUND", $"Job {number} does not exist");
             f.SetValue("EOF", "");
-            DataTable(f, 0);
+            ClearDataTables(f);
             if (f.GetString("CANCEL") == "1")
             {
                 job.Cancelled = true;
@@ -237,7 +238,8 @@ namespace SAP.Middleware.Connector
             var keyColumns = keys.Select(Column).ToList();
             var wideColumn = Column(wide);
             FillFieldList(f.GetTable("KEYFIELDS"), keyColumns.Select(i => query.Columns[i]));
-            var tableName = DataTable(f, keyColumns.Sum(i => query.Columns[i].OutputLength));
+            ClearDataTables(f);
+            var tableName = DataTable(keyColumns.Sum(i => query.Columns[i].OutputLength));
             AppendLines(f.GetTable(tableName), "LINE", query.Rows.Select(row =>
                 string.Concat(keyColumns.Select(i => query.Columns[i].Format(row[i]).PadRight(query.Columns[i].OutputLength)))));
             var rowData = f.GetTable("ROWDATA");
@@ -299,7 +301,8 @@ namespace SAP.Middleware.Connector
                     cube.LineType.Fields[m.Field].Format(g.Sum(r => (decimal)r.Values[m.Field])) + Delimiter
                     + string.Concat(m.Units.Select(u => Value(g, u)))))).ToList();
             var width = lines.Select(l => l.Length).DefaultIfEmpty(0).Max();
-            AppendLines(f.GetTable(DataTable(f, width)), "DATA", lines);
+            ClearDataTables(f);
+            AppendLines(f.GetTable(DataTable(width)), "DATA", lines);
         }
 
         /// <summary>The background job of a stream: it packs the selected rows into packets of PACKETSIZE.</summary>

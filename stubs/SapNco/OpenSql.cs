@@ -83,7 +83,7 @@ namespace SAP.Middleware.Connector
             if (Accept("GROUP"))
             {
                 Expect("BY");
-                do groupBy.Add(Resolve(Next())); while (Accept(","));
+                do groupBy.Add(Resolve(Next())); while (Accept(",") || Peek.Length > 0);
             }
             if (Peek.Length > 0) throw Error($"Unexpected '{Peek}'");
 

@@ -13,14 +13,13 @@ namespace SAP.Middleware.Connector
     public class RfcParameterMetadata
     {
         internal RfcParameterMetadata(string name, RfcDataType type, int length = 0, int decimals = 0,
-            RfcStructureMetadata lineType = null, bool key = false)
+            RfcStructureMetadata lineType = null)
         {
             Name = name;
             DataType = type;
             Length = length;
             Decimals = decimals;
             LineType = lineType;
-            Key = key;
         }
 
         public string Name { get; }
@@ -28,7 +27,6 @@ namespace SAP.Middleware.Connector
         internal int Length { get; }
         internal int Decimals { get; }
         internal RfcStructureMetadata LineType { get; }
-        internal bool Key { get; }
 
         /// <summary>The one-letter ABAP type of the field.</summary>
         internal char AbapType => "CNDTPFIg"[Math.Min((int)DataType, 7)];
