@@ -1,4 +1,5 @@
 using Autofac;
+using Autofac.Core;
 using Garvovex.Connectors.Common;
 using Garvovex.Connectors.SDK.Common.Commands;
 using Garvovex.Connectors.SDK.Common.DataContracts;

@@ -27,7 +27,7 @@ namespace Garvovex.Connectors.SDK.Common.Exceptions
             Reason = reason;
         }
 
-        public static InvalidConnectAndSelectException Wrap(Exception exception, InvalidConnectAndSelectReason reason)
+        public static InvalidConnectAndSelectException Wrap(Exception exception, InvalidConnectAndSelectReason reason = InvalidConnectAndSelectReason.None)
         {
             return new InvalidConnectAndSelectException(exception, reason);
         }

@@ -63,7 +63,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         /// <summary>
         /// Gets or sets the PipeStream.
         /// </summary>
-        public Stream PipeStream { get; private set; }
+        public Stream PipeStream { get; protected set; }
 
         /// <summary>
         /// Gets or sets the ISourceConnection to the source.

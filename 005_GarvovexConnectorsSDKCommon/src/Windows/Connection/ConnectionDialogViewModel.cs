@@ -9,11 +9,8 @@ using Garvovex.Connectors.SDK.Common.Factories;
 using Garvovex.Connectors.SDK.Common.Metadata;
 using Garvovex.Connectors.SDK.Common.Properties;
 using Garvovex.Connectors.SDK.Common.Services;
-using Garvovex.Connectors.SDK.Common.Windows.Helpers;
 using Garvovex.Connectors.SDK.Common.Windows.Models;
-using QvxLibrary.Logging;
 using IxroRa.Qvx.QvxLibrary;
-using Garvovex.Connectors.SDK.Qvx.Automation.Metadata;
 
 namespace Garvovex.Connectors.SDK.Common.Windows.Connection
 {

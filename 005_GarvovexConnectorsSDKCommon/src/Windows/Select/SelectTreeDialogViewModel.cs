@@ -522,15 +522,12 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 
         private string CreateQueryText()
         {
-            // Built with enableLoadStatement true and without field aliases for the first root
-            // table. Ticked fields of every nested table are included.
+            // Built for the first root table. Ticked fields of every nested table are included.
             return _datasourceObjects.Count == 0 ? "-- No data --" : 
             queryBuilderService.Build(sourceInfoMetadata,
             _datasourceObjects[0].Metadata,
             ConvertTableVmToTableInfo(_datasourceObjects[0]),
             null,
-            includeFieldAliases: false,
-            enableLoadStatement: true,
             connectionProperties: connectionProperties);
         }
 
@@ -539,7 +536,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
         /// then holds only the options before it, together with their sub-properties. When no
         /// options are required, the result is empty and valid.
         /// </summary>
-        private Services.CustomParametersDictionary GetSelectValues(out bool isValid)
+        private CustomParametersDictionary GetSelectValues(out bool isValid)
         {
             var selectValues = new CustomParametersDictionary();
             isValid = true;
@@ -595,7 +592,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
                 // present.
                 var parameters = GetTableMetadataParameters.Create(GetSelectValues(out x));
 
-                this.PreviewViewModel.Preview(this.connectionProperties, queryText, parameters);
+                this.PreviewViewModel.Preview(this.connectionProperties, queryText, parameters, EngineCallContext.UnavailableEngineCallContext);
             }
             catch (Exception x)
             {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace Garvovex.Connectors.Common
@@ -39,6 +40,8 @@ namespace Garvovex.Connectors.Common
             {
                 return values.GetOrAdd(label ?? string.Empty, _ => new Counter());
             }
+
+            public IEnumerable<KeyValuePair<string, Counter>> Labels => values;
         }
 
         /// <summary>
