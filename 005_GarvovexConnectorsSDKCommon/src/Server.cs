@@ -368,7 +368,7 @@ namespace Garvovex.Connectors.SDK.Common
                 result = RunStandalone(string.Empty, connectString, filePath, selectString);
                 if (string.IsNullOrEmpty(result.ErrorMessage))
                 {
-                    SdkLogger.Info(string.Format(LocalizableResourcesUI.QvxFileCreationComplete, Environment.NewLine, filePath));
+                    SdkLogger.Info(string.Format(LocalizableResourcesUI.QvxFileCreationComplete, filePath));
                 }
                 else
                 {
@@ -516,7 +516,7 @@ namespace Garvovex.Connectors.SDK.Common
 
             Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_Usage, Environment.NewLine);
             Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_Header);
-            Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_AppClient, Environment.NewLine);
+            Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_AppClient);
             Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_Service, Environment.NewLine);
             Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_Interactive, Environment.NewLine);
             Console.WriteLine(Environment.NewLine);
@@ -1146,8 +1146,8 @@ namespace Garvovex.Connectors.SDK.Common
             // unchanged as OK.
             if (string.IsNullOrWhiteSpace(qvxConnectionString))
             {
-                editRequestHandler.HandleEditConnect(parentWindow, out var resultCode, out var errorMessage, out var connectionString);
-                return new QvxReply(resultCode, errorMessage, connectionString);
+                editRequestHandler.HandleEditConnect(parentWindow, out var resultCode, out var connectionString, out var errorMessage);
+                return new QvxReply(resultCode, connectionString, errorMessage);
             }
             else
             {
@@ -1166,9 +1166,9 @@ namespace Garvovex.Connectors.SDK.Common
                 return new QvxReply(QvxResult.QVX_MALFORMED_QUERY, null, "Failed to receive connection string.");
             }
 
-            editRequestHandler.HandleEditSelect(parentWindow, qvxSelectString, out var resultCode, out var errorMessage, out var selectString);
+            editRequestHandler.HandleEditSelect(parentWindow, qvxSelectString, out var resultCode, out var selectString, out var errorMessage);
 
-            return new QvxReply(resultCode, errorMessage, selectString);
+            return new QvxReply(resultCode, selectString, errorMessage);
         }
 
         private QvxReply HandleConnect(QvxRequest request)

@@ -77,8 +77,6 @@ namespace Garvovex.Connectors.SDK.Common.Commands
             PropertyModel evaluatingPropertyModel = null;
             PropertyModel changedPropertyModel = null;
 
-            // The Select is lazy. The two captured models are assigned only when the sequence is
-            // enumerated, so UpdatePropertyModels must run before they are read.
             IEnumerable<PropertyModel> propertyModels = properties.Select(p =>
             {
                 PropertyModel propertyModel = propertiesEditingAdapter.GetEditingModel(p, false);
@@ -91,7 +89,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                     changedPropertyModel = propertyModel;
                 }
                 return propertyModel;
-            });
+            }).ToList();
             editorController.UpdatePropertyModels(propertyModels);
             // A name that matches no property leaves its model null, and the controller receives
             // that null.

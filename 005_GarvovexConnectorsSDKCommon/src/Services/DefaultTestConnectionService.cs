@@ -53,14 +53,14 @@ namespace Garvovex.Connectors.SDK.Common.Services
                 }
                 catch (InvalidConnectAndSelectException e)
                 {
-                    // The template gets a newline as {0} and the exception text as {1}.
-                    message = string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplate, System.Environment.NewLine, e.Message);
+                    // The template gets the exception text as {0}.
+                    message = string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplate, e.Message);
                     detailMessage = e is IDetailMessage ? (e as IDetailMessage).DetailMessage : string.Empty;
                     SdkLogger.Warn("Test connection failed, exception: " + e.GetType().Name + ", message: " + e.Message, engineCallContext);
                 }
                 catch (DataSourceException e)
                 {
-                    message = string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplate, System.Environment.NewLine, e.Message);
+                    message = string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplate, e.Message);
                     detailMessage = e is IDetailMessage ? (e as IDetailMessage).DetailMessage : string.Empty;
                     SdkLogger.Warn("Test connection failed, exception: " + e.GetType().Name + ", message: " + e.Message, engineCallContext);
                 }

@@ -31,7 +31,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows
             if (File.Exists(helpFile))
                 Process.Start(helpFile);
             else
-                MessageBox.Show(LocalizableResourcesUI.HelpFileNotFoundMessage, LocalizableResourcesUI.HelpFileNotFoundTitle);
+                MessageBox.Show(string.Format(LocalizableResourcesUI.HelpFileNotFoundMessage, _connectorMetadataService.HelpUrl), string.Format(LocalizableResourcesUI.HelpFileNotFoundTitle, helpFile));
         }
     }
 }

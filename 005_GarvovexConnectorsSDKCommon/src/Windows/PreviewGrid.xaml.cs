@@ -12,15 +12,15 @@ namespace Garvovex.Connectors.SDK.Common.Windows
     {
         public static readonly DependencyProperty DataSourceProperty = DependencyProperty.Register("DataSource", typeof(DataTable), typeof(PreviewGrid));
 
-        public static readonly DependencyProperty IsMaxRowCountVisibilityProperty =
-            DependencyProperty.Register("IsMaxRowCountVisibility", typeof(Visibility), typeof(PreviewGrid));
+        public static readonly DependencyProperty MaxRowCountVisibilityProperty =
+            DependencyProperty.Register("MaxRowCountVisibility", typeof(Visibility), typeof(PreviewGrid));
 
         public DataTable DataSource { get { return (DataTable)this.GetValue(PreviewGrid.DataSourceProperty); } set { this.SetValue(PreviewGrid.DataSourceProperty, value); } }
 
         public Visibility MaxRowCountVisibility
         {
-            get { return (Visibility)GetValue(IsMaxRowCountVisibilityProperty); }
-            set { SetValue(IsMaxRowCountVisibilityProperty, value); }
+            get { return (Visibility)GetValue(MaxRowCountVisibilityProperty); }
+            set { SetValue(MaxRowCountVisibilityProperty, value); }
         }
 
         public PreviewGrid()

@@ -516,14 +516,14 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Connection
         {
             bool result = false;
             string connectionFailureDetails;
-            string connectionFailureHelpGuideUrl = null;
+            string connectionFailureDetailMessage = null;
 
             try
             {
                 // The wait cursor is reset in finally, so a throwing test cannot leave it stuck.
                 Mouse.OverrideCursor = Cursors.Wait;
                 var connectionProperties = GetDataConnectionProperties();
-                result = _testConnectionService.Test(connectionProperties, out connectionFailureDetails, out connectionFailureHelpGuideUrl, engineCallContext, null, null);
+                result = _testConnectionService.Test(connectionProperties, out connectionFailureDetails, out connectionFailureDetailMessage, engineCallContext, null, null);
             }
             catch (Exception ex)  // Can be a numerous assortment of source-specific exceptions, thus suppress the 'overly broad' warning
             {
@@ -542,11 +542,11 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Connection
             }
             else if (!result)
             {
-                // The template that includes the help guide link is used only when the service
-                // returned a non-empty URL.
-                MessageBox.Show(string.IsNullOrEmpty(connectionFailureHelpGuideUrl) ?
-                        string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplate, Environment.NewLine, connectionFailureDetails) : 
-                        string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplateWDetalis, Environment.NewLine, connectionFailureDetails, connectionFailureHelpGuideUrl),
+                // The template that includes the detail message is used only when the service
+                // returned a non-empty one.
+                MessageBox.Show(string.IsNullOrEmpty(connectionFailureDetailMessage) ?
+                        string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplate, connectionFailureDetails) : 
+                        string.Format(LocalizableResourcesUI.ConnectionTestFailureMessageTemplateWDetalis, connectionFailureDetails, connectionFailureDetailMessage),
                         LocalizableResourcesUI.ConnectionTestTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
 

@@ -472,7 +472,9 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Connection
                     var key = nameValuePairValues.Count > 0 ? nameValuePairValues[0] : string.Empty;
                     var value = nameValuePairValues.Count > 1 ? nameValuePairValues[1] : string.Empty;
 
-                    prop.NameValuePairs.Add(new NameValuePairModel(key, value));
+                    prop.NameValuePairs.Add(prop is FileUploadCollectionPropertyModel collection
+                        ? new NameFileValuesPair(key, value, collection.ExtractFileNames(value))
+                        : new NameValuePairModel(key, value));
                 }
             }
         }

@@ -106,7 +106,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Models
         /// For example, keys a.txt and b.txt give "a.txt;b.txt", and an empty parse gives an empty
         /// string.
         /// </summary>
-        private string ExtractFileNames(string value)
+        internal string ExtractFileNames(string value)
         {
             var fileNames = new StringBuilder();
             var properties = ConnectionStringParser.Parse(value);

@@ -65,6 +65,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 			this.editorController = editorController;
 			_selectPropertiesOverrider = selectPropertiesOverrider;
 			_helpService = new HelpService(connectorMetadataService);
+			InitializeCommands(null);
 
 			_selectedFields = new ObservableCollection<SelectBuilderField>();
 			_selectedFields.CollectionChanged += _selectedFields_CollectionChanged;
@@ -87,6 +88,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 			_datasourceObjects = objects;
 			_selectPropertiesOverrider = selectPropertiesOverrider;
 			_helpService = new HelpService(connectorMetadataService);
+			InitializeCommands(null);
 
 			_selectedFields = new ObservableCollection<SelectBuilderField>();
 			_selectedFields.CollectionChanged += _selectedFields_CollectionChanged;
@@ -539,7 +541,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 					ItemsData items = sourceMetadataService.GetItemsByProperty(commandContext, connectionProperties, selectValues, selectViewModel.Name, null);
 					if (items != null)
 					{
-						this.ExecuteInUIThread(() => selectViewModel.SetOptions(items.Items.Select(x => new Tuple<string, string>(x.Value, x.Name))));
+						this.ExecuteInUIThread(() => selectViewModel.SetOptions(items.Items.Select(x => new Tuple<string, string>(x.Name, x.Value))));
 					}
 				}
 				// Matches a saved property by Name or MetadataTag and skips null values. The saved
@@ -548,7 +550,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 				var prop = connectionProperties.PropertiesList.FirstOrDefault(p => (p.Name == selectViewModel.Name || p.MetadataTag == selectViewModel.Name) && p.Value != null);
 				if (prop != null)
 				{
-					this.ExecuteInUIThread(() => selectViewModel.SelectedValue = selectViewModel.Options.FirstOrDefault(tuple => tuple.Item1 == prop.Value));
+					this.ExecuteInUIThread(() => selectViewModel.SelectedValue = selectViewModel.Options.FirstOrDefault(tuple => tuple.Item2 == prop.Value));
 				}
 			}
 		}
@@ -762,7 +764,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 
 		private PropertyModel InitializeViewModel(Property property)
 		{
-			PropertyModel viewModel = propertiesEditingAdapter.GetEditingModel(property, false /* enableSaveData */);
+			PropertyModel viewModel = propertiesEditingAdapter.GetEditingModel(property, false /* isSubProperty */);
 			viewModel.ExecuteCommandHandlerDelegate = DoExecuteCommand;
 
 			return viewModel;

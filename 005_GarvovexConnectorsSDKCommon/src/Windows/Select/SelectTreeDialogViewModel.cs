@@ -61,6 +61,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 
         public SelectTreeDialogViewModel(IList<HierarchicalTableVm> objects, ISelectPropertiesOverrider selectPropertiesOverrider)
         {
+            this.InitializeCommands();
             HTables = objects;
             _selectPropertiesOverrider = selectPropertiesOverrider;
             _helpService = new HelpService(connectorMetadataService);
@@ -419,7 +420,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 
                     if (itemsData != null)
                     {
-                        selectViewModel.SetOptions(itemsData.Items.Select(x => new Tuple<string, string>(x.Value, x.Name)));
+                        selectViewModel.SetOptions(itemsData.Items.Select(x => new Tuple<string, string>(x.Name, x.Value)));
                     }
                 }
 
@@ -428,7 +429,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
                  // value that is not among the options leaves SelectedValue null.
                  var prop = connectionProperties.PropertiesList.FirstOrDefault(p => p.Name == selectViewModel.Name && p.Value != null);
                 if (prop != null)
-                    selectViewModel.SelectedValue = selectViewModel.Options.FirstOrDefault(tuple => tuple.Item1 == prop.Value);
+                    selectViewModel.SelectedValue = selectViewModel.Options.FirstOrDefault(tuple => tuple.Item2 == prop.Value);
             }
         }
 
@@ -464,7 +465,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
             {
                 Name = tableInfo.TableName,
                 Metadata = tableInfo,
-                NestedTables = new System.Collections.ObjectModel.ObservableCollection<HierarchicalTableVm>(tableInfo.NestedTables.Select(this.BuildTableVm))
+                NestedTables = new System.Collections.ObjectModel.ObservableCollection<HierarchicalTableVm>((tableInfo.NestedTables ?? new List<HierarchicalTableInfo>()).Select(this.BuildTableVm))
             };
 
             foreach (var ntVm in tableVm.NestedTables)
