@@ -41,7 +41,7 @@ namespace Garvovex.Connectors.Extractor
             ConfigureLogging(pipeName);
 
             var container = BuildContainer();
-            var server = new Server(container, container.Resolve<IJsonRequestHandler>(), new EditRequestHandler());
+            var server = new Server(container, container.Resolve<IJsonRequestHandler>(), new EditRequestHandler(container));
             return server.Run(mode, namedArgs, pipeName, args.Length >= 1 ? args[0] : null);
         }
 

@@ -123,10 +123,11 @@ namespace Garvovex.Connectors.SDK.Common
 				// Start a tasks to perform the data read/write.
 				IList<Task> tasks = new List<Task>();
 				// Both tasks share the token; if it is cancelled before a task starts, that task
-				// never runs and WaitAll reports the cancellation.
-				Task tReadSourceData = Task.Factory.StartNew(() => { ReadSourceData(engineCallContext); }, this.cancellationTokenSource.Token);
+				// never runs and WaitAll reports the cancellation. Each runs on a thread of its own,
+				// as each names its thread (a pooled thread named by an earlier load can't be renamed).
+				Task tReadSourceData = Task.Factory.StartNew(() => { ReadSourceData(engineCallContext); }, this.cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 				tasks.Add(tReadSourceData);
-				Task tWriteDestinationData = Task.Factory.StartNew(() => { WriteDestinationData(); }, this.cancellationTokenSource.Token);
+				Task tWriteDestinationData = Task.Factory.StartNew(() => { WriteDestinationData(); }, this.cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 				tasks.Add(tWriteDestinationData);
 
 				try
