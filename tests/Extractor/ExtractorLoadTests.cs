@@ -74,7 +74,7 @@ namespace Tests.Extractor
                         "{\"name\":\"displayextractorshierarchies\",\"value\":\"0\"}]}";
 
                     var tables = handler.HandleJsonRequest("getTables", connection, null, null, new[] { "getTables", "", "", select }, context).ToJson();
-                    Assert.Contains("0FI_GL_4", tables);
+                    Assert.True(tables.Contains("0FI_GL_4"), tables);
                     Assert.Contains("Hauptbuch", tables);
                     Assert.DoesNotContain("0COSTCENTER_0101_HIER", tables);
 

@@ -66,9 +66,10 @@ namespace Garvovex.Connectors.SDK.Common.Services
 
             lock (this.objectLock)
             {
-                if (TableInfoList == null)
+                // A cache read back from disk holds its tables in an array, which can't change size.
+                if (!(TableInfoList is List<TableInfo>))
                 {
-                    TableInfoList = new List<TableInfo>();
+                    TableInfoList = new List<TableInfo>(TableInfoList ?? new TableInfo[0]);
                 }
 
                 SdkLogger.Debug($"UpdateCache - TableInfo cache items being added for session {this.sessionId}:");
