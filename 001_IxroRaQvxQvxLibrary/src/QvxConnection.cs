@@ -95,20 +95,23 @@ namespace IxroRa.Qvx.QvxLibrary
         /// <summary>
         /// Answers QVX_EXECUTE: extracts the query, connects the engine's data pipe, writes the table header and
         /// returns, while a worker writes the rows. The result is the byte size of a streamed file, or -1 where
-        /// no size is known before the rows are written. A failure of the worker is stored in Exception and
-        /// handed to onError.
+        /// no size is known before the rows are written or something went wrong. A failure is stored in
+        /// Exception and handed to onError, from where QVX_GET_EXECUTE_ERROR answers it; the data pipe is then
+        /// closed, so the engine's read of it ends.
         /// </summary>
         public long Execute(string statement, string dataPipeName, string resourcePath, Action<Exception> onError,
             Action onClearExecuteError, EngineCallContext engineCallContext)
         {
             onClearExecuteError?.Invoke();
             Exception = null;
-            var table = ExtractQuery(statement, MTables, engineCallContext);
-            var dataPipe = DataPipe.Connect(this, dataPipeName);
-            long size = -1;
+            DataPipe dataPipe = null;
+            QvxDataTable table;
             Stream stream;
+            long size = -1;
             try
             {
+                table = ExtractQuery(statement, MTables, engineCallContext);
+                dataPipe = DataPipe.Connect(this, dataPipeName);
                 stream = dataPipe.GetStream(engineCallContext);
                 if (table is QvxStreamingDataTable streamingTable)
                     size = GetDataStreamSize(streamingTable, engineCallContext);
@@ -116,10 +119,11 @@ namespace IxroRa.Qvx.QvxLibrary
                     TransmitTableHeader(table, stream);
                 stream.Flush();
             }
-            catch
+            catch (Exception ex)
             {
-                dataPipe.Dispose();
-                throw;
+                OnExecuteFailed(ex, onError, engineCallContext);
+                CloseDataPipe(dataPipe ?? DataPipe.Connect(this, dataPipeName), true, engineCallContext);
+                return -1;
             }
 
             var worker = new Thread(() =>
@@ -130,18 +134,36 @@ namespace IxroRa.Qvx.QvxLibrary
                 }
                 catch (Exception ex)
                 {
-                    QvxLogger.Error("Execute() - writing rows failed", engineCallContext, ex);
-                    Exception = ex;
-                    onError?.Invoke(ex);
+                    OnExecuteFailed(ex, onError, engineCallContext);
                 }
                 finally
                 {
-                    try { dataPipe.Dispose(); }
-                    catch (IOException ex) { QvxLogger.Warn("Execute() - closing the data pipe: " + ex.Message, engineCallContext); }
+                    CloseDataPipe(dataPipe, false, engineCallContext);
                 }
             }) { IsBackground = true, Name = "QvxExecute" };
             worker.Start();
             return size;
+        }
+
+        private void OnExecuteFailed(Exception ex, Action<Exception> onError, EngineCallContext engineCallContext)
+        {
+            QvxLogger.Error("Execute() - failed", engineCallContext, ex);
+            Exception = ex;
+            onError?.Invoke(ex);
+        }
+
+        private static void CloseDataPipe(DataPipe dataPipe, bool connect, EngineCallContext engineCallContext)
+        {
+            try
+            {
+                if (connect)
+                    dataPipe.WaitForConnection();
+                dataPipe.Dispose();
+            }
+            catch (IOException ex)
+            {
+                QvxLogger.Warn("Execute() - closing the data pipe: " + ex.Message, engineCallContext);
+            }
         }
 
         /// <summary>

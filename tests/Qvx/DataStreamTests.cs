@@ -15,11 +15,14 @@ namespace Tests.Qvx
         private sealed class TableConnection : QvxConnection
         {
             public Action<Stream> Rows;
+            public Exception QueryFailure;
 
             public override void Init() { }
 
             public override QvxDataTable ExtractQuery(string query, List<QvxTable> tables, EngineCallContext engineCallContext)
             {
+                if (QueryFailure != null)
+                    throw QueryFailure;
                 return new QvxDataTable(new QvxTable
                 {
                     TableName = query,
@@ -85,24 +88,29 @@ namespace Tests.Qvx
             }
         }
 
-        [Fact]
-        public void AFailureWhileWritingRowsReachesTheErrorCallback()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AFailureReachesTheErrorCallbackAndClosesTheDataPipe(bool failWhileReadingTheQuery)
         {
             var name = "qvxdata_" + Guid.NewGuid().ToString("N");
+            var failure = new InvalidOperationException("source gone");
             using (var engine = new NamedPipeServerStream(name, PipeDirection.In))
-            using (var connection = new TableConnection { Rows = s => throw new InvalidOperationException("source gone") })
+            using (var connection = new TableConnection { Rows = s => throw failure, QueryFailure = failWhileReadingTheQuery ? failure : null })
             {
                 connection.Connect("", null, null);
                 var failed = new ManualResetEventSlim();
                 Exception error = null;
                 var accepted = engine.BeginWaitForConnection(null, null);
-                connection.Execute("T", name, null, e => { error = e; failed.Set(); }, null, EngineCallContext.UnavailableEngineCallContext);
+                long size = connection.Execute("T", name, null, e => { error = e; failed.Set(); }, null, EngineCallContext.UnavailableEngineCallContext);
                 engine.EndWaitForConnection(accepted);
-                ReadAll(engine);
+                var data = ReadAll(engine);
 
+                Assert.Equal(-1, size);
                 Assert.True(failed.Wait(5000));
-                Assert.Equal("source gone", error.Message);
-                Assert.Same(error, connection.Exception);
+                Assert.Same(failure, error);
+                Assert.Same(failure, connection.Exception);
+                Assert.Equal(failWhileReadingTheQuery, data.Length == 0);
             }
         }
     }
