@@ -20,6 +20,7 @@ namespace Tests.AppClient
     /// Server.Run in AppClient mode, as the engine starts the program: over a real command pipe whose engine end
     /// the test holds, with the start's container behind the licence check (FreeLicenseValidator).
     /// </summary>
+    [Collection("QVX data writer")]
     public class AppClientTests
     {
         private static Task<int> RunServer(IContainer container, string pipeName) =>

@@ -12,6 +12,7 @@ using Xunit;
 namespace Tests.Sdk
 {
     // The writer's field buffer is static: these tests stay in one class, which xunit runs serially.
+    [Collection("QVX data writer")]
     public class QvxDataPipeWriterTests
     {
         private static List<QvxField> Fields() => new List<QvxField>
