@@ -31,9 +31,7 @@ namespace IxroRa.Qvx.QvxLibrary
         }
 
         /// <summary>
-        /// Accepts a bare pipe name or a full path. For \\srv\pipe\data the split gives five parts,
-        /// so the server is "srv" and the pipe "data"; any other shape goes to the local machine
-        /// ".".
+        /// Accepts a bare pipe name or a full path (QvxPipe.SplitServerName).
         /// </summary>
         internal static DataPipe Connect(QvxConnection connection, string pipeName)
         {
@@ -42,16 +40,7 @@ namespace IxroRa.Qvx.QvxLibrary
                 QvxLogger.Error("Connect() - ArgumentNullException(\"pipeName\")", (Exception)null);
                 throw new ArgumentNullException("pipeName");
             }
-            string serverName;
-            string[] connectionParts = pipeName.Split('\\');
-            if (connectionParts.Length == 5 && connectionParts[0] == "" && connectionParts[1] == "" && connectionParts[3] == "pipe")
-            {
-                serverName = connectionParts[2];
-                pipeName = connectionParts[4];
-            }
-            else
-                serverName = ".";
-
+            string serverName = SplitServerName(ref pipeName);
             return DataPipe.Connect(connection, pipeName, serverName);
         }
 

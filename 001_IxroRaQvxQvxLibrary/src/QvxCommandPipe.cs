@@ -33,13 +33,7 @@ namespace IxroRa.Qvx.QvxLibrary
         {
             if (string.IsNullOrEmpty(pipeName))
                 throw new ArgumentNullException("pipeName");
-            string serverName = ".";
-            string[] parts = pipeName.Split('\\');
-            if (parts.Length == 5 && parts[0] == "" && parts[1] == "" && parts[3] == "pipe")
-            {
-                serverName = parts[2];
-                pipeName = parts[4];
-            }
+            string serverName = SplitServerName(ref pipeName);
             var commandPipe = new QvxCommandPipe(server, new NamedPipeClientStream(serverName, pipeName, PipeDirection.InOut));
             commandPipe.ConnectPipe();
             return commandPipe;

@@ -46,6 +46,25 @@ namespace IxroRa.Qvx.QvxLibrary
 
         internal QvxPipe() : base() { }
 
+        /// <summary>
+        /// Accepts a bare pipe name or a full path. For \\srv\pipe\data the split gives five parts,
+        /// so the server is "srv" and the pipe "data"; any other shape goes to the local machine
+        /// ".".
+        /// </summary>
+        internal static string SplitServerName(ref string pipeName)
+        {
+            string serverName;
+            string[] connectionParts = pipeName.Split('\\');
+            if (connectionParts.Length == 5 && connectionParts[0] == "" && connectionParts[1] == "" && connectionParts[3] == "pipe")
+            {
+                serverName = connectionParts[2];
+                pipeName = connectionParts[4];
+            }
+            else
+                serverName = ".";
+            return serverName;
+        }
+
         protected internal bool Disposed
         {
             get
