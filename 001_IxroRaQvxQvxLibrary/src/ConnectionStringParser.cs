@@ -46,6 +46,14 @@ namespace IxroRa.Qvx.QvxLibrary
 
         public static IDictionary<string, string> Parse(string input)
         {
+            return Parse(input, true);
+        }
+
+        /// <summary>
+        /// With decode false, keys and values stay as they are written (QvxConnection.ParseConnectionString).
+        /// </summary>
+        internal static IDictionary<string, string> Parse(string input, bool decode)
+        {
             var map = new Dictionary<string, string>();
             if (string.IsNullOrWhiteSpace(input))
                 return map;
@@ -61,7 +69,7 @@ namespace IxroRa.Qvx.QvxLibrary
                 {
                     // Decoding happens after the split, so encoded separators inside keys or
                     // values survive. A repeated key throws from Add.
-                    map.Add(ConnectionStringParser.Decode(k), ConnectionStringParser.Decode(v));
+                    map.Add(decode ? ConnectionStringParser.Decode(k) : k, decode ? ConnectionStringParser.Decode(v) : v);
                 }
             }
 

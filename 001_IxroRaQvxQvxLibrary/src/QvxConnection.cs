@@ -63,23 +63,11 @@ namespace IxroRa.Qvx.QvxLibrary
         }
 
         /// <summary>
-        /// The raw (not decoded) values of "key=value;..."; a value may hold further '='.
+        /// The raw (not decoded) keys and values of "key=value;..."; a value may hold further '='.
         /// </summary>
         public static IDictionary<string, string> ParseConnectionString(string connectionString)
         {
-            var map = new Dictionary<string, string>();
-            if (string.IsNullOrWhiteSpace(connectionString))
-                return map;
-            foreach (var item in connectionString.Trim().Trim('"').Split(ConnectionStringParser.SeparatorChar))
-            {
-                if (string.IsNullOrWhiteSpace(item))
-                    continue;
-                int separation = item.IndexOf('=');
-                if (separation < 0)
-                    throw new FormatException(string.Format("Parameter \"{0}\" has no value, or a misplaced semicolon.", item.Trim()));
-                map[item.Substring(0, separation).Trim()] = item.Substring(separation + 1).Trim();
-            }
-            return map;
+            return ConnectionStringParser.Parse(connectionString, false);
         }
 
         protected virtual void AddParameterDelegate(Dictionary<string, string> parameterDictionary, string parameterName, string parameterValue)
