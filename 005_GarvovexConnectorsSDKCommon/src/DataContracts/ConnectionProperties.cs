@@ -84,18 +84,9 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
         {
             foreach (var property in AllProperties())
             {
-                if (property.Name == null || !map.TryGetValue(property.Name, out var value))
+                if (property.Name != null && map.TryGetValue(property.Name, out var value))
                 {
-                    continue;
-                }
-
-                if (property is NameValuePairCollectionProperty collectionProperty)
-                {
-                    collectionProperty.ApplyPairs(value, false);
-                }
-                else
-                {
-                    property.Value = value;
+                    SetValue(property, value, false);
                 }
             }
         }
@@ -134,18 +125,9 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
             foreach (var credential in map)
             {
                 var property = FindByName(credential.Key);
-                if (property == null || !InputTypeNames.IsSecurableProperty(property))
+                if (property != null && InputTypeNames.IsSecurableProperty(property))
                 {
-                    continue;
-                }
-
-                if (property is NameValuePairCollectionProperty collectionProperty)
-                {
-                    collectionProperty.ApplyPairs(credential.Value, true);
-                }
-                else
-                {
-                    property.Value = credential.Value;
+                    SetValue(property, credential.Value, true);
                 }
             }
         }
@@ -256,6 +238,22 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
 
             var property = Flatten(PropertiesList).FirstOrDefault(p => p.Name == selectionProperty.Name);
             return (property ?? selectionProperty).Value;
+        }
+
+        /// <summary>
+        /// The "name=value;..." value of a name-value pair collection becomes its pairs (encrypted
+        /// ones for credentials); any other property takes the value as it is.
+        /// </summary>
+        private static void SetValue(Property property, string value, bool encrypt)
+        {
+            if (property is NameValuePairCollectionProperty collectionProperty)
+            {
+                collectionProperty.ApplyPairs(value, encrypt);
+            }
+            else
+            {
+                property.Value = value;
+            }
         }
 
         private static bool IsUserCredential(Property property)
