@@ -20,7 +20,6 @@ namespace IxroRa.Qvx.QvxLibrary
         private const byte HeaderTerminator = 0x00;
 
         protected internal bool recycled;
-        private bool disposed;
 
         protected QvxConnection()
         {
@@ -213,7 +212,6 @@ namespace IxroRa.Qvx.QvxLibrary
 
         protected virtual void Dispose(bool disposing)
         {
-            disposed = true;
         }
     }
 }

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests.Sdk
 {
-    // The writer's field buffer is static: these tests stay in one class, which xunit runs serially.
+    // The writer's field buffer is static: every test that writes QVX data joins this collection, which xunit runs serially.
     [Collection("QVX data writer")]
     public class QvxDataPipeWriterTests
     {
