@@ -20,6 +20,7 @@ using Garvovex.Connectors.SDK.Common.Services;
 using Garvovex.Connectors.SDK.Common.Source;
 using Garvovex.Connectors.SDK.Common.Utilities;
 using Garvovex.Connectors.SDK.Common.Windows;
+using Garvovex.Connectors.SDK.Common.Windows.Models;
 using IxroRa.Qvx.QvxLibrary;
 using IxroRa.Qvx.QvxLibrary.Logging;
 
@@ -92,6 +93,7 @@ namespace Garvovex.Connectors.Extractor
             builder.RegisterType<QvxPipeConnection>().AsSelf();
             builder.RegisterType<FileStorageProviderResolver>().AsSelf();
 
+            builder.RegisterType<DefaultPropertiesEditingAdapter>().As<IPropertiesEditingAdapter>();
             builder.RegisterType<CustomConnectionEditController>().Keyed<IEditorController>(RegisteredTypeNames.ConnectionEditorController);
             builder.RegisterType<CustomSelectEditController>().Keyed<IEditorController>(RegisteredTypeNames.SelectEditorController);
 

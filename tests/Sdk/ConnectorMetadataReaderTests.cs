@@ -33,7 +33,7 @@ namespace Tests.Sdk
             Assert.Equal("mode", condition.PropertyName);
 
             Assert.Equal("30", Assert.Single(metadata.ExecutionOptionsProperties).Value);
-            Assert.Null(metadata.SourceConfigurationSelectionProperties);
+            Assert.Empty(metadata.SourceConfigurationSelectionProperties);
             Assert.Equal(MetadataPropertyNames.Database, Assert.Single(metadata.RequiredSelectProperties).Name);
 
             // Set mappings first, then the connector-wide ones; native types match in any case.

@@ -52,7 +52,7 @@ namespace Garvovex.Connectors.SDK.Common.Factories
                 SelectPrerequisiteType = XmlReaderUtils.GetEnumValue(root, "selectPrerequisiteType", SelectPrerequisiteType.None, true)
             };
 
-            metadata.SourceConfigurationSelectionProperties = ReadPropertyList(root, "SourceConfigurationSelection");
+            metadata.SourceConfigurationSelectionProperties = ReadPropertyList(root, "SourceConfigurationSelection") ?? new List<Property>();
             metadata.ExecutionOptionsProperties = ReadPropertyList(root, "ExecutionOptions") ?? new List<Property>();
             metadata.RequiredSelectProperties = ReadPropertyList(root, "RequiredSelectProperties")
                 ?? SelectMetadataPropertiesGenerator.CreateProperties(metadata.SelectPrerequisiteType);
