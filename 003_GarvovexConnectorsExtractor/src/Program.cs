@@ -39,7 +39,7 @@ namespace Garvovex.Connectors.Extractor
         {
             var mode = Server.GetExecutionInfo(args, out var namedArgs);
             var pipeName = Server.GetPipeName(args);
-            ConfigureLogging(pipeName);
+            ConfigureLogging(SdkLogHelper.GetLogDirectory(mode), pipeName);
 
             var container = BuildContainer();
             var server = new Server(container, container.Resolve<IJsonRequestHandler>(), new EditRequestHandler(container));
@@ -48,13 +48,19 @@ namespace Garvovex.Connectors.Extractor
 
         /// <summary>
         /// One file log for the SDK, the QVX library and the Extractor's log4net logger "Log" (the appender also
-        /// sits on log4net's root).
+        /// sits on log4net's root), in the SDK's log folder for the execution mode. A folder that cannot be made
+        /// leaves the program without a log file, as log4net does when it cannot open one.
         /// </summary>
-        private static void ConfigureLogging(string pipeName)
+        private static void ConfigureLogging(string logDirectory, string pipeName)
         {
             var logger = new DefaultLogger();
-            logger.Configure("Extractor", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "GarvovexTech", "QvSAPConnector", "Log"), LoggingLevel.Info);
+            try
+            {
+                logger.Configure("Extractor", logDirectory, LoggingLevel.Info);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+            }
             QvxLogger.Configure(logger, pipeName);
             SdkLogger.Configure(logger, pipeName);
         }

@@ -60,8 +60,9 @@ namespace Garvovex.Connectors.SAP {
             ConnectionLog.Info("Setup Connection");
 
             try {
-                if (!RfcDestinationManager.IsDestinationConfigurationRegistered())
-                RfcDestinationManager.RegisterDestinationConfiguration(Destination);
+                if (!RfcDestinationManager.IsDestinationConfigurationRegistered()) {
+                    RfcDestinationManager.RegisterDestinationConfiguration(Destination);
+                }
             } catch (RfcBaseException rfcx) {
                 var codes = SapUtils.ExtractAbapExceptionDetails(rfcx);
                 ConnectionLog.ErrorFormat("Error in SapBexConnection.SetUp(): {0}", codes);

@@ -151,11 +151,16 @@ namespace SapExtractorServer
             return Frame($"4{D}0{D}FAILED: {message}{D}");
         }
 
-        /// <summary>3!#|!#|COMMS_VER_6.6!#|connection string!#|user!#|password!#|workstation!#|ip!#| → one frame with SUCCESS or FAILED.</summary>
+        /// <summary>
+        /// 3!#|!#|COMMS_VER_6.6!#|connection string!#|user!#|password!#|workstation!#|ip!#| → one frame with SUCCESS or
+        /// FAILED; the logon wants a user name and a password.
+        /// </summary>
         private static byte[] TestConnection(string[] p)
         {
             if (p.Length < 3 || p[2] != "COMMS_VER_6.6")
                 return Frame($"3{D}FAILED: protocol version {(p.Length < 3 ? "" : p[2])} is not COMMS_VER_6.6{D}");
+            if (p.Length < 6 || string.IsNullOrEmpty(p[4]) || string.IsNullOrEmpty(p[5]))
+                return Frame($"3{D}FAILED: Name or password is incorrect{D}");
             return Frame($"3{D}SUCCESS{D}");
         }
 

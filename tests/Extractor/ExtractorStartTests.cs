@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using Autofac;
 using Garvovex.Connectors.Extractor;
-using Garvovex.Connectors.SDK.Common;
 using Garvovex.Connectors.SDK.Common.JSON;
-using Garvovex.Connectors.SDK.Common.Windows;
 using Xunit;
 
 namespace Tests.Extractor
@@ -16,7 +14,7 @@ namespace Tests.Extractor
     public class ExtractorStartTests
     {
         [Fact]
-        public void Container_resolves_every_registered_command_and_builds_the_server()
+        public void Container_resolves_every_registered_command()
         {
             using (var container = Program.BuildContainer())
             {
@@ -28,7 +26,6 @@ namespace Tests.Extractor
                     var registration = handler.GetCommand(name);
                     Assert.True(registration?.Command != null && registration.ParametersFactory != null, name);
                 }
-                Assert.NotNull(new Server(container, handler, new EditRequestHandler(container)));
             }
         }
 
@@ -62,8 +59,8 @@ namespace Tests.Extractor
         }
 
         /// <summary>
-        /// Runs the program built beside the tests under Mono, in a folder of its own that is also its data folder
-        /// (the log's place); gives the exit code, the output and the log.
+        /// Runs the program built beside the tests under Mono, in a folder of its own (Help and Service mode log in
+        /// its Log folder); gives the exit code, the output and the log.
         /// </summary>
         private static (int, string, string) RunProgram(params string[] args)
         {
@@ -77,13 +74,12 @@ namespace Tests.Extractor
                 RedirectStandardInput = true,
                 WorkingDirectory = home
             };
-            start.EnvironmentVariables["XDG_DATA_HOME"] = home;
             using (var process = Process.Start(start))
             {
                 process.StandardInput.Close();
                 var output = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
-                var logFile = Path.Combine(home, "GarvovexTech", "QvSAPConnector", "Log", "Extractor.log");
+                var logFile = Path.Combine(home, "Log", "Extractor.log");
                 var log = File.Exists(logFile) ? File.ReadAllText(logFile) : string.Empty;
                 Directory.Delete(home, true);
                 return (process.ExitCode, output, log);

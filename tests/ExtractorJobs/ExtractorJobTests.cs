@@ -181,7 +181,7 @@ namespace Tests.ExtractorJobs
         }
 
         [Fact]
-        public void Load_of_an_unknown_extractor_or_one_past_its_timeout_fails_with_the_error()
+        public void Load_of_an_unknown_extractor_without_a_password_or_past_its_timeout_fails_with_the_error()
         {
             Begin(b => b.RegisterType<FreeLicenseValidator>().As<ILicenseValidator>());
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".qvx");
@@ -190,6 +190,10 @@ namespace Tests.ExtractorJobs
                 var reply = Load("EXTRACTOR ZNOT_THERE TFRMETHOD T UPDMODE F EXTRLANGUAGE E LOGSYS LS_DEV", file);
                 Assert.Equal(QvxResult.QVX_EXECUTION_FAILED, reply.Result);
                 Assert.Contains("ZNOT_THERE", reply.ErrorMessage);
+
+                reply = Load("EXTRACTOR 0MATERIAL_ATTR TFRMETHOD T UPDMODE F EXTRLANGUAGE E LOGSYS LS_DEV", file, connection.Replace("password=p", "password="));
+                Assert.Equal(QvxResult.QVX_EXECUTION_FAILED, reply.Result);
+                Assert.Contains("FAILED: Name or password is incorrect", reply.ErrorMessage);
 
                 sap.RowDelay = TimeSpan.FromSeconds(4);
                 var watch = Stopwatch.StartNew();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Garvovex.Proto;
 using Grpc.Core;
@@ -85,7 +86,7 @@ namespace Tests.Grpc
             {
                 MetaInfo metaInfo = host.Client.GetMetaInfo(new MetaInfoRequest());
                 Assert.Equal("Garvovex", metaInfo.Developer);
-                Assert.False(string.IsNullOrEmpty(metaInfo.Name));
+                Assert.Equal(Assembly.GetEntryAssembly()?.GetName().Name ?? "unknown", metaInfo.Name);
             }
         }
 

@@ -191,8 +191,9 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                     tableInfo.LoadProperties = parameters.ParametersDictionary["tableLoadProperties"].ToString().ParseJson<Common.DataContracts.TableLoadProperties>();
                 }
 
-                // -1 means the row count is unknown. It stays -1 when the table has no fields or
-                // the preview fails validation.
+                // -1 means the row count is unknown. It stays -1 when the table has no fields;
+                // when the preview gives no count or fails validation, a connector with the row
+                // count capability counts the rows.
                 long rowCount = -1L;
                 // With no fields, no query can be built. The dialog gets an explanatory message
                 // and an empty preview instead.
