@@ -152,7 +152,7 @@ namespace IxroRa.Qvx.QvxLibrary
                 writer.WriteElementString("String", param);
             writer.WriteEndElement();
 
-            if (!Options.IsEmpty)
+            if (Options != null && !Options.IsEmpty)
             {
                 writer.WriteStartElement("Options");
                 writer.WriteEndElement();
