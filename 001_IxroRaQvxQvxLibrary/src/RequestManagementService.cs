@@ -303,12 +303,12 @@ namespace IxroRa.Qvx.QvxLibrary
                         // wait for existing session to go
                         bool goneOk = false;
                         // Sleeps grow by two seconds per attempt (2, 4, ... 20), so ten attempts
-                        // wait 110 seconds in total before giving up. The session lock is held the
-                        // whole time, so other callers locking this same session object block as
-                        // well.
+                        // wait 110 seconds in total before giving up. The session lock is released
+                        // during each wait, so DestroySession can take it and remove the old
+                        // session.
                         for (int i = 1; i <= 10; i++) /* wait a max of 110 sec, in 10 steps */
                         {
-                            System.Threading.Thread.Sleep(i * 2 * 1000);
+                            System.Threading.Monitor.Wait(sessionObject, i * 2 * 1000);
                             GetDataSession checkExist;
                             // The old session counts as gone only once DestroySession has removed
                             // its key from the dictionary. Until then TryAdd below would fail for

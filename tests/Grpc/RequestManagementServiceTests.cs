@@ -1,3 +1,4 @@
+using System.Threading;
 using Garvovex.Proto;
 using IxroRa.Qvx.QvxLibrary;
 using Xunit;
@@ -54,6 +55,20 @@ namespace Tests.Grpc
             GetDataSession single = service.GetOrAddSession(Context, Request(""));
             service.ReleaseSession(single);
             Assert.True(single.Destroyed);
+
+            // A request for a session the cleanup has marked invalid waits for it to be destroyed, and lets that happen.
+            GetDataSession old = service.GetOrAddSession(Context, Request("r3"));
+            service.ReleaseSession(old);
+            old.Invalid = true;
+            GetDataSession replacement = null;
+            var request = new Thread(() => replacement = service.GetOrAddSession(Context, Request("r3")));
+            request.Start();
+            Thread.Sleep(500);
+            var destroy = new Thread(() => service.DestroySession(old));
+            destroy.Start();
+            Assert.True(destroy.Join(1500));
+            Assert.True(request.Join(5000));
+            Assert.NotSame(old, replacement);
         }
     }
 }
