@@ -211,7 +211,7 @@ namespace IxroRa.Qvx.QvxLibrary
                 if (dataRequest.SessionInfo.User != null) {
                     // NOTE: In some cloud scenarios we will receive a dump of all the request headers as the session user
                     // so need to be cautious of logging session user info.
-                    QvxLogger.Info("request.SessionInfo.User = " + dataRequest.SessionInfo.User, _currentConnection.CallContext);
+                    QvxLogger.Info("request.SessionInfo.User is set", _currentConnection.CallContext);
                 }
 
                 // Field infos are cleared so that headers from a previous request on a reused
