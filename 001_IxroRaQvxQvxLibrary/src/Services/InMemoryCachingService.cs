@@ -103,6 +103,10 @@ namespace IxroRa.Qvx.QvxLibrary.Services
             // Create a timer to remove the key when it expires
             Timer timer = new Timer(this.OnCacheExpire, fullKey, lifetimeInSeconds * 1000, 500);
 
+            Timer oldTimer;
+            if (this.timersDictionary.TryRemove(fullKey, out oldTimer))
+                oldTimer.Dispose();
+
             this.timersDictionary[fullKey] = timer;
         }
 
@@ -134,6 +138,10 @@ namespace IxroRa.Qvx.QvxLibrary.Services
             object value;
             string fullKey = this.GetFullKey(key);
 
+            Timer timer;
+            if (this.timersDictionary.TryRemove(fullKey, out timer))
+                timer.Dispose();
+
             return this.cachingDictionary.TryRemove(fullKey, out value);
         }
 
@@ -155,6 +163,13 @@ namespace IxroRa.Qvx.QvxLibrary.Services
             string fullKey = this.GetFullKey(key);
 
             this.cachingDictionary[fullKey] = serializableObject;
+
+            // A zero or negative lifetime keeps the entry until it is removed.
+            if (lifetimeInSeconds > 0)
+            {
+                // Create a timer to remove the key when it expires
+                this.AddTimer(fullKey, lifetimeInSeconds);
+            }
         }
 
         #endregion
