@@ -250,8 +250,8 @@ namespace Garvovex.Connectors.Extractor
                 }
                 // A stop marker may straddle two chunks; this looks at the chunk tail and, where a
                 // straddle is possible, checks across the boundary.
-                if (   !(OneByteArray[nCountBytesInArray - 3] != Const.StopPacket[0] && OneByteArray[nCountBytesInArray - 3 + 1] != Const.StopPacket[0])
-                    || (OneByteArray[nCountBytesInArray - 1] == Const.StopPacket[0]))
+                if (!bFound2 && nCountBytesInArray >= 3 && (   !(OneByteArray[nCountBytesInArray - 3] != Const.StopPacket[0] && OneByteArray[nCountBytesInArray - 3 + 1] != Const.StopPacket[0])
+                    || (OneByteArray[nCountBytesInArray - 1] == Const.StopPacket[0])))
                 {
                     // check end of buffer as well - in case the bytes aren't in same buf
                     int nOneBytePos = nCountBytesInArray - 3; 
@@ -480,9 +480,8 @@ namespace Garvovex.Connectors.Extractor
                 if (myBytes[j] == Const.StopPacket[0] && myBytes[j + 1] == Const.StopPacket[1] && myBytes[j + 2] == Const.StopPacket[2] && myBytes[j + 3] == Const.StopPacket[3])
                 {
                     bFound = true;
-                    // mPos becomes j, the offset within the 6-byte window, not an offset in the
-                    // chunk.
-                    mPos = j;
+                    // mPos becomes the offset of the marker start within the chunk.
+                    mPos += j;
                     break;
                 }
             }

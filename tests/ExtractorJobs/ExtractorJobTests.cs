@@ -210,6 +210,33 @@ namespace Tests.ExtractorJobs
             }
         }
 
+        [Fact]
+        public void Frames_split_anywhere_between_reads_are_parsed_whole()
+        {
+            // A read of two bytes while the stop marker is still awaited, then the marker itself.
+            var packets = Received(Const.StartPacket.Concat(Unicode("6!#|DATACOMPLETE!#|6.6.0!#|")).ToArray(), Unicode("\0"), Const.StopPacket);
+            packets.ParseData();
+            Assert.True(packets._dataComplete);
+
+            // A stop marker split after its first byte: the text before it is the whole message.
+            packets = Received(Const.StartPacket.Concat(Unicode("4!#|0!#|FAILED: boom!#|")).Concat(Const.StopPacket.Take(1)).ToArray(),
+                Const.StopPacket.Skip(1).ToArray());
+            Assert.Equal("FAILED: boom", Assert.Throws<Exception>(() => packets.ParseData()).Message);
+        }
+
+        private static byte[] Unicode(string text) => System.Text.Encoding.Unicode.GetBytes(text);
+
+        private static DataPacketList Received(params byte[][] reads)
+        {
+            var packets = new DataPacketList(null);
+            foreach (var read in reads)
+            {
+                packets._listOfBytes.Add(read);
+                packets._listOfSizes.Add(read.Length);
+            }
+            return packets;
+        }
+
         /// <summary>The start's container (or the test's own, behind the licence check) and the server over it.</summary>
         private void Begin(Action<ContainerBuilder> extra)
         {
