@@ -90,8 +90,11 @@ namespace Garvovex.Connectors.Extractor
                             object[] workRow = localConnection_.SplitRow(rows[i]);
 
                             // TryAdd waits up to 10 minutes for room; when it returns false the
-                            // row is dropped and still counted in rowsSent.
-                            sourceDataRows.TryAdd(workRow, Const.TimeoutTemp);
+                            // read fails with an error.
+                            if (!sourceDataRows.TryAdd(workRow, Const.TimeoutTemp))
+                            {
+                                throw new Exception("Timed out adding a row to the data collection");
+                            }
                         }
                         currentTimeout = iTimeoutData;
                     }
