@@ -438,8 +438,9 @@ namespace Garvovex.Connectors.Extractor
                 if (len < 0 || len > lang1.Length - 4 || len > lang2.Length - 4)
                     throw new Exception("Could not parse reply from server");
 
-                // Keys are language texts. Add throws on a text already present, including one
-                // kept in _langDictionary from an earlier call on this instance.
+                // Keys are language texts. Add throws on a text already present in this reply;
+                // entries from an earlier call on this instance are cleared first.
+                _langDictionary.Clear();
                 for (int i = 0; i < len; i++)
                     _langDictionary.Add(lang2[i + 4], lang1[i + 4]);
 
