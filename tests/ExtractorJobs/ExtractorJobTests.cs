@@ -81,6 +81,7 @@ namespace Tests.ExtractorJobs
 
             Assert.Equal(new[] { "LS_DEV", "LS_PRD" }, Json("getInputOptions", Select(0), "logicalsystem")["items"].Select(i => (string)i["value"]));
             Assert.Equal(new[] { "E", "D", "F" }, Json("getInputOptions", Select(0), "language")["items"].Select(i => (string)i["value"]));
+            Assert.Empty(Json("getInputOptions", Select(0), "owner")["items"]);
             Assert.Empty(Json("getDatabases")["databases"]);
             Assert.Empty(Json("getOwners")["owners"]);
             Assert.Equal("This select statement has been validated.",

@@ -108,9 +108,9 @@ namespace Garvovex.Connectors.Extractor.Services
 
                     case "owner":
                     {
-                        // GetOwnerNames returns null, so calling Select on it here throws, and the
-                        // catch below rewraps that as a network error.
-                        items = GetOwnerNames(connectionProperties, GetOwnerMetadataParameters.Create(parameters))
+                        // GetOwnerNames returns null, which is treated here as an empty owner list.
+                        items = (GetOwnerNames(connectionProperties, GetOwnerMetadataParameters.Create(parameters))
+                                 ?? Enumerable.Empty<string>())
                             .Select(name => new NameValuePair(name));
                         break;
                     }
