@@ -81,10 +81,10 @@ namespace Garvovex.Connectors.SAP
                                                     .ToDictionary(strings => strings[0].ToUpper(CultureInfo.InvariantCulture), strings => strings[1]);
 
                 // The environment variable wins over any SNC_LIB in the string; when it is unset,
-                // a SNC_LIB from the string is dropped rather than passed through. Add throws if
-                // the string already had SNC_LIB, and the outer catch rethrows that.
+                // a SNC_LIB from the string is dropped rather than passed through. Setting it
+                // replaces any SNC_LIB the string already had.
                 if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB")))
-                    keyValuePair.Add("SNC_LIB", Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB")); // GH-426: Allow snc lib to be configured in DSN
+                    keyValuePair["SNC_LIB"] = Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB"); // GH-426: Allow snc lib to be configured in DSN
                 else
                     keyValuePair.Remove("SNC_LIB"); // re-create connection remove snc lib
 
