@@ -111,10 +111,10 @@ namespace Garvovex.Connectors.SAP {
                     .ToDictionary(strings => strings[0].ToUpper(CultureInfo.InvariantCulture), strings => strings[1]);
 
                 // The environment variable takes precedence for SNC_LIB, and an SNC_LIB given in
-                // the connection string is always discarded. If both are present, Add throws
-                // because the key already exists.
+                // the connection string is always discarded. If both are present, the value from
+                // the environment variable replaces the one from the connection string.
                 if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB")))
-                    tokens.Add("SNC_LIB", Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB"));
+                    tokens["SNC_LIB"] = Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB");
                 else tokens.Remove("SNC_LIB");
 
                 var connectionStringLog = "Connection string: ";
@@ -573,6 +573,9 @@ namespace Garvovex.Connectors.SAP {
                 var codes = SapUtils.ExtractAbapExceptionDetails(rfcx);
                 ConnectionLog.ErrorFormat("Error in SapBexConnection.GetTables(): {0}", codes);
                 throw new Exception(codes, rfcx);
+            } finally {
+                StopTimer();
+                isRunning = false;
             }
         }
 
