@@ -73,10 +73,9 @@ namespace Garvovex.Connectors.SAP
                 // Each ';'-separated part is split on '='; a part with no value, as "KEY=", throws
                 // on strings[1], and a repeated key throws in ToDictionary. Keys are upper-cased
                 // invariantly so the switch matches whatever case the caller wrote. A value that
-                // itself holds '=' loses everything after the second '=', which is why partner
-                // names arrive with "%2" in place of '='.
+                // itself holds '=' is kept whole.
                 var keyValuePair = connectionString.Split(';')
-                                                    .Select(keyValue => keyValue.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries))
+                                                    .Select(keyValue => keyValue.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries))
                                                     .Where(strings => strings.Length != 0)
                                                     .ToDictionary(strings => strings[0].ToUpper(CultureInfo.InvariantCulture), strings => strings[1]);
 

@@ -98,15 +98,14 @@ namespace Garvovex.Connectors.SAP {
             }
 
             try {
-                // Each "key=value" pair is split on the first and later '=' with empty parts
-                // dropped. A value containing '=' keeps only its first segment, which is why
-                // SNC_PARTNERNAME encodes '=' as "%2". A pair written as "KEY=" leaves one
+                // Each "key=value" pair is split on the first '=' with empty parts
+                // dropped. A value containing '=' is kept whole. A pair written as "KEY=" leaves one
                 // element, so strings[1] throws IndexOutOfRangeException. A key that repeats,
                 // compared case-insensitively, makes ToDictionary throw. All of these surface as
                 // the wrapped exception below.
                 var tokens = connectionString
                     .Split(';')
-                    .Select(keyValue => keyValue.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries))
+                    .Select(keyValue => keyValue.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries))
                     .Where(strings => strings.Length != 0)
                     .ToDictionary(strings => strings[0].ToUpper(CultureInfo.InvariantCulture), strings => strings[1]);
 

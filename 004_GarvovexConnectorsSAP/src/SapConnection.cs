@@ -121,13 +121,13 @@ namespace Garvovex.Connectors.SAP
 
             try
             {
-                // Entries are split on ';' and then on the first and later '='. Empty segments
+                // Entries are split on ';' and then on the first '='. Empty segments
                 // drop out, keys are upper-cased invariantly, and a duplicate key makes
-                // ToDictionary throw. A value holding '=' is cut at the first '=', and a key with
+                // ToDictionary throw. A value holding '=' is kept whole, and a key with
                 // no value makes strings[1] throw.
                 Dictionary<string, string> connectParams =
                     connectionString.Split(';')
-                        .Select(keyValue => keyValue.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries))
+                        .Select(keyValue => keyValue.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries))
                         .Where(strings => strings.Length != 0)
                         .ToDictionary(strings => strings[0].ToUpper(CultureInfo.InvariantCulture), strings => strings[1]);
 
@@ -178,8 +178,7 @@ namespace Garvovex.Connectors.SAP
                             }
                             break;
                         case "SNC_PARTNERNAME":
-                            // "%2" stands for '=' because a raw '=' in the value would have been
-                            // split off as a key/value separator above.
+                            // "%2" stands for '=' in the value.
                             connectionParameters["SNC_PARTNERNAME"] = kp.Value.Replace("%2", "=");
                             break;
                         default:
