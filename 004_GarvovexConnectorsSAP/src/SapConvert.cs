@@ -100,6 +100,7 @@ namespace Garvovex.Connectors.SAP
                     items.Add(item);
                     cols++;
                     start = end + 2;
+                    i = end + 1;
                 }
             }
            if(cols == maxCols)
