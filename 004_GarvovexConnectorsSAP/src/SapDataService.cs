@@ -165,9 +165,11 @@ namespace Garvovex.Connectors.SAP
                                 // This format has been setup by the SapDataServiceSource class when parsing input criterias:                                
                                 string[] tableParameterValue = parametersInput.GetValues(key);
                                 // A NameValueCollection key added more than once holds several
-                                // values, and that is read as table rows; a single value is set as
-                                // a scalar, even for a table parameter.
-                                if (tableParameterValue != null && tableParameterValue.Length > 1)
+                                // values, and that is read as table rows; a single value is read as
+                                // a table row only when it has the TABLEROW( form, else it is set
+                                // as a scalar.
+                                if (tableParameterValue != null && (tableParameterValue.Length > 1 ||
+                                    (tableParameterValue.Length == 1 && tableParameterValue[0]?.StartsWith("TABLEROW(", StringComparison.Ordinal) == true)))
                                 {
                                     Log.Debug(
                                         $"SapDataService.InvokeFunction() - Setting table:{key} input:'{parametersInput[key]}'");
