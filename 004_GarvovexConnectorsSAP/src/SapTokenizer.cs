@@ -138,6 +138,11 @@ namespace Garvovex.Connectors.SAP
 
         public void SetQuery(string str, bool supressException = false)
         {
+            _tokens = new List<AToken>();
+            _prevToken = new AToken();
+            _rawIndex = 0;
+            _done = false;
+            _wideSelectColumnName = String.Empty;
             if (!String.IsNullOrWhiteSpace(str))
             {
                 // Removes whole lines starting with //, STORE or DROP, case-insensitive, before
@@ -582,8 +587,7 @@ namespace Garvovex.Connectors.SAP
 
         public string GetWideSelectColumnName()
         {
-            // Cached after the first non-empty result, so SetQuery with a new query keeps the old
-            // column name.
+            // Cached after the first non-empty result; SetQuery clears it for a new query.
             if (!String.IsNullOrEmpty(_wideSelectColumnName)) return _wideSelectColumnName;
 
             var matches = Regex.Matches(_rawStr, @"WIDE\s*\(\s*(?<wideField>.+?)\s*\)", RegexOptions.IgnoreCase);
