@@ -230,8 +230,8 @@ namespace Garvovex.Connectors.SAP
             function.Invoke(destination);
 
             // Cancelling the token makes any producer blocked in sourceDataRows.Add on a full
-            // collection throw OperationCanceledException. The source stays cancelled for the rest
-            // of this instance's life.
+            // collection throw OperationCanceledException. The source stays cancelled
+            // until the next streaming fetch starts, which then uses a fresh source.
             _cancellationTokenSource.Cancel();
         }
         
@@ -372,6 +372,8 @@ namespace Garvovex.Connectors.SAP
         public void GetWideSelectData(string query, NameValueCollection parameters, BlockingCollection<object[]> sourceDataRows, Func<List<string>, bool, object, bool, bool, object[]> processRow, object tableInfo)
         {          
             try {
+                if (_cancellationTokenSource.IsCancellationRequested)
+                    _cancellationTokenSource = new CancellationTokenSource();
                 bool persistedTimestamps = SapConstants.IsConnectionStringPropertyEnabled(parameters, "NULL_DATE");
                 bool dateLegacy = SapConstants.IsConnectionStringPropertyEnabled(parameters, "NULL_DATE_LEGACY");
                 bool timsLegacy = SapConstants.IsConnectionStringPropertyEnabled(parameters, "TIMS_LEGACY");
@@ -506,6 +508,8 @@ namespace Garvovex.Connectors.SAP
 
         public void GetData(System.Collections.Specialized.NameValueCollection paramCollection, BlockingCollection<object[]> sourceDataRows, Func<List<string>, bool, object, bool, bool, object[]> processRow, object tableInfo)
         {          
+            if (_cancellationTokenSource.IsCancellationRequested)
+                _cancellationTokenSource = new CancellationTokenSource();
             var destination = Connection.GetDestination();
             var function = destination.Repository.CreateFunction("/QTQVC/FETCH_STREAM");
 

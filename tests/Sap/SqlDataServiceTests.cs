@@ -62,6 +62,13 @@ namespace Tests.Sap
             service.GetMetadata(parameters, "SELECT MATNR FROM MARA", out var job, out _, out _);
             service.CancelJob(parameters);
             Assert.Equal($"Job {job} was cancelled", Assert.Throws<Exception>(() => service.GetData(parameters)).Message);
+
+            // A later streamed fetch on the same service is not cancelled with it.
+            parameters = new NameValueCollection();
+            service.GetMetadata(parameters, "SELECT MATNR FROM MARA WHERE MTART = 'FERT'", out _, out _, out _);
+            var rows = new BlockingCollection<object[]>();
+            service.GetData(parameters, rows, AsRow, null);
+            Assert.Equal(new[] { "A-100", "A-200", "A-500", "C-600" }, rows.Select(r => string.Join("|", r)));
         }
     }
 }
