@@ -58,6 +58,8 @@ namespace Garvovex.Connectors.SDK.Common.Commands
             public Response(FileInformation fileInfo)
             {
                 Success = true;
+                Id = fileInfo.Id;
+                Size = fileInfo.Size;
             }
 
             [DataMember(Name = "id")]
