@@ -117,7 +117,7 @@ namespace Garvovex.Connectors.Extractor.JSON
 
                 script = string.Format("[{0}]:\n", tableInfo.TableName) + script;
 
-                generatedScriptList.Add(new GeneratedScriptInfo(tableInfo.Key, script, includesPrecedingLoad));
+                generatedScriptList.Add(new GeneratedScriptInfo(string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ? tableInfo.Key : queryBuilderInfo.TableKey, script, includesPrecedingLoad));
 
             }
 

@@ -154,7 +154,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                 // Override properties in script
                 result = queryBuilderService.OverridePropertiesForScript(result, connProps, parameters.SelectProperties);
 
-                generatedScriptInfo.Add(new GeneratedScriptInfo(tableInfo.Key, result, containsPrecedingLoadStatement));
+                generatedScriptInfo.Add(new GeneratedScriptInfo(string.IsNullOrEmpty(query.TableKey) ? tableInfo.Key : query.TableKey, result, containsPrecedingLoadStatement));
             }
 
             // The custom-load-statement flag is decided per connection, not per table.
