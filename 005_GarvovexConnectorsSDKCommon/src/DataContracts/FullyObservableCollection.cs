@@ -23,6 +23,13 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
                     (item as INotifyPropertyChanged).PropertyChanged -= this.ItemPropertyChanged;
         }
 
+        protected override void ClearItems()
+        {
+            foreach (T item in this)
+                item.PropertyChanged -= this.ItemPropertyChanged;
+            base.ClearItems();
+        }
+
         private void ItemPropertyChanged(Object sender, PropertyChangedEventArgs e)
         {
             ItemChangedEventArgs<T> args = new ItemChangedEventArgs<T>((T)sender, e.PropertyName);
