@@ -220,8 +220,8 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
         public ValidationRules ValidationRules { get; set; }
 
         /// <summary>
-        /// The list is built once from MetadataTag and cached, so changes to MetadataTag made after
-        /// the first read, including through AddMetadataTag, do not show up here.
+        /// The list is built from MetadataTag and cached. AddMetadataTag clears the cache, but direct
+        /// changes to MetadataTag made after the first read do not show up here.
         /// </summary>
         protected List<string> MetadataTagList
         {
@@ -274,10 +274,11 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
             }
             else
             {
-                // Only the raw string is updated here; MetadataTagList may already hold the older
-                // list.
                 MetadataTag = MetadataTag + ',' + tag;
             }
+
+            // Clear the cached list so MetadataTagList is rebuilt from the updated string.
+            metadataTagList = null;
         }
 
         #region Logic
@@ -367,6 +368,7 @@ namespace Garvovex.Connectors.SDK.Common.DataContracts
             copy.IsEnabled = IsEnabled;
             copy.IsReadonly = IsReadonly;
             copy.IsRequired = IsRequired;
+            copy.UseSharedValue = UseSharedValue;
             copy.IsVisible = IsVisible;
             copy.MetadataTag = MetadataTag;
             copy.StyleName = StyleName;
