@@ -180,14 +180,14 @@ namespace Garvovex.Connectors.SDK.Common.Metadata
         }
 
         /// <summary>
-        /// Keys are used exactly as SourceType.Name gives them, not lowercased, so a mixed-case
-        /// name never matches in GetTypeMapping. Later duplicates overwrite earlier ones.
+        /// Keys are SourceType.Name lowercased, matching the lookup in GetTypeMapping.
+        /// Later duplicates overwrite earlier ones.
         /// </summary>
         public void InitializeDefaultTypeMappings(IEnumerable<TypeMappingInfo> typeMappingInfos)
         {
             foreach (var typeMappingInfo in typeMappingInfos)
             {
-                typeMappingDictionary[typeMappingInfo.SourceType.Name] = typeMappingInfo;
+                typeMappingDictionary[typeMappingInfo.SourceType.Name.ToLower()] = typeMappingInfo;
             }
         }
 
