@@ -37,7 +37,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             {
                 // Loads and caches the fields once; later reads reuse the cached array without
                 // calling GetFields again.
-                return this.fields ?? (this.fields = this.GetFields(this));
+                return this.fields ?? (this.fields = base.Fields = this.GetFields(this));
             }
             set
             {
