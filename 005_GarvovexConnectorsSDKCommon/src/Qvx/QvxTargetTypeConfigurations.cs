@@ -155,7 +155,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 QvxFieldType.QVX_UNKNOWN,
                 FieldAttrType.INTEGER,
                 QvxNullRepresentation.QVUNULLFLAG,
-                maxSizeBytes: 0);
+                maxSizeBytes: 4);
 
             Int32FromText = new QvxTargetTypeMetadata(
                 QvxFieldType.QVX_TEXT,
