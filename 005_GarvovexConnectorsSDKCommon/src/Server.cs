@@ -805,9 +805,9 @@ namespace Garvovex.Connectors.SDK.Common
                 FileStream? writeStream = null;
                 try
                 {
-                    // File.OpenWrite does not truncate, so an existing longer file would keep
-                    // stale trailing bytes; the auto-test mode deletes it first for this reason.
-                    writeStream = File.OpenWrite(targetPath);
+                    // FileMode.Create truncates an existing file, so no stale trailing bytes
+                    // remain; the auto-test mode also deletes it first.
+                    writeStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None);
                     // if statementToExecute refers to a predefined SELECT statement or a predefined table in the connection string, a
                     // QvxDataTable object will be returned. If the statement is a non-predefined THAT IS NOT HANDLED AS A EMBEDDED SQL STATEMENT
                     // a NULL object will be returned and the data contained in the passed in object will be used. If the statement is embedded SQL

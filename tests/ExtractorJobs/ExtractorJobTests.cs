@@ -150,7 +150,9 @@ namespace Tests.ExtractorJobs
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".qvx");
             try
             {
-                // Service mode (Server.Run): the conditions reach the server, which returns only the rows they select.
+                // Service mode (Server.Run): the conditions reach the server, which returns only the rows they select;
+                // an older, longer file at the path is replaced whole.
+                File.WriteAllBytes(file, Enumerable.Repeat((byte)0xAA, 1 << 20).ToArray());
                 var exitCode = server.Run(ExecutionMode.Service, new Dictionary<string, string>
                 {
                     ["connectstring"] = connection,
@@ -159,6 +161,7 @@ namespace Tests.ExtractorJobs
                     ["filepath"] = file
                 }, null);
                 Assert.Equal(0, exitCode);
+                Assert.Equal(0x1C, File.ReadAllBytes(file).Last());
                 var table = ReadQvx(file);
                 Assert.Equal(new[] { "BUKRS", "GJAHR", "BELNR", "BUDAT", "CPUTM", "DMBTR", "WAERS" }, table.Fields.Select(f => f.Name));
                 Assert.Equal(new[] { "0100000003", "0200000002" }, table.Rows.Select(r => r[2].ToString().Trim()));
