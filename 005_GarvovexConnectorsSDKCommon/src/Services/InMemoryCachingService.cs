@@ -13,6 +13,8 @@ namespace Garvovex.Connectors.SDK.Common.Services
 
         private Dictionary<string, Timer> timersDictionary = new Dictionary<string, Timer>();
 
+        private readonly object syncRoot = new object();
+
         public InMemoryCachingService([KeyFilter("ConnectorMetadata")]ConnectorMetadata connectorMetadata)
             : this(connectorMetadata.Id)
         {
@@ -33,23 +35,29 @@ namespace Garvovex.Connectors.SDK.Common.Services
         public string GetValue(string key)
         {
             var fullKey = this.GetFullKey(key);
-            if (!this.cachingDictionary.ContainsKey(fullKey))
+            lock (this.syncRoot)
             {
-                return null;
-            }
+                if (!this.cachingDictionary.ContainsKey(fullKey))
+                {
+                    return null;
+                }
 
-            return this.cachingDictionary[fullKey].ToString();
+                return this.cachingDictionary[fullKey].ToString();
+            }
         }
 
         public void SaveValue(string key, string value, int lifetimeInSeconds = -1)
         {
             var fullKey = this.GetFullKey(key);
-            this.cachingDictionary[fullKey] = value;
-            // Zero or negative lifetime adds no timer, but an earlier timer on this key stays and
-            // still removes the new value.
-            if (lifetimeInSeconds > 0)
+            lock (this.syncRoot)
             {
-                this.AddTimer(fullKey, lifetimeInSeconds);
+                this.cachingDictionary[fullKey] = value;
+                // Zero or negative lifetime adds no timer, but an earlier timer on this key stays and
+                // still removes the new value.
+                if (lifetimeInSeconds > 0)
+                {
+                    this.AddTimer(fullKey, lifetimeInSeconds);
+                }
             }
         }
 
@@ -90,49 +98,68 @@ namespace Garvovex.Connectors.SDK.Common.Services
             }
 
             var key = state.ToString();
-            if (this.timersDictionary.ContainsKey(key))
+            lock (this.syncRoot)
             {
-                this.timersDictionary[key].Dispose();
-                this.timersDictionary.Remove(key);
-            }
+                if (this.timersDictionary.ContainsKey(key))
+                {
+                    this.timersDictionary[key].Dispose();
+                    this.timersDictionary.Remove(key);
+                }
 
-            if (this.cachingDictionary.ContainsKey(key))
-            {
-                this.cachingDictionary.Remove(key);
+                if (this.cachingDictionary.ContainsKey(key))
+                {
+                    this.cachingDictionary.Remove(key);
+                }
             }
         }
 
         public bool Remove(string key)
         {
             var fullKey = this.GetFullKey(key);
-            if (!this.cachingDictionary.ContainsKey(fullKey))
+            lock (this.syncRoot)
             {
-                return false;
-            }
+                if (!this.cachingDictionary.ContainsKey(fullKey))
+                {
+                    return false;
+                }
 
-            // Removing by hand leaves any timer running; it later finds nothing to remove.
-            return this.cachingDictionary.Remove(fullKey);
+                // Removing by hand also stops the key's timer.
+                Timer timer;
+                if (this.timersDictionary.TryGetValue(fullKey, out timer))
+                {
+                    timer.Dispose();
+                    this.timersDictionary.Remove(fullKey);
+                }
+
+                return this.cachingDictionary.Remove(fullKey);
+            }
         }
 
         public CachedResult<T> GetObject<T>(string key)
         {
             var fullKey = this.GetFullKey(key);
-            if (!this.cachingDictionary.ContainsKey(fullKey))
+            lock (this.syncRoot)
             {
-                return CachedResult<T>.NONE;
-            }
+                if (!this.cachingDictionary.ContainsKey(fullKey))
+                {
+                    return CachedResult<T>.NONE;
+                }
 
-            // The cast throws InvalidCastException when the stored value is not a T.
-            return new CachedResult<T>((T)this.cachingDictionary[fullKey]);
+                // The cast throws InvalidCastException when the stored value is not a T.
+                return new CachedResult<T>((T)this.cachingDictionary[fullKey]);
+            }
         }
 
         public void SaveObject<T>(string key, T serializableObject, int lifetimeInSeconds = -1)
         {
             var fullKey = this.GetFullKey(key);
-            this.cachingDictionary[fullKey] = serializableObject;
-            if (lifetimeInSeconds > 0)
+            lock (this.syncRoot)
             {
-                this.AddTimer(fullKey, lifetimeInSeconds);
+                this.cachingDictionary[fullKey] = serializableObject;
+                if (lifetimeInSeconds > 0)
+                {
+                    this.AddTimer(fullKey, lifetimeInSeconds);
+                }
             }
         }
     }
