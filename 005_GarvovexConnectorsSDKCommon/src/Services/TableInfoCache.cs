@@ -18,7 +18,7 @@ namespace Garvovex.Connectors.SDK.Common.Services
         internal string sessionId;
 
         /// <summary>
-        /// Guards only UpdateCache; reads take no lock and can run during an update.
+        /// Guards UpdateCache and the key lookup in GetTableInfo.
         /// </summary>
         private readonly object objectLock = new object();
 
@@ -105,23 +105,27 @@ namespace Garvovex.Connectors.SDK.Common.Services
                 return null;
             }
 
-            TableInfo tableInfo = this.TableInfoList.FirstOrDefault(ti => ti.Key == key || (isSynthesizedKey && SynthesizeTableKey(ti) == key));
-
-            if (tableInfo == null)
+            TableInfo tableInfo;
+            lock (this.objectLock)
             {
-                // Retry in hierarchical tables as well
-                foreach (var ti in this.TableInfoList)
-                {
-                    tableInfo = GetTableInfo(ti as HierarchicalTableInfo, key, isSynthesizedKey);
-                    if (tableInfo != null)
-                    {
-                        break;
-                    }
-                }
+                tableInfo = this.TableInfoList.FirstOrDefault(ti => ti.Key == key || (isSynthesizedKey && SynthesizeTableKey(ti) == key));
 
                 if (tableInfo == null)
                 {
-                    SdkLogger.Debug($"TableInfo cache miss for session {this.sessionId} and table key {key}");
+                    // Retry in hierarchical tables as well
+                    foreach (var ti in this.TableInfoList)
+                    {
+                        tableInfo = GetTableInfo(ti as HierarchicalTableInfo, key, isSynthesizedKey);
+                        if (tableInfo != null)
+                        {
+                            break;
+                        }
+                    }
+
+                    if (tableInfo == null)
+                    {
+                        SdkLogger.Debug($"TableInfo cache miss for session {this.sessionId} and table key {key}");
+                    }
                 }
             }
 
