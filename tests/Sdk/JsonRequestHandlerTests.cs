@@ -1,8 +1,12 @@
+using System;
+using System.IO;
+using System.Linq;
 using Autofac;
 using Garvovex.Connectors.SDK.Common.Commands;
 using Garvovex.Connectors.SDK.Common.Factories;
 using Garvovex.Connectors.SDK.Common.JSON;
 using Garvovex.Connectors.SDK.Common.Metadata;
+using Garvovex.Connectors.SDK.Common.Services;
 using Garvovex.Connectors.SDK.Common.Source;
 using IxroRa.Qvx.QvxLibrary;
 using Xunit;
@@ -62,7 +66,19 @@ namespace Tests.Sdk
         [Fact]
         public void GetConnectionString_request_answers_the_connection_string_and_the_credentials()
         {
+            // The request's cache cleanup deletes only the table-info files older than a day from the app folder.
+            Directory.CreateDirectory(PathService.AppDataPath);
+            var files = new[] { "tableinfo_old.cached", "a.txt" }.Select(name => Path.Combine(PathService.AppDataPath, name)).ToArray();
+            foreach (var file in files)
+            {
+                File.WriteAllText(file, "");
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-2));
+            }
+
             var response = Request(CreateHandler(), "getConnectionString", "h");
+            Assert.False(File.Exists(files[0]));
+            Assert.True(File.Exists(files[1]));
+            File.Delete(files[1]);
 
             Assert.True(response.Success);
             Assert.Equal("session-1", response.SessionId);

@@ -168,9 +168,8 @@ namespace Garvovex.Connectors.SDK.Common.Services
             var fileCreationTimeThreshold = DateTime.UtcNow.AddDays(-1);
             try
             {
-                // Enumerates every file in the app folder, not only "tableinfo_" files, so any old
-                // file there is deleted.
-                var files = Directory.EnumerateFiles(PathService.AppDataPath).Select(f => new FileInfo(f))
+                // Enumerates only the "tableinfo_" cache files in the app folder.
+                var files = Directory.EnumerateFiles(PathService.AppDataPath, $"{TableInfoFileNameStart}*.cached").Select(f => new FileInfo(f))
                     .Where(fi => fi.LastWriteTimeUtc < fileCreationTimeThreshold);
 
                 foreach (var file in files)
