@@ -79,7 +79,7 @@ namespace Garvovex.Connectors.SDK.Common.Utilities
                             dataType = TypeScriptDataType.Array;
                             typeName = "any";
                             // For generic collections only the first type argument is used. An
-                            // element type that is not string, bool or an integer becomes a
+                            // element type that is not string, bool or a number becomes a
                             // reference, so it is pulled into the required types.
                             if (propertyInfo.PropertyType.IsGenericType)
                             {
@@ -94,7 +94,7 @@ namespace Garvovex.Connectors.SDK.Common.Utilities
                                     {
                                         typeName = "boolean";
                                     }
-                                    else if (subType.Equals(typeof(int)) || subType.Equals(typeof(long)) || subType.Equals(typeof(short)))
+                                    else if (subType.Equals(typeof(int)) || subType.Equals(typeof(long)) || subType.Equals(typeof(short)) || subType.Equals(typeof(double)))
                                     {
                                         typeName = "number";
                                     }
