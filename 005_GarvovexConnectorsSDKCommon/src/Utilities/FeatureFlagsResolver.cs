@@ -30,9 +30,13 @@ namespace Garvovex.Connectors.SDK.Common.Utilities
             
             try
             {
-                // A JSON null text deserializes to a null dictionary, and the ContainsKey call on
-                // it below would throw a NullReferenceException that this catch does not handle.
+                // A JSON null text deserializes to a null dictionary, which is treated as flags
+                // never supplied, so the answer is null.
                 var dictionary = JsonConvert.DeserializeObject<Dictionary<string, object>>(context.FeatureFlags);
+                if (dictionary == null)
+                {
+                    return null;
+                }
                 
                 if (!dictionary.ContainsKey(featureName))
                 {
