@@ -433,7 +433,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Connection
                     // name.
                     if (!resultPropertyMap.ContainsKey(propertyModel.Name) && executionOptionsPropertyMap.ContainsKey(propertyModel.Name))
                     {
-                        resultPropertyMap[propertyModel.Name] = propertyModel.Value;
+                        resultPropertyMap[propertyModel.Name] = executionOptionsPropertyMap[propertyModel.Name];
                     }
                 }
             }
