@@ -91,5 +91,16 @@ namespace Tests.Windows
 
             Assert.Equal(enabled, models[2].IsEnabled);
         }
+
+        [Fact]
+        public void A_change_to_another_property_leaves_an_any_condition_on_its_own_property()
+        {
+            var models = Models("text", null, Condition(AttributeConditionType.TrueWhenAny, null), Condition(AttributeConditionType.TrueWhenEquals, "b", "other"));
+            new DefaultEditorController().UpdatePropertyModels(models);
+
+            models[1].Value = "b";
+
+            Assert.False(models[2].IsEnabled);
+        }
     }
 }

@@ -177,7 +177,11 @@ namespace Garvovex.Connectors.SDK.Common.Windows
                             {
                                 // The Any types test only whether the value is non-empty;
                                 // PropertyValue is ignored.
-                                condition = !String.IsNullOrEmpty(changingPropertyModel.Value);
+                                PropertyModel anyPropertyModel = attributeCondition.PropertyName == changingPropertyModel.Name ? changingPropertyModel : GetPropertyModel(attributeCondition.PropertyName);
+                                if (anyPropertyModel != null)
+                                {
+                                    condition = !String.IsNullOrEmpty(anyPropertyModel.Value);
+                                }
                             }
                         }
 
