@@ -48,6 +48,11 @@ namespace Garvovex.Connectors.SDK.Common.Windows
                 // the current setting.
                 SetPassword(passwordBox, property);
 
+                if (property == null)
+                {
+                    continue;
+                }
+
                 // Any later change to Value on the model is pushed back into the box.
                 property.PropertyChanged += (sender, e) =>
                     {
