@@ -83,6 +83,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Models
                    allowMultipleFiles,
                    fileExtensions)
         {
+            this.NameValuePairs.Clear();
             if (keyValuePairs.Count != 0)
             {
                 // Each stored value is a composed property string, so the displayed file names are
