@@ -102,5 +102,17 @@ namespace Tests.Windows
 
             Assert.False(models[2].IsEnabled);
         }
+
+        [Fact]
+        public void A_checkbox_value_set_directly_is_its_boolean_value()
+        {
+            var models = Models("checkbox", "0", Condition(AttributeConditionType.TrueWhenEquals, "true"));
+            new DefaultEditorController().UpdatePropertyModels(models);
+
+            models[0].Value = "1";
+
+            Assert.True(((BooleanPropertyModel)models[0]).BooleanValue);
+            Assert.True(models[2].IsEnabled);
+        }
     }
 }

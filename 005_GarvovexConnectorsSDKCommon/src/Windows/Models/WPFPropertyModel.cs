@@ -72,8 +72,8 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Models
                 if (this._booleanValue != value)
                 {
                     this._booleanValue = value;
-                    // Value is kept in step with BooleanValue, but setting Value directly does not
-                    // update BooleanValue.
+                    // Value is kept in step with BooleanValue, and setting Value directly also
+                    // updates BooleanValue.
                     this.Value = this._booleanValue ? "1" : "0";
                     this.OnPropertyChanged("BooleanValue");
                 }
@@ -83,6 +83,26 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Models
         public override object GetValueAsObject()
         {
             return BooleanValue;
+        }
+
+        public override void ApplyValueInSubclasses()
+        {
+            int intValue;
+            bool newValue;
+            if (Int32.TryParse(this.Value, out intValue))
+            {
+                newValue = intValue > 0;
+            }
+            else if (!Boolean.TryParse(this.Value, out newValue))
+            {
+                newValue = false;
+            }
+
+            if (this._booleanValue != newValue)
+            {
+                this._booleanValue = newValue;
+                this.OnPropertyChanged("BooleanValue");
+            }
         }
     }
 
