@@ -126,7 +126,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
         private void UpdateCheckStateUp()
         {
             // select/deselect logic
-            if (DataFields.All(f => f.IsChecked) && NestedTables.All(t => t.IsChecked != false))
+            if (DataFields.All(f => f.IsChecked) && NestedTables.All(t => t.IsChecked == true))
             {
                 IsCheckedSilent = true;
             }
