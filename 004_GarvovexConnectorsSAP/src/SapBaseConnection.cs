@@ -83,7 +83,7 @@ namespace Garvovex.Connectors.SAP
                 // a SNC_LIB from the string is dropped rather than passed through. Setting it
                 // replaces any SNC_LIB the string already had.
                 if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB")))
-                    keyValuePair["SNC_LIB"] = Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB"); // GH-426: Allow snc lib to be configured in DSN
+                    keyValuePair["SNC_LIB"] = Environment.GetEnvironmentVariable("GARVOVEX_SNC_LIB"); // Allow snc lib to be configured in DSN
                 else
                     keyValuePair.Remove("SNC_LIB"); // re-create connection remove snc lib
 
@@ -142,7 +142,7 @@ namespace Garvovex.Connectors.SAP
                 }
 
                 // Process-wide, so it also affects every other destination in this process.
-                GeneralConfiguration.AnyDateTimeValueAllowed = true; // GH-166: Don't validate date/time from SAP
+                GeneralConfiguration.AnyDateTimeValueAllowed = true; // Don't validate date/time from SAP
                     
                 // The destination configuration is static and shared, so the last call replaces
                 // the settings for every instance.

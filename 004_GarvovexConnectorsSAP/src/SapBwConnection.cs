@@ -27,7 +27,7 @@ namespace Garvovex.Connectors.SAP
                 var sapBasis         = transportFunc.GetInt("SAP_BASIS");
                 // Stays 0 when the output parameter is absent, and then the feature checks below
                 // treat the system as having the old transport.
-                var transRelease     = 0; // GH-185 Check if connected SAP system supports dynamic features (0=old transport, >0 new transport)
+                var transRelease     = 0; // Check if connected SAP system supports dynamic features (0=old transport, >0 new transport)
 
                 try
                 {
@@ -57,7 +57,7 @@ namespace Garvovex.Connectors.SAP
                 bool isTransportApproved  = SapConstants.IsTransportApprovedBW(transportCurrent, sapBasis, transRelease);
                 string recTransport       = SapConstants.GetLatestTransportForBW(transportCurrent, sapBasis);
 
-                // GH-185 Dynamic feature configuration
+                // Dynamic feature configuration
                 if (SapConstants.IsFeatureAvailable("SAP-735", transRelease))
                     SapConstants.SapFeaturesSupported["SAP-735"] = true;
 
@@ -70,8 +70,8 @@ namespace Garvovex.Connectors.SAP
                 if (SapConstants.IsFeatureAvailable("SAP-1083", transRelease))
                     SapConstants.SapFeaturesSupported["SAP-1083"] = true;
 
-                // GH-707 - Connection covers BW Views as well
-                // GH-720 - Load info from BEx datasource
+                // Connection covers BW Views as well
+                // Load info from BEx datasource
                 string transportRelease = transportCurrent.Substring(0, 5);
                 if (! SapConstants.TranspStubBEx.Contains(transportRelease, StringComparer.InvariantCultureIgnoreCase))
                 {
