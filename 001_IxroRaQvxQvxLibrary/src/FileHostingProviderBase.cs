@@ -126,7 +126,7 @@ namespace IxroRa.Qvx.QvxLibrary
                                         }
                                     });
 
-                                    fileStreamPosition += (int)bytesWritten;
+                                    fileStreamPosition += bytesWritten;
                                     chunkCount++;
                                     QvxLogger.Debug($"gRPC FileHostingProvider - Write Chunk #{chunkCount} Complete (bytes: {memoryStream.Length})");
                                 }

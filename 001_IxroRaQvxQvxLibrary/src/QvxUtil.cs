@@ -12,7 +12,7 @@ namespace IxroRa.Qvx.QvxLibrary
 		internal static void WriteProperly(this BinaryWriter writer, string value)
 		{
 			var bytes = QvxConnection.StdEncoding.GetBytes(value);
-			writer.Write((int)bytes.Length);
+			writer.Write(bytes.Length);
 			writer.Write(bytes);
 		}
 
