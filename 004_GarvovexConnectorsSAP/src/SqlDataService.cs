@@ -146,8 +146,8 @@ namespace Garvovex.Connectors.SAP
                 paramCollection?.Set("JOBNUMBER", jobNumber);
                 paramCollection?.Set("TABLENAME", tableName);
 
-                var c = function.GetString("BATCHJOBNAME");
-                Log.InfoFormat("OpenStream invoked, returned TABLENAME:{0} JOBNUMBER:{1} BATCHJOBNAME:{2}", tableName, jobNumber, c);
+                var batchJobName = function.GetString("BATCHJOBNAME");
+                Log.InfoFormat("OpenStream invoked, returned TABLENAME:{0} JOBNUMBER:{1} BATCHJOBNAME:{2}", tableName, jobNumber, batchJobName);
 
                 // Each FIELDS row becomes a list of its column values as strings, in the
                 // function's field order.
