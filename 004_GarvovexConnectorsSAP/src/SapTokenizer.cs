@@ -270,10 +270,10 @@ namespace Garvovex.Connectors.SAP
 
         internal AToken GetToken(int index)
         {
-            var teke = new AToken();
+            var token = new AToken();
             // Out of range, including -1, gives an Unknown token, which OpenSQLRule_CheckLineEnd
             // treats as no break.
-            return index >= _tokens.Count ? teke : _tokens[index];
+            return index >= _tokens.Count ? token : _tokens[index];
         }
 
         private void AddToken(AToken.TokenTypes type, string str)
@@ -284,10 +284,10 @@ namespace Garvovex.Connectors.SAP
 
         private void AddToken(AToken.TokenTypes type, char c)
         {
-            string dumstr = null;
-            dumstr = dumstr + c.ToString();
-            var teke = new AToken(dumstr, type);
-            _tokens.Add(teke);
+            string tokenText = null;
+            tokenText = tokenText + c.ToString();
+            var token = new AToken(tokenText, type);
+            _tokens.Add(token);
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace Garvovex.Connectors.SAP
         private bool FindNum()
         {
             int index = _rawIndex;
-            string dumstr = null;
+            string tokenText = null;
             var hasDigit = false;
             var decimalCount = 0;
             var numStartIndex = 0;
@@ -307,7 +307,7 @@ namespace Garvovex.Connectors.SAP
             {
                 index++;
                 numStartIndex = 1;
-                dumstr += "-";
+                tokenText += "-";
             }
 
             while (index < _textLen)
@@ -315,7 +315,7 @@ namespace Garvovex.Connectors.SAP
                 char ch = _rawStr[index];
                 if (char.IsDigit(ch))
                 {
-                    dumstr += ch.ToString();
+                    tokenText += ch.ToString();
                     hasDigit = true;
                     index++;
                 }
@@ -326,7 +326,7 @@ namespace Garvovex.Connectors.SAP
                         char peekChar = _rawStr[index + 1];
                         if (char.IsDigit(peekChar))
                         {
-                            dumstr += ch.ToString();
+                            tokenText += ch.ToString();
                             index++;
                             decimalCount++;
                             continue;
@@ -341,47 +341,47 @@ namespace Garvovex.Connectors.SAP
 
             // A lone "-" (length 1 with numStartIndex 1) is not a number and is left to the other
             // finders.
-            if (dumstr == null || dumstr.Length <= numStartIndex)
+            if (tokenText == null || tokenText.Length <= numStartIndex)
                 return false;
 
-            AddToken(AToken.TokenTypes.Digit, dumstr);
-            _rawIndex += dumstr.Length;
+            AddToken(AToken.TokenTypes.Digit, tokenText);
+            _rawIndex += tokenText.Length;
             return true;
         }
 
         private bool FindAlphaNum()
         {
             int index = _rawIndex;
-            string dumstr = string.Empty;
+            string tokenText = string.Empty;
 
             while (index < _textLen)
             {
                 char ch = _rawStr[index];
                 if (char.IsLetterOrDigit(ch) || !(_alphNumStr.IndexOf(ch) == -1))
                 {
-                    dumstr += ch.ToString();
+                    tokenText += ch.ToString();
                     index++;
                 }
                 else
                 {
                     // A word directly followed by '(' keeps the bracket, e.g. "SUM(" as one token,
                     // except IN so "IN(" stays a list.
-                    if (dumstr.Length > 0 && dumstr.ToUpperInvariant() != "IN" && ch == '(')
+                    if (tokenText.Length > 0 && tokenText.ToUpperInvariant() != "IN" && ch == '(')
                     {
-                        dumstr += ch.ToString();
+                        tokenText += ch.ToString();
                         break;
                     }
                     break;
                 }
             }
 
-            if (!(dumstr.Length > 0))
+            if (!(tokenText.Length > 0))
                 return false;
 
             // Words are upper-cased, so later keyword checks compare against upper-case literals
             // only.
-            AddToken(AToken.TokenTypes.Alphanum, dumstr.ToUpper(CultureInfo.InvariantCulture));
-            _rawIndex += dumstr.Length;
+            AddToken(AToken.TokenTypes.Alphanum, tokenText.ToUpper(CultureInfo.InvariantCulture));
+            _rawIndex += tokenText.Length;
             return true;
         }
 
@@ -451,9 +451,9 @@ namespace Garvovex.Connectors.SAP
         {
             if (!(index < _tokens.Count)) return string.Empty;
 
-            var teke = _tokens[index];
-            var ret = teke.SqlAddSpaceAndGetVal(_prevToken);
-            _prevToken = teke;
+            var token = _tokens[index];
+            var ret = token.SqlAddSpaceAndGetVal(_prevToken);
+            _prevToken = token;
             return ret;
         }
 
@@ -494,17 +494,17 @@ namespace Garvovex.Connectors.SAP
                 return;
             }
 
-            string dumstr = string.Empty;
-            dumstr += curChar.ToString();
+            string tokenText = string.Empty;
+            tokenText += curChar.ToString();
 
             char nextch = _rawStr[fromIndex];
             _rawIndex = fromIndex;
             if (!(_comparisonStr.IndexOf(nextch) == -1))
             {
-                dumstr += nextch.ToString();
+                tokenText += nextch.ToString();
                 _rawIndex++;
             }
-            AddToken(AToken.TokenTypes.Comparison, dumstr);
+            AddToken(AToken.TokenTypes.Comparison, tokenText);
         }
 
         private bool CheckMatch(char chk, int index)
