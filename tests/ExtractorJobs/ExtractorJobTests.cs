@@ -86,7 +86,7 @@ namespace Tests.ExtractorJobs
             Assert.Empty(Json("getOwners")["owners"]);
             Assert.Equal("This select statement has been validated.",
                 (string)Json("executeCommand", "validateCommand", "select", "")["userNotificationInfo"]["description"]);
-            // ExecuteSql answers the SDK's fixed sample table (notes V8), whatever the statement.
+            // ExecuteSql answers the SDK's fixed sample table, whatever the statement.
             Assert.Equal("Table1", (string)Json("ExecuteSql", "SELECT 1")["table"]["name"]);
         }
 
@@ -100,7 +100,7 @@ namespace Tests.ExtractorJobs
             var fields = Json("getFields", "", "", "0FI_GL_4")["fields"];
             Assert.Equal(new[] { "BUKRS", "GJAHR", "BELNR", "BUDAT", "CPUTM", "DMBTR", "WAERS" }, fields.Select(f => (string)f["name"]));
 
-            // The preview answers the reader's fixed sample rows without asking SAP (notes V8).
+            // The preview answers the reader's fixed sample rows without asking SAP.
             var preview = Json("getPreview", "", "", "0FI_GL_4", "0FI_GL_4");
             Assert.Equal("MyString", (string)preview["qPreview"][0]["values"][0]);
 
@@ -125,7 +125,7 @@ namespace Tests.ExtractorJobs
             var tables = Json("getTables", "", "", Select(1))["tables"];
             Assert.Equal("0COSTCENTER_0101_HIER", (string)tables.Single()["name"]);
 
-            // The Extractor's metadata service does not implement table hierarchies (notes M6).
+            // The Extractor's metadata service does not implement table hierarchies.
             var fromHierarchy = Json("getTablesFromHierarchy", "", "", Select(1), "0COSTCENTER_0101_HIER", "");
             Assert.False((bool)fromHierarchy["success"]);
             Assert.Equal("GetTableHierarchy() not implemented!", (string)fromHierarchy["message"]);
