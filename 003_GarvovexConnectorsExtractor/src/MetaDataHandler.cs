@@ -26,7 +26,7 @@ namespace Garvovex.Connectors.Extractor {
         public bool InitIndexList(ref string errorMsg) {
             var metaDataParsed = _metaData.Split(new string[] {"!#|"}, System.StringSplitOptions.None);
             // Message type 6 carries metadata, type 4 an error text; anything else returns false.
-            if (metaDataParsed.Length > 4 && int.Parse(metaDataParsed[0]) == 6) {
+            if (metaDataParsed.Length > 4 && int.Parse(metaDataParsed[0]) == (int)Const.CmdType.TypeGeneric) {
                 //normal metadata
                 if (metaDataParsed[1] == "METADATA") {
                     // Field count sits at index 3; each field then takes four tokens (type, name,
@@ -81,7 +81,7 @@ namespace Garvovex.Connectors.Extractor {
                 }
             }
             //something went wrong
-            else if (metaDataParsed.Length > 2 && int.Parse(metaDataParsed[0]) == 4) {
+            else if (metaDataParsed.Length > 2 && int.Parse(metaDataParsed[0]) == (int)Const.CmdType.TypeTextMessage) {
                 // An empty error text leaves the caller's message unchanged.
                 if (metaDataParsed[2].Length > 0) {
                     errorMsg = metaDataParsed[2];

@@ -38,7 +38,7 @@ namespace Garvovex.Connectors.Extractor {
             //dataobjects will always be bigger or equal to the length Received
             //-> no problems with overflow
             do {
-                const int dataLength = 1024*1024;
+                const int dataLength = Const.ReceiveBufferSize;
                 var dataObject = new byte[dataLength];
                 // Timeout is given in seconds; a read that times out throws.
                 stream.ReadTimeout = timeoutValue * 1000;

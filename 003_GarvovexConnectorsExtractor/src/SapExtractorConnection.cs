@@ -680,7 +680,7 @@ namespace Garvovex.Connectors.Extractor
                 var port = int.Parse(portConfig.Value);
                 this._tcpClient = new TcpClient(hostConfig.Value, port);
                 // Sets a 4 MB receive buffer.
-                this._tcpClient.ReceiveBufferSize = 4 * 1024 * 1024; // 4MB
+                this._tcpClient.ReceiveBufferSize = Const.ReceiveTcpSize; // 4MB
 
                 var netWorkStream = this._tcpClient.GetStream();
                 var opCode = ((int) Const.CmdType.TypeTestConnection).ToString();
@@ -764,7 +764,7 @@ namespace Garvovex.Connectors.Extractor
                     var eSock = (System.Net.Sockets.SocketException)ioe.InnerException;
                     // Winsock 10053 and 10054 are a connection aborted or reset by the peer. Only
                     // these two are turned into the settings message.
-                    if (eSock != null && (eSock.ErrorCode == 10053 || eSock.ErrorCode == 10054))
+                    if (eSock != null && (eSock.ErrorCode == Const.WSAECONNABORTED || eSock.ErrorCode == Const.WSAECONNRESET))
                     {
                         var clientIpAddress =
                             Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(
@@ -918,7 +918,7 @@ namespace Garvovex.Connectors.Extractor
             {
                 _log.Info("*************************************  CompareBuf returned false *******");
 
-                var buf1 = new byte[1024 * 1024];
+                var buf1 = new byte[Const.ReceiveBufferSize];
 
                 // read all
                 do
@@ -941,7 +941,7 @@ namespace Garvovex.Connectors.Extractor
             var stopReceived = true;
 
             // start of rcv loop
-            var rcvBuf = new byte[1024 * 1024]; // use a big buffer
+            var rcvBuf = new byte[Const.ReceiveBufferSize]; // use a big buffer
             do
             {
                 int numBytes = stream.Read(rcvBuf, 0, rcvBuf.Length);
