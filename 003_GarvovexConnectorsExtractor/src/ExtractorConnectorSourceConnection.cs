@@ -89,13 +89,11 @@ namespace Garvovex.Connectors.Extractor
                     }
                     else if (property.Value == "1")
                     {
-                        var val = ConnectionProperties.PropertiesList.FirstOrDefault(p => p.Name == "ASHOST");
-
                         var removed = ConnectionProperties.PropertiesList.Where(p => p.AttributeConditionList != null && p.AttributeConditionList.Any(acm => acm.Type == AttributeConditionType.TrueWhenEquals && acm.PropertyName == "servertype" && acm.PropertyValue == "0")).ToList();
                         foreach (var item in removed) ConnectionProperties.PropertiesList.Remove(item);
                     }
                 }
-                bool bRes = _connection.SapTestConnection(ConnectionProperties);
+                _connection.SapTestConnection(ConnectionProperties);
                 return true;
             }
             catch (Exception exp)

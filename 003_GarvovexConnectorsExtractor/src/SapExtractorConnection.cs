@@ -1069,9 +1069,6 @@ namespace Garvovex.Connectors.Extractor
                         var hour = substring.Substring(0, 2);
                         var minutes = substring.Substring(2, 2);
                         var seconds = substring.Substring(4, 2);
-                        double hours = int.Parse(hour);
-                        double mins = int.Parse(minutes);
-                        double secs = int.Parse(seconds);
 
                         res[i] = new TimeSpan(int.Parse(hour), int.Parse(minutes), int.Parse(seconds));
                     }

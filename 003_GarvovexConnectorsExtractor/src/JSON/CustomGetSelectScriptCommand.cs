@@ -104,8 +104,7 @@ namespace Garvovex.Connectors.Extractor.JSON
                     var aliases = queryBuilderInfo.Fields.Select(f =>
                     {
                         var alias = tableInfo.Fields.FirstOrDefault(tableField => tableField.Name == f.IdentifierName)?.Alias;
-                        var displayName = string.Format(@"{0}.{1}", f.IdentifierName, alias);
-                        return displayName;
+                        return string.Format(@"{0}.{1}", f.IdentifierName, alias);
                     });
 
                     var preceddingLoad = new LoadStatementBuilderService().Build(selectedFields,
@@ -121,8 +120,7 @@ namespace Garvovex.Connectors.Extractor.JSON
 
             }
 
-            var dataContractResponse = new Response(generatedScriptList, queryBuilderService.GeneratesCustomLoadStatement(props));
-            return dataContractResponse;
+            return new Response(generatedScriptList, queryBuilderService.GeneratesCustomLoadStatement(props));
         }
 
         internal static void GetTableCustomParameters(IConnectorMetadataService metadataService, IList<string> tableQualifiers, string propertiesSetId, out string dbName, out string ownerName)

@@ -67,7 +67,7 @@ namespace Garvovex.Connectors.Extractor.JSON
             // metadata and field parameters alone.
             SourceQueryDescriptor sourceQueryDescriptor = 
                 this.connectorSourceDataReaderFactory.GetDefaultQueryDescriptor(commandContext, null, sourceInfoMetadata, fieldParameters);
-            IConnectorSourceDataReader connectorSourceDataReader = this.connectorSourceDataReaderFactory.Create(sourceConnection, sourceQueryDescriptor);
+            this.connectorSourceDataReaderFactory.Create(sourceConnection, sourceQueryDescriptor);
 
             // The reader is created but not read, so the rows returned are those already in
             // previewRows at this point.

@@ -190,8 +190,7 @@ namespace Garvovex.Connectors.Extractor.Services
                 
 
             }
-            string query = sb.ToString();
-                return query;
+            return sb.ToString();
         }
 
         /// <summary>
