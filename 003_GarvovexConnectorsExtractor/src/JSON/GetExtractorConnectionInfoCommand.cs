@@ -32,7 +32,7 @@ namespace Garvovex.Connectors.Extractor.JSON
                 parameters.IncludeCredentials ? parameters.UserId : null,
                 parameters.IncludeCredentials ? parameters.CredentialsConnectionString : null) as T;
 
-            return new Response<T>((connectionProperties as ConnectionProperties)?.SetKeyDisplayName,
+            return new Response<T>(connectionProperties?.SetKeyDisplayName,
                 connectionProperties, _connectorMetadataService.VersionTag);
 		}
 
