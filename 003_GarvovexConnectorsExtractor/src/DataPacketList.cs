@@ -185,9 +185,9 @@ namespace Garvovex.Connectors.Extractor
             if (!_waitingForData)
             { 
                 // find StartCode
-                bool bFound = false;
+                bool bStartFound = false;
 
-                for (int nOneByteArrayIndex = startPos._listIndex; nOneByteArrayIndex < _listOfBytes.Count && !bFound; nOneByteArrayIndex++)
+                for (int nOneByteArrayIndex = startPos._listIndex; nOneByteArrayIndex < _listOfBytes.Count && !bStartFound; nOneByteArrayIndex++)
                 {
                     byte[] OneByteArray = _listOfBytes[nOneByteArrayIndex];
                     int nCountBytesInArray = _listOfSizes[nOneByteArrayIndex];
@@ -215,22 +215,22 @@ namespace Garvovex.Connectors.Extractor
 
                             stopPos.Copy(startPos);
 
-                            bFound = true;
+                            bStartFound = true;
                             break;
                         }
                     } // end of for - find startPos
-                    if (!bFound)
+                    if (!bStartFound)
                         startPos._rowPos = 0;
                 }
 
-                if (!bFound)
+                if (!bStartFound)
                     return false; // couldn't find StartPacket code
             } // if not waiting for next data
 
             // find StopPacket
-            bool bFound2 = false;
+            bool bStopFound = false;
 
-            for (int nOneByteArrayIndex = stopPos._listIndex; nOneByteArrayIndex < _listOfBytes.Count && !bFound2; nOneByteArrayIndex++)
+            for (int nOneByteArrayIndex = stopPos._listIndex; nOneByteArrayIndex < _listOfBytes.Count && !bStopFound; nOneByteArrayIndex++)
             {
                 byte[] OneByteArray = _listOfBytes[nOneByteArrayIndex];
                 int nCountBytesInArray = _listOfSizes[nOneByteArrayIndex];
@@ -242,7 +242,7 @@ namespace Garvovex.Connectors.Extractor
                         // the pattern is found!
                         // we know its position : endex, rowPos
                         _log.InfoFormat("Found *** StopPacket *** at listIndex: {0}, rowPos: {1}", nOneByteArrayIndex, nOneByteArrayPos);
-                        bFound2 = true;
+                        bStopFound = true;
                         _waitingForData = false;
                         _stopPos.SetPos(nOneByteArrayIndex, nOneByteArrayPos);
                         break;
@@ -250,7 +250,7 @@ namespace Garvovex.Connectors.Extractor
                 }
                 // A stop marker may straddle two chunks; this looks at the chunk tail and, where a
                 // straddle is possible, checks across the boundary.
-                if (!bFound2 && nCountBytesInArray >= 3 && (   !(OneByteArray[nCountBytesInArray - 3] != Const.StopPacket[0] && OneByteArray[nCountBytesInArray - 3 + 1] != Const.StopPacket[0])
+                if (!bStopFound && nCountBytesInArray >= 3 && (   !(OneByteArray[nCountBytesInArray - 3] != Const.StopPacket[0] && OneByteArray[nCountBytesInArray - 3 + 1] != Const.StopPacket[0])
                     || (OneByteArray[nCountBytesInArray - 1] == Const.StopPacket[0])))
                 {
                     // check end of buffer as well - in case the bytes aren't in same buf
@@ -260,17 +260,17 @@ namespace Garvovex.Connectors.Extractor
                         // the pattern is found!
                         // we know its position : endex, rowPos
                         _log.InfoFormat("Found *** StopPacket *** end of Buf, at listIndex: {0}, rowPos: {1}", nOneByteArrayIndex, nOneBytePos);
-                        bFound2 = true;
+                        bStopFound = true;
                         _waitingForData = false;
                         _stopPos.SetPos(nOneByteArrayIndex, nOneBytePos);
                     }
                 }
 
-                if (!bFound2)
+                if (!bStopFound)
                     stopPos._rowPos = 0;
             }
 
-            if (!bFound2)
+            if (!bStopFound)
             {
                 _log.Info("WaitingForData : true");
                 // Kept so the next call resumes the stop search instead of finding the start
@@ -461,17 +461,17 @@ namespace Garvovex.Connectors.Extractor
         }
 
         // only up to 3 bytes
-        private bool CheckEndOfBufValues(int kIndex, ref int mPos)
+        private bool CheckEndOfBufValues(int listIndex, ref int rowPos)
         {
             // Needs a following chunk holding at least 3 bytes, so that the 6 bytes from size - 3
             // are real data.
-            if (kIndex + 1 >= _listOfBytes.Count) // the last list reached end
+            if (listIndex + 1 >= _listOfBytes.Count) // the last list reached end
                 return false;
 
-            if (_listOfSizes[kIndex + 1] < 3)
+            if (_listOfSizes[listIndex + 1] < 3)
                 return false;
 
-            ListPosition pos = new ListPosition(kIndex, mPos);
+            ListPosition pos = new ListPosition(listIndex, rowPos);
             byte[] myBytes = PopulateBuf(pos, 6); // some quick work - shouldn't be more
 
             bool bFound = false;
@@ -480,8 +480,8 @@ namespace Garvovex.Connectors.Extractor
                 if (myBytes[j] == Const.StopPacket[0] && myBytes[j + 1] == Const.StopPacket[1] && myBytes[j + 2] == Const.StopPacket[2] && myBytes[j + 3] == Const.StopPacket[3])
                 {
                     bFound = true;
-                    // mPos becomes the offset of the marker start within the chunk.
-                    mPos += j;
+                    // rowPos becomes the offset of the marker start within the chunk.
+                    rowPos += j;
                     break;
                 }
             }

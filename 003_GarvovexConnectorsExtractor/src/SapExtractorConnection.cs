@@ -620,14 +620,14 @@ namespace Garvovex.Connectors.Extractor
             int i = index + 1;
             for (; i < tokCnt && !found; i++)
             {
-                var tu = tok.GetToken(i).Val();
+                var tokenValue = tok.GetToken(i).Val();
 
                 for (int j = 0; j < keywordCount && !found; j++)
                 {
-                    if (tu == keywords[j])
+                    if (tokenValue == keywords[j])
                     {
                         found = true;
-                        searchWord = tu;
+                        searchWord = tokenValue;
                     }
                 }
             }
@@ -1033,10 +1033,10 @@ namespace Garvovex.Connectors.Extractor
             for (int i = 0; i < fCount; i++)
             {
 
-                int l = _metaDataHandler.GetMetaField(i)._startIndex;
+                int startIndex = _metaDataHandler.GetMetaField(i)._startIndex;
                 int len = _metaDataHandler.GetMetaField(i)._length;
                 string type = _metaDataHandler.GetMetaField(i)._type;
-                string substring = row.Substring(l, len);
+                string substring = row.Substring(startIndex, len);
 
 
                 if (type == "DATS")
@@ -1082,10 +1082,10 @@ namespace Garvovex.Connectors.Extractor
                     // value stays a string either way.
                     if (substring.EndsWith("-")) // fix for negative numbers being behind sign
                     {
-                        var tmp0 = substring.Substring(0, substring.Length-1);
+                        var withoutSign = substring.Substring(0, substring.Length-1);
 
-                        if (double.TryParse(tmp0, NumberStyles.Any, NumberFormatInfo.InvariantInfo, out d))
-                            substring = "-" + tmp0.Trim();
+                        if (double.TryParse(withoutSign, NumberStyles.Any, NumberFormatInfo.InvariantInfo, out d))
+                            substring = "-" + withoutSign.Trim();
                         else
                             _log.Debug($"Could not parse into double: [{substring}]");
                     }
