@@ -89,9 +89,9 @@ namespace Garvovex.Connectors.Extractor
             _tokens.Add(t);
         }
         private void AddToken(AToken.TokenTypes type, char c) {
-            string v3 = null;
-            v3 += c.ToString();
-            var t = new AToken(v3, type);
+            string text = null;
+            text += c.ToString();
+            var t = new AToken(text, type);
             _tokens.Add(t);
         }
         /// <summary>
@@ -103,11 +103,11 @@ namespace Garvovex.Connectors.Extractor
             string digStr = null;
             bool isUnsignedNum = false;
             int n = 0;
-            int hdrVar = 0;
-            // hdrVar counts the minus so a lone "-" with no digits is rejected below.
+            int signLength = 0;
+            // signLength counts the minus so a lone "-" with no digits is rejected below.
             if (CheckMatch('-', i)) {
                 i++;
-                hdrVar = 1;
+                signLength = 1;
                 digStr += "-";
             }
             while (i < _textLen) {
@@ -137,7 +137,7 @@ namespace Garvovex.Connectors.Extractor
                 }
                 break;
             }
-            if (digStr == null || digStr.Length <= hdrVar)
+            if (digStr == null || digStr.Length <= signLength)
                 return false;
             AddToken(AToken.TokenTypes.Digit, digStr);
             // Advancing by the string length works because every consumed character was appended
