@@ -30,7 +30,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
             // Expected layout: [0] the selection JSON, [1] a JSON list of select properties, [2]
             // the query string, [3] an optional flag text; [0] and [2] are indexed directly, so
             // fewer than three entries throws.
-            var selxInfoJsonString = userParameters[0];
+            var queryBuilderInfoListJson = userParameters[0];
 
             var customParameters = new Dictionary<string, string>();
             string qs = userParameters[2];
@@ -56,7 +56,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                 forQDL = userParameters[3].Contains("QDL");
             }
 
-            var queryBuilderInfoList = JsonUtils.ParseJson<List<QueryBuilderInfo>>(selxInfoJsonString);
+            var queryBuilderInfoList = JsonUtils.ParseJson<List<QueryBuilderInfo>>(queryBuilderInfoListJson);
             return new GetGeneratedScriptCommandParameters(connectionString, userId, credentialsConnectionString,
                 customParameters, selProperties, qs, queryBuilderInfoList, forQDL);
         }

@@ -21,10 +21,10 @@ namespace Garvovex.Connectors.SDK.Common.Commands
         {
             // Index 0 must hold a JSON array of QueryBuilderInfo, and index 1 the select
             // properties. Fewer than two entries fail at these lines.
-            var queryBuilerInfoListArg = userParameters[0];
+            var queryBuilderInfoListJson = userParameters[0];
             var selectPropertiesJson = CommandUtils.GetPropertiesFromUserParameters(userParameters, 1);
 
-            List<QueryBuilderInfo> queryBuilderInfoList = JsonUtils.ParseJson<List<QueryBuilderInfo>>(queryBuilerInfoListArg);
+            List<QueryBuilderInfo> queryBuilderInfoList = JsonUtils.ParseJson<List<QueryBuilderInfo>>(queryBuilderInfoListJson);
 
             var customParameters = new Dictionary<string, object>();
             // Index 2 is optional. If it is absent or blank, an empty dictionary is passed on

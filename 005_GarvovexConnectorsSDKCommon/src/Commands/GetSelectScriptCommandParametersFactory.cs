@@ -22,13 +22,13 @@ namespace Garvovex.Connectors.SDK.Common.Commands
             // Expected layout: [0] the selection JSON, [1] custom parameters, [2] global table
             // properties, [4] connection name; index 3 is not read, and [0] is indexed directly,
             // so an empty array throws.
-            var selectInfoJserList = userParameters[0];
+            var queryBuilderInfoListJson = userParameters[0];
 
             var customParameters = CommandUtils.GetPropertiesFromUserParameters(userParameters, 1);
             var globalTableProperties = CommandUtils.GetPropertiesFromUserParameters(userParameters, 2);
             var connectionName = CommandUtils.GetUserParameter(userParameters, 4);
 
-            var queryBuilderInfoList = JsonUtils.ParseJson<List<QueryBuilderInfo>>(selectInfoJserList);
+            var queryBuilderInfoList = JsonUtils.ParseJson<List<QueryBuilderInfo>>(queryBuilderInfoListJson);
             // The table properties dictionary always starts empty and goes into the constructor's
             // custom parameters slot.
             var tablePropertiesDictionary = new Dictionary<string, object>();
