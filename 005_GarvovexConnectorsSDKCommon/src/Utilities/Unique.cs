@@ -30,9 +30,9 @@ namespace Garvovex.Connectors.SDK.Common.Utilities
             var baseName = newItemName;
             var uniqueName = baseName;
 
-            var enumerator = items.Select(nameSelector).ToArray();
+            var itemsNames = items.Select(nameSelector).ToArray();
             int postfix = 0;
-            while(enumerator.Contains(uniqueName))
+            while(itemsNames.Contains(uniqueName))
             {
                 uniqueName = string.Format(uniqPostfixFormat, baseName, postfix);
                 postfix++;
