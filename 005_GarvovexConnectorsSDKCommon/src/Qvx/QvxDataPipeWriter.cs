@@ -45,7 +45,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteInt16(int nonNullIndicatorIndex, object dataObject)
         {
             short tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is short)
             {
@@ -53,7 +53,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             }
             else if (dataObject == null)
             {
-                isnull = false;
+                hasValue = false;
                 tempVal = 0;
             }
             else
@@ -65,13 +65,12 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 }
                 else
                 {
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
-            // Despite its name, isnull is true when a value is present. Only the indicator byte is
-            // set when it is false.
-            if (isnull)
+            // Only the indicator byte is set when there is no value.
+            if (hasValue)
             {
                 // Least significant byte first, so 0x1234 becomes 0x34 0x12.
                 fieldBuffer[fieldBufferIndex++] = (byte)tempVal;
@@ -89,7 +88,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteInt32(int nonNullIndicatorIndex, object dataObject)
         {
             int tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is int)
             {
@@ -97,7 +96,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             }
             else if (dataObject == null)
             {
-                isnull = false;
+                hasValue = false;
                 tempVal = 0;
             }
             else
@@ -109,11 +108,11 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 }
                 else
                 {
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
-            if (isnull)
+            if (hasValue)
             {
                 fieldBuffer[fieldBufferIndex++] = (byte)tempVal;
                 fieldBuffer[fieldBufferIndex++] = (byte)(tempVal >> 8);
@@ -132,7 +131,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteInt64(int nonNullIndicatorIndex, object dataObject)
         {
             long tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is long)
             {
@@ -140,7 +139,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             }
             else if (dataObject == null)
             {
-                isnull = false;
+                hasValue = false;
                 tempVal = 0;
             }
             else
@@ -152,11 +151,11 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 }
                 else
                 {
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
-            if (isnull)
+            if (hasValue)
             {
                 fieldBuffer[fieldBufferIndex++] = (byte)tempVal;
                 fieldBuffer[fieldBufferIndex++] = (byte)(tempVal >> 8);
@@ -180,7 +179,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteUInt16(int nonNullIndicatorIndex, object dataObject)
         {
             ushort tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is ushort)
             {
@@ -188,7 +187,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             }
             else if (dataObject == null)
             {
-                isnull = false;
+                hasValue = false;
                 tempVal = 0;
             }
             else
@@ -200,11 +199,11 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 }
                 else
                 {
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
-            if (isnull)
+            if (hasValue)
             {
                 fieldBuffer[fieldBufferIndex++] = (byte)tempVal;
                 fieldBuffer[fieldBufferIndex++] = (byte)(tempVal >> 8);
@@ -221,7 +220,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteUInt32(int nonNullIndicatorIndex, object dataObject)
         {
             uint tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is uint)
             {
@@ -229,7 +228,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             }
             else if (dataObject == null)
             {
-                isnull = false;
+                hasValue = false;
                 tempVal = 0;
             }
             else
@@ -241,11 +240,11 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 }
                 else
                 {
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
-            if (isnull)
+            if (hasValue)
             {
                 fieldBuffer[fieldBufferIndex++] = (byte)tempVal;
                 fieldBuffer[fieldBufferIndex++] = (byte)(tempVal >> 8);
@@ -264,7 +263,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteUInt64(int nonNullIndicatorIndex, object dataObject)
         {
             ulong tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is ulong)
             {
@@ -272,7 +271,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             }
             else if (dataObject == null)
             {
-                isnull = false;
+                hasValue = false;
                 tempVal = 0;
             }
             else
@@ -284,11 +283,11 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 }
                 else
                 {
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
-            if (isnull)
+            if (hasValue)
             {
                 fieldBuffer[fieldBufferIndex++] = (byte)tempVal;
                 fieldBuffer[fieldBufferIndex++] = (byte)(tempVal >> 8);
@@ -592,7 +591,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteReal(int nonNullIndicatorIndex, object dataObject)
         {
             double tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is double)
             {
@@ -634,18 +633,18 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                     // style, so "1 234.5" becomes 1234.5.
                     if (!double.TryParse(tempObj.Replace(" ", ""), NumberStyles.Any, CultureInfo.InvariantCulture, out tempVal))
                     {
-                        isnull = false;
+                        hasValue = false;
                         ThrowDataParseError(tempObj, "The value '{0}' could not be converted to type double");
                     }
                 }
                 else
                 {
                     fieldBuffer[nonNullIndicatorIndex] = 1;
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
-            if (!isnull) return;
+            if (!hasValue) return;
 
             foreach (var b in BitConverter.GetBytes(tempVal))
             {
@@ -661,7 +660,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         private void WriteByte(int fieldIndex, int nonNullIndicatorIndex, object dataObject)
         {
             byte tempVal;
-            var isnull = true;
+            var hasValue = true;
 
             if (dataObject is byte)
             {
@@ -669,7 +668,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             }
             else if (dataObject == null)
             {
-                isnull = false;
+                hasValue = false;
                 tempVal = 0;
             }
             else if (dataObject is Boolean && isBitLookup[fieldIndex])
@@ -712,12 +711,12 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                 }
                 else
                 {
-                    isnull = false;
+                    hasValue = false;
                     tempVal = 0;
                 }
             }
 
-            if (isnull)
+            if (hasValue)
             {
                 fieldBuffer[fieldBufferIndex++] = tempVal;
             }
