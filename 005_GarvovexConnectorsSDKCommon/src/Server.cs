@@ -942,11 +942,11 @@ namespace Garvovex.Connectors.SDK.Common
 
         internal QvxReply HandleRequestAndException(QvxRequest request, EngineCallContext engineCallContext)
         {
-            QvxReply QvxReply;
+            QvxReply reply;
 
             try
             {
-                QvxReply = HandleRequest(request, engineCallContext);
+                reply = HandleRequest(request, engineCallContext);
             }
             catch (Exception ex)
             {
@@ -956,11 +956,11 @@ namespace Garvovex.Connectors.SDK.Common
                 // every other exception becomes an execution-failed reply with its message.
                 if (ex is QvxPleaseSendReplyException)
                 {
-                    QvxReply = ((QvxPleaseSendReplyException)ex).QvxReply;
+                    reply = ((QvxPleaseSendReplyException)ex).QvxReply;
                 }
                 else
                 {
-                    QvxReply = new QvxReply
+                    reply = new QvxReply
                     {
                         Result = QvxResult.QVX_EXECUTION_FAILED,
                         OutputValues = null,
@@ -969,20 +969,20 @@ namespace Garvovex.Connectors.SDK.Common
                 }
             }
 
-            return QvxReply;
+            return reply;
         }
 
         private void OnError(Exception ex)
         {
-            QvxReply QvxReply;
+            QvxReply reply;
 
             if (ex is QvxPleaseSendReplyException)
             {
-                QvxReply = ((QvxPleaseSendReplyException)ex).QvxReply;
+                reply = ((QvxPleaseSendReplyException)ex).QvxReply;
             }
             else
             {
-                QvxReply = new QvxReply
+                reply = new QvxReply
                 {
                     Result = QvxResult.QVX_EXECUTION_FAILED,
                     OutputValues = null,
@@ -990,9 +990,9 @@ namespace Garvovex.Connectors.SDK.Common
                 };
             }
 
-            IxroRa.Qvx.QvxLibrary.Logging.QvxLogger.Error(QvxReply.ErrorMessage);
+            IxroRa.Qvx.QvxLibrary.Logging.QvxLogger.Error(reply.ErrorMessage);
 
-            this.MExecuteError = QvxReply;
+            this.MExecuteError = reply;
         }
 
         private void OnClearExecuteError()
