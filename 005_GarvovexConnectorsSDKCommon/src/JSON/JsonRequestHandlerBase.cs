@@ -76,9 +76,9 @@ namespace Garvovex.Connectors.SDK.Common.JSON
                         SdkLogger.Debug($"JsonRequestHandlerBase.HandleJsonRequest(), Executing {command.GetType().Name}...", engineCallContext);
                         // User id and password arrive encoded and are decoded only when non-empty,
                         // so the parameters factory sees null for missing values.
-                        var su = string.IsNullOrEmpty(userId) ? null : IxroRa.Qvx.QvxLibrary.ConnectionStringParser.Decode(userId);
-                        var sp = string.IsNullOrEmpty(password) ? null : IxroRa.Qvx.QvxLibrary.ConnectionStringParser.Decode(password);
-                        var parameters = registration.ParametersFactory.Create(connectionString, su, sp, userParameters);
+                        var decodedUserId = string.IsNullOrEmpty(userId) ? null : IxroRa.Qvx.QvxLibrary.ConnectionStringParser.Decode(userId);
+                        var decodedPassword = string.IsNullOrEmpty(password) ? null : IxroRa.Qvx.QvxLibrary.ConnectionStringParser.Decode(password);
+                        var parameters = registration.ParametersFactory.Create(connectionString, decodedUserId, decodedPassword, userParameters);
                         response = command.Execute(new CommandContext(clientSessionId, engineCallContext), parameters);
 
                         if (response.Success == true)
