@@ -257,7 +257,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
             catch (Exception ex)
             {
                 // Only the innermost exception message is logged. No exception object is attached.
-                SdkLogger.Error(ex.GetBaseException().Message, (Exception)null);
+                SdkLogger.Error(ex.GetBaseException().Message, null);
             }
 
             return rowCount;

@@ -43,7 +43,7 @@ namespace Garvovex.Connectors.SDK.Common.Factories
         protected ConnectionProperties CreateFromJsonInternal<T>(string json, string userId, string credentialsConnectionString)
             where T : ConnectionProperties
         {
-            var properties = (ConnectionProperties)(JsonUtils.ParseJson<T>(json));
+            ConnectionProperties properties = JsonUtils.ParseJson<T>(json);
 
             // An empty input type on the first property marks a flat name-value list rather than
             // full property definitions.
