@@ -346,7 +346,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
                     {
                         var rowBatch = dataRow[0] as RowBatch;
 
-                        ((List<object[]>)rowBatch.Rows).ForEach(r => DirectQvxDataRowWrite(qvxWriter, r));
+                        rowBatch.Rows.ForEach(r => DirectQvxDataRowWrite(qvxWriter, r));
                     }
                     else
                     {
