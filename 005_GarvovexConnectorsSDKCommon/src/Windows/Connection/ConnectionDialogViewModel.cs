@@ -88,13 +88,13 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Connection
             // Materialised once because the sequence is walked twice below, and
             // ResolveDynamicPropertyLists mutates the items' option lists before the view models
             // are built from them.
-            var ssc = sourceConfigurationSelectionProperties as IList<Property> ?? sourceConfigurationSelectionProperties.ToList();
+            var sourceConfigurationSelectionList = sourceConfigurationSelectionProperties as IList<Property> ?? sourceConfigurationSelectionProperties.ToList();
 
             // Dynamic option lists must be filled before
             // InitSourceConfigurationSelectionProperties builds view models and looks for the
             // default option among them.
-            ResolveDynamicPropertyLists(properties, ssc);
-            InitSourceConfigurationSelectionProperties(ssc);
+            ResolveDynamicPropertyLists(properties, sourceConfigurationSelectionList);
+            InitSourceConfigurationSelectionProperties(sourceConfigurationSelectionList);
 
             // Needs to be done for handling dynamic lists in combination with onPropertChangedHandling
             RegisterSelectPropertyChanges();
