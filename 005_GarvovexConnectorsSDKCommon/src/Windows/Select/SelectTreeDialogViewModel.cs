@@ -588,10 +588,10 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
                 fieldInfos.TreeForeach(t => t.NestedTables, t => t.SelectedFieldFullNames.Clear(), t => t.TableKey != this.SelectedDataSourceObject.Metadata.Key);
                 queryText = queryBuilderService.BuildForPreview(sourceInfoMetadata, rootTableVm.Metadata, fieldInfos, null);
 
-                bool x;
+                bool isValid;
                 // The validity flag is ignored here. Preview runs with whatever option values are
                 // present.
-                var parameters = GetTableMetadataParameters.Create(GetSelectValues(out x));
+                var parameters = GetTableMetadataParameters.Create(GetSelectValues(out isValid));
 
                 this.PreviewViewModel.Preview(this.connectionProperties, queryText, parameters, EngineCallContext.UnavailableEngineCallContext);
             }
