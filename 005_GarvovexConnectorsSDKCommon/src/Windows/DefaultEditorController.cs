@@ -414,13 +414,13 @@ namespace Garvovex.Connectors.SDK.Common.Windows
             }
 
             // First find out if there are properties effected (most likely)
-            var properiesToEvaluate = GetPropertyModels().Where(
+            var propertiesToEvaluate = GetPropertyModels().Where(
                 pm => (pm.AttributeConditions != null && pm.AttributeConditions.Any(ac => ac.PropertyName == changingPropertyModel.Name)) ||
                     (pm.SubPropertyModelList != null && pm.SubPropertyModelList.Any(subProp => subProp.AttributeConditions != null && subProp.AttributeConditions.Any(ac => ac.PropertyName == changingPropertyModel.Name))));
             var propertyUpdateInfoList = new List<PropertyUpdateInfo>();
             // The changed model is passed in, so conditions naming other properties go to the
             // multi-reference branch instead of their own lookup.
-            properiesToEvaluate.ToList().ForEach(pm => propertyUpdateInfoList.AddRange(EvaluatePropertyChange(GetPropertyModels(), pm, changingPropertyModel)));
+            propertiesToEvaluate.ToList().ForEach(pm => propertyUpdateInfoList.AddRange(EvaluatePropertyChange(GetPropertyModels(), pm, changingPropertyModel)));
 
             // Apply the updates
             ApplyPropertyUpdates(propertyUpdateInfoList);
