@@ -97,11 +97,11 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Models
         /// is lazy, and RadioOptionViewModel copies the sequence into a list, so the models are
         /// created once.
         /// </summary>
-        private RadioOptionViewModel CreateViewModel(DataContracts.RadioOption radionOption)
+        private RadioOptionViewModel CreateViewModel(DataContracts.RadioOption radioOption)
         {
             var editingAdapter = new DefaultPropertiesEditingAdapter();
-            var subproperties = radionOption.Properties.Select(prop => editingAdapter.GetEditingModel(prop, false));
-            return new RadioOptionViewModel(radionOption, subproperties);
+            var subproperties = radioOption.Properties.Select(prop => editingAdapter.GetEditingModel(prop, false));
+            return new RadioOptionViewModel(radioOption, subproperties);
         }
 
         private void RadioOptionViewModelOnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs propertyChangedEventArgs)
