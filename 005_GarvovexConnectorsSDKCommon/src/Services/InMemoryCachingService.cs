@@ -123,15 +123,9 @@ namespace Garvovex.Connectors.SDK.Common.Services
                     return false;
                 }
 
-                // Removing by hand also stops the key's timer.
-                Timer timer;
-                if (this.timersDictionary.TryGetValue(fullKey, out timer))
-                {
-                    timer.Dispose();
-                    this.timersDictionary.Remove(fullKey);
-                }
-
-                return this.cachingDictionary.Remove(fullKey);
+                // Removing by hand stops the key's timer and removes the entry, as expiry does.
+                this.OnCacheExpire(fullKey);
+                return true;
             }
         }
 
