@@ -49,12 +49,12 @@ namespace Garvovex.Connectors.Extractor.JSON
             // Clearing "database" and "owner" before GetFieldMetadataParameters.Create keeps the
             // lookup parameters matching the ones "getTables" produced for the same connection
             // set.
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
             {
                 parameters.ParametersDictionary["database"] = null; //This will set to current database
             }
 
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
             {
                 parameters.ParametersDictionary["owner"] = null; //This will set to connection user
             }

@@ -52,12 +52,12 @@ namespace Garvovex.Connectors.Extractor.JSON
 
             // Same database and owner clearing as in the table and field commands, so the field
             // parameters have the same shape.
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
             {
                 parameters.ParametersDictionary["database"] = null; //This will set to current database
             }
 
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
             {
                 parameters.ParametersDictionary["owner"] = null; //This will set to connection user
             }

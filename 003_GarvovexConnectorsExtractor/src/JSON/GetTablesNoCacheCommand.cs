@@ -99,12 +99,12 @@ namespace Garvovex.Connectors.Extractor.JSON
 
             // When the connection set needs no database, "database" is cleared so the source falls
             // back to its current database; the owner is cleared in the same way.
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
             {
                 parameters.ParametersDictionary["database"] = null; //This will set to current database
             }
 
-            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Owner)
+            if (prerequisiteType == SelectPrerequisiteType.None || prerequisiteType == SelectPrerequisiteType.Database)
             {
                 parameters.ParametersDictionary["owner"] = null; //This will set to connection user
             }
