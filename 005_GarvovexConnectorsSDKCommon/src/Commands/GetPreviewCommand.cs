@@ -163,7 +163,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                     {
                         // If select props were passed, we need to see if the props that impact fields have changed. If so the cached values
                         // for fields/metadata will be cleared, prior to calling GetTableMetadata on the service owner to repopulate.
-                        List<Property> updatedSelectProperties = parameters.ParametersDictionary["selectProperties"].ToString().ParseJson<List<Property>>();
+                        List<Property> updatedSelectProperties = parameters.ParametersDictionary.ContainsKey("selectProperties") ? parameters.ParametersDictionary["selectProperties"]?.ToString().ParseJson<List<Property>>() : null;
                         Dictionary<string, string> changedProperties;
                         if (CommandUtils.HasSelectPropertiesChanged(tableInfo, updatedSelectProperties, "InfluencesFields", out changedProperties) || !tableInfo.HasFieldsPopulated)
                         {
