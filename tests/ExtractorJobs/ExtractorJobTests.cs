@@ -22,8 +22,8 @@ namespace Tests.ExtractorJobs
     /// (HandleRequestAndException): the JSON requests as QVX_GENERIC_COMMAND JsonRequest with the start's container
     /// (the program's SqlLicenseValidator), the loads behind the licence check (the test's container with the SDK's
     /// FreeLicenseValidator) as QVX_STANDALONE requests and in Service mode.
-    /// QvxDataPipeWriter keeps its field buffer in static fields, one writer at a time in a process: the test classes
-    /// that write QVX data share one collection, so they run one after another.
+    /// The test classes that run loads share one collection, so they run one after another and the timed load is not
+    /// slowed by another's.
     /// </summary>
     [Collection("QVX data writer")]
     public class ExtractorJobTests : IDisposable

@@ -11,8 +11,6 @@ using Xunit;
 
 namespace Tests.Sdk
 {
-    // The writer's field buffer is static: every test that writes QVX data joins this collection, which xunit runs serially.
-    [Collection("QVX data writer")]
     public class QvxDataPipeWriterTests
     {
         private static List<QvxField> Fields() => new List<QvxField>
@@ -80,6 +78,29 @@ namespace Tests.Sdk
             Assert.Equal(Expected(), stream.ToArray());
         }
 
+        /// <summary>A text value whose conversion runs another writer's whole transfer, as a second writer at the same time would.</summary>
+        private sealed class OtherTransfer
+        {
+            internal readonly MemoryStream Stream = new MemoryStream();
+            public override string ToString()
+            {
+                new QvxDataPipeWriter(Stream, Fields()).Write(Rows(Values, new object[7]), CancellationToken.None);
+                return "abc";
+            }
+        }
+
+        [Fact]
+        public void Two_writers_at_once_each_send_their_own_rows()
+        {
+            var stream = new MemoryStream();
+            var other = new OtherTransfer();
+
+            new QvxDataPipeWriter(stream, Fields()).Write(Rows(new object[] { other, 5L, "-2", (byte)7, "1.5", new DateTime(1900, 1, 1, 12, 0, 0), 300 }, new object[7]), CancellationToken.None);
+
+            Assert.Equal(Expected(), other.Stream.ToArray());
+            Assert.Equal(Expected(), stream.ToArray());
+        }
+
         [Fact]
         public void A_value_that_does_not_fit_its_type_is_kept_as_the_write_exception_and_leaves_no_bytes_behind()
         {
@@ -90,9 +111,8 @@ namespace Tests.Sdk
 
             Assert.Contains("five", writer.WriteException.InnerException.Message);
 
-            var next = new MemoryStream();
-            new QvxDataPipeWriter(next, Fields()).Write(Rows(Values, new object[7]), CancellationToken.None);
-            Assert.Equal(Expected(), next.ToArray());
+            writer.Write(Rows(Values, new object[7]), CancellationToken.None);
+            Assert.Equal(Expected(), stream.ToArray());
         }
     }
 }

@@ -12,8 +12,8 @@ using System.Text;
 namespace Garvovex.Connectors.SDK.Common.Qvx
 {
     /// <summary>
-    /// Streams source rows into the pipe as binary records, staging field bytes in a shared buffer
-    /// that is written out when full and once more at the end of Write.
+    /// Streams source rows into the pipe as binary records, staging field bytes in the writer's
+    /// buffer, which is written out when full and once more at the end of Write.
     /// </summary>
     public class QvxDataPipeWriter
         : Garvovex.Connectors.Common.ConnectorDataWriterBase
@@ -26,12 +26,11 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
         internal static readonly Encoding StdEncoding = Encoding.UTF8;
 
         /// <summary>
-        /// The buffer and its index are static, so every writer instance in the process shares them
-        /// and two writers running at once would interleave bytes. The starting size is 655360
-        /// bytes; FieldBufferResize replaces it when one field needs more.
+        /// Each writer has its own buffer and index, so two writers can run at once. The starting
+        /// size is 655360 bytes; FieldBufferResize replaces it when one field needs more.
         /// </summary>
-        private static byte[] fieldBuffer = new byte[5 * 128 * 1024];
-        private static int fieldBufferIndex = 0;
+        private byte[] fieldBuffer = new byte[5 * 128 * 1024];
+        private int fieldBufferIndex = 0;
 
         private long dataSizeBytes;
         private readonly Stream pipeStream;
@@ -322,7 +321,7 @@ namespace Garvovex.Connectors.SDK.Common.Qvx
             BinaryWriter qvxWriter;
 
             dataSizeBytes = 0;
-            // Bytes a failed write left in the shared buffer belong to no row of this write.
+            // Bytes a failed write left in the buffer belong to no row of this write.
             fieldBufferIndex = 0;
 
             try
