@@ -84,7 +84,7 @@ namespace Garvovex.Connectors.SDK.Common.Commands
                 {
                     evaluatingPropertyModel = propertyModel;
                 }
-                else if (p.Name == changedPropertyName)
+                if (p.Name == changedPropertyName)
                 {
                     changedPropertyModel = propertyModel;
                 }
