@@ -128,7 +128,7 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
             {
                 // Where(f => true) wraps Fields in a lazy sequence, so the OrderBy below sorts a
                 // copy and leaves the table's own field order alone.
-                IEnumerable<HierarchicalTableFieldVm> result = this.SelectedDataSourceObject == null ? new HierarchicalTableFieldVm[] { } : this.SelectedDataSourceObject.Fields.Where(f => true);
+                IEnumerable<HierarchicalTableFieldVm> result = this.SelectedDataSourceObject == null || this.SelectedDataSourceObject.Fields == null ? new HierarchicalTableFieldVm[] { } : this.SelectedDataSourceObject.Fields.Where(f => true);
 
                 // TextOrder sorts by DisplayName. OriginalOrder keeps the order the metadata
                 // returned.
@@ -632,25 +632,25 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 
         /// <summary>
         /// Turns the view-model tree into SelectedFieldsInfo nodes. Each node is keyed by its
-        /// table's metadata Key and holds only the ticked fields' full names, and its children
-        /// follow NestedTables.
+        /// table's metadata Key and holds only the ticked fields' full names (none while its
+        /// fields are not loaded), and its children follow NestedTables.
         /// </summary>
         private static SelectedFieldsInfo ConvertTableVmToTableInfo(HierarchicalTableVm hTableVm)
         {
             return hTableVm.DeepConvert(t => t.NestedTables,
                                         t => new SelectedFieldsInfo(t.Metadata.Key,
-                                            t.Fields.Where(f => f.IsChecked)
+                                            (t.Fields ?? Enumerable.Empty<HierarchicalTableFieldVm>()).Where(f => f.IsChecked)
                                                     .Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName)), null),
                                         (info, infos) => { info.NestedTables = infos.ToList(); }); 
         }
 
         /// <summary>
-        /// Preview is allowed only when a table is selected and at least one of its fields is
-        /// ticked.
+        /// Preview is allowed only when a table is selected, its fields are loaded and at least
+        /// one of them is ticked.
         /// </summary>
         private bool CanDoPreview()
         {
-            return this.SelectedDataSourceObject == null ? false : this.SelectedDataSourceObject.Fields.Any(f => f.IsChecked);
+            return this.SelectedDataSourceObject == null || this.SelectedDataSourceObject.Fields == null ? false : this.SelectedDataSourceObject.Fields.Any(f => f.IsChecked);
         }
     }
 }
