@@ -523,9 +523,10 @@ namespace Garvovex.Connectors.SDK.Common.Windows.Select
 
         private string CreateQueryText()
         {
-            // Built for the first root table. Ticked fields of every nested table are included.
+            // Built for the first root table. Ticked fields of every nested table are included. The
+            // constructor that takes a table list has no query builder, and so no text.
             return _datasourceObjects.Count == 0 ? "-- No data --" : 
-            queryBuilderService.Build(sourceInfoMetadata,
+            queryBuilderService?.Build(sourceInfoMetadata,
             _datasourceObjects[0].Metadata,
             ConvertTableVmToTableInfo(_datasourceObjects[0]),
             null,
