@@ -23,16 +23,14 @@ namespace Garvovex.Connectors.SDK.Common.logging
 
                     var assembly = Assembly.GetEntryAssembly();
                     var assemblyPath = Path.GetDirectoryName(assembly.Location);
-                    // The path is split on backslashes only, so it must be a Windows path with at
-                    // least six segments; a shorter path makes the index reads below throw.
+                    // The path is split on backslashes only, so it is read as a Windows path.
                     var allElements = assemblyPath.Split('\\');
                     var elements = new System.Collections.Generic.List<string>();
                     elements.Add(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
                     // Segments 3 to 5 of the entry assembly folder are copied under the common
-                    // application data folder, e.g. C:\a\b\X\Y\Z gives ProgramData\X\Y\Z\Log.
-                    elements.Add(allElements[3]);
-                    elements.Add(allElements[4]);
-                    elements.Add(allElements[5]);
+                    // application data folder, e.g. C:\a\b\X\Y\Z gives ProgramData\X\Y\Z\Log; a
+                    // shorter path gives the segments it has.
+                    elements.AddRange(allElements.Skip(3).Take(3));
                     elements.Add("Log");
                     return Path.Combine(elements.ToArray());
                 }
