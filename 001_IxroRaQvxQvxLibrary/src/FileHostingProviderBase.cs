@@ -29,8 +29,7 @@ namespace IxroRa.Qvx.QvxLibrary
             try
             {
                 string fileName = null;
-                // An int, so download positions past int.MaxValue bytes cannot be addressed.
-                int fileStreamPosition = 0;
+                long fileStreamPosition = 0;
                 int chunkCount = 0;
 
                 byte[] byteArray = null;
@@ -345,7 +344,7 @@ namespace IxroRa.Qvx.QvxLibrary
         /// Implementations must report in bytesWritten how many bytes were filled; fewer than
         /// bufferSize signals end of file.
         /// </summary>
-        public abstract void ReadByteRange(EngineCallContext engineCallContext, Guid downloadJobId, byte[] buffer, int startPosition, int bufferSize, out int bytesWritten);
+        public abstract void ReadByteRange(EngineCallContext engineCallContext, Guid downloadJobId, byte[] buffer, long startPosition, int bufferSize, out int bytesWritten);
         public abstract void WriteByteRange(EngineCallContext engineCallContext, Guid duploadJobId, byte[] buffer);
 
         /// <summary>
