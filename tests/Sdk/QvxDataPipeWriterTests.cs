@@ -94,8 +94,10 @@ namespace Tests.Sdk
         {
             var stream = new MemoryStream();
             var other = new OtherTransfer();
+            var row = (object[])Values.Clone();
+            row[0] = other;
 
-            new QvxDataPipeWriter(stream, Fields()).Write(Rows(new object[] { other, 5L, "-2", (byte)7, "1.5", new DateTime(1900, 1, 1, 12, 0, 0), 300 }, new object[7]), CancellationToken.None);
+            new QvxDataPipeWriter(stream, Fields()).Write(Rows(row, new object[7]), CancellationToken.None);
 
             Assert.Equal(Expected(), other.Stream.ToArray());
             Assert.Equal(Expected(), stream.ToArray());
